@@ -1,0 +1,13 @@
+using Swordfish.NET.Collections;
+using DiagramDesigner.Models;
+using Unclassified.TxLib;
+
+namespace DiagramDesigner.ViewModels
+{
+    /// <summary>
+    /// Holds no members yet.
+    /// </summary>
+    internal class DiagramShapeViewModel
+    {
+    }
+}

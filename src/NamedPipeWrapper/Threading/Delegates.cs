@@ -1,0 +1,11 @@
+using System;
+
+namespace NamedPipeWrapper.Threading
+{
+  internal delegate void WorkerExceptionEventHandler(Exception exception);
+
+  /// <summary>
+  /// Takes no arguments; success carries no result, unlike the exception handler.
+  /// </summary>
+  internal delegate void WorkerSucceededEventHandler();
+}

@@ -1,0 +1,10 @@
+namespace SimpleLogger.Logging
+{
+    /// <summary>
+    /// A target that receives every published log message.
+    /// </summary>
+    public interface ILoggerHandler
+    {
+        void Publish(LogMessage logMessage);
+    }
+}

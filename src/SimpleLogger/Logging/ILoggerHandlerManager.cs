@@ -1,0 +1,11 @@
+namespace SimpleLogger.Logging
+{
+    public interface ILoggerHandlerManager
+    {
+        /// <summary>
+        /// Returns the manager so that calls can be chained.
+        /// </summary>
+        ILoggerHandlerManager AddHandler(ILoggerHandler loggerHandler);
+        bool RemoveHandler(ILoggerHandler loggerHandler);
+    }
+}
