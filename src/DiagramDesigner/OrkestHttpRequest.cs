@@ -1,4 +1,4 @@
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using Newtonsoft.Json;
 using System;
 using System.Text;

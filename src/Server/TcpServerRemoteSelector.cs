@@ -13,7 +13,7 @@ using System.Xml.Linq;
 using DiagramDesigner;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.ViewModels;
 using Languages.Properties;
 using ToolboxDesigner.Windows;

@@ -17,7 +17,7 @@ using System.Xml.Linq;
 using DiagramDesigner;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using Fluent;
 using Languages.Properties;
 using MainHelpers;

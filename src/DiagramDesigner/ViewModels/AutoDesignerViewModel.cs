@@ -13,7 +13,7 @@ using System.Windows.Threading;
 
 using DiagramDesigner.AutoDesigner;
 using DiagramDesigner.Infrastructure;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Services;
 
 using Languages.Properties;

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using LightInject;
 using MVVM_Framework;
 using DiagramDesigner.Views;

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Forms;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Windows;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;

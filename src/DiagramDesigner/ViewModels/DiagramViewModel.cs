@@ -22,7 +22,7 @@ using DiagramDesigner.Services;
 using DiagramDesigner.Views;
 using DiagramDesigner.Windows;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using ToolboxDesigner.Core;
 using DiagramDesigner.Infrastructure.PowerShellConvert;
 

@@ -8,7 +8,7 @@ using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
 using MVVM_Framework;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Windows;
 using MainHelpers;
 using System.Xml.Linq;

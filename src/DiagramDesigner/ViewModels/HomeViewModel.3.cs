@@ -17,7 +17,7 @@ using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Logger;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Module;
 using DiagramDesigner.Utils;
 using DiagramDesigner.Windows;

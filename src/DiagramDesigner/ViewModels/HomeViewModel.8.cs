@@ -15,7 +15,7 @@ using System.ServiceModel.Channels;
 using System.Resources;
 using System.Security.Permissions;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Windows;

@@ -1,6 +1,6 @@
 using DiagramDesigner.AutoDesigner;
 using DiagramDesigner.Functionality;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using MVVM_Framework;
 using System;
 using System.Collections.Generic;

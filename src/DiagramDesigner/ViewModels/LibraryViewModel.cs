@@ -2,7 +2,7 @@ using DiagramDesigner.Functionality;
 using DiagramDesigner.Functionality.PSVisual;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Windows;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using MVVM_Framework;

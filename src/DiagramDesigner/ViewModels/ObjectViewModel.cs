@@ -1,7 +1,7 @@
 using DiagramDesigner.Helpers;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using MahApps.Metro.Controls;
 using MVVM_Framework;
 using System;

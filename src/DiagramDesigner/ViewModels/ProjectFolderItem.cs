@@ -9,7 +9,7 @@ using System.Windows.Data;
 using LinqToVisualTree;
 using Newtonsoft.Json;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using Newtonsoft.Json.Linq;
 using PSHelpers;
 

@@ -2,7 +2,7 @@ using DiagramDesigner.Functionality;
 using DiagramDesigner.Helpers;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Windows;
 using ICSharpCode.AvalonEdit;
 using Microsoft.WindowsAPICodePack.Dialogs;

@@ -12,7 +12,7 @@ using System.Windows;
 using System.Windows.Input;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Windows;
 using Microsoft.Win32;
 using Newtonsoft.Json;

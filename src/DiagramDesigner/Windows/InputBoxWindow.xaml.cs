@@ -1,5 +1,5 @@
 using System.Windows;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.ViewModels;
 using Helpers;
 using MVVM_Framework;

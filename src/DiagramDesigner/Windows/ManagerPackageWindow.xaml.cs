@@ -13,7 +13,7 @@ using DiagramDesigner;
 using DiagramDesigner.Windows;
 using DiagramDesigner.Models;
 using DiagramDesigner.Infrastructure;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using System.IO;
 using System.Windows.Forms;
 using System.Reflection;

@@ -4,7 +4,7 @@ using System;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Infrastructure.Abstract;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using PowerShellHost.Helpers;
 using Helpers.Localization;
 using Helpers.Parsers;

@@ -5,7 +5,7 @@ using MahApps.Metro.Controls;
 using System;
 using System.Drawing;
 using System.Windows;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 
 namespace DiagramDesigner.Windows
 {

@@ -1,4 +1,4 @@
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using Ionic.Zip;
 using MainHelpers;
 using Microsoft.WindowsAPICodePack.Dialogs;

@@ -1,6 +1,6 @@
 using ClassControl_RichTextBoxColors;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.ViewModels;
 using System;
 using System.Drawing;

@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using DiagramDesigner.Infrastructure;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using MainHelpers;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;

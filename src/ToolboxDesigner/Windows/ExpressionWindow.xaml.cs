@@ -5,7 +5,7 @@ using System;
 using System.Windows;
 using ToolboxDesigner.Core;
 using DiagramDesigner;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.ViewModels;
 using System.Diagnostics.Eventing.Reader;
 using static ToolboxDesigner.DynamicProperties<string, object>;

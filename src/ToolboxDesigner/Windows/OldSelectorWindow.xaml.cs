@@ -8,7 +8,7 @@ using DiagramDesigner;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using Server;
 using Languages.Properties;
 using ToolboxDesigner.Core;

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows;
 using DiagramDesigner;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using System.Diagnostics.Eventing.Reader;
 using static ToolboxDesigner.DynamicProperties<string, object>;
 

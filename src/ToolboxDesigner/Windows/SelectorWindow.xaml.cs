@@ -7,7 +7,7 @@ using DiagramDesigner;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using Server;
 
 namespace ToolboxDesigner.Windows

@@ -1,5 +1,5 @@
 using DiagramDesigner.Infrastructure.Compare;
-using DiagramDesigner.Models.Globals;
+using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.ViewModels;
 using Languages.Properties;
 using Newtonsoft.Json;
