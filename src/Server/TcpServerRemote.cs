@@ -139,7 +139,7 @@ namespace Server
                 var cancelTokenSource = new CancellationTokenSource();
                 var token = cancelTokenSource.Token;
 
-                worker = System.Threading.Tasks.TaskEx.Run(async () =>
+                worker = System.Threading.Tasks.Task.Run(async () =>
                 {
                     try
                     {

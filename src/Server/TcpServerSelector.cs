@@ -316,7 +316,7 @@ namespace Server
 
 				var cancelTokenSource = new CancellationTokenSource();
 				var token = cancelTokenSource.Token;
-				worker = TaskEx.Run((Func<Task>)(async () => await Consuming(token)));
+				worker = Task.Run((Func<Task>)(async () => await Consuming(token)));
 				string responder = null;
 				byte[] buffer = new byte[96000];
 				var jsonStringBuilder = new StringBuilder();

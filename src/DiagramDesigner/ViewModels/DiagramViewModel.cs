@@ -1299,7 +1299,7 @@ namespace DiagramDesigner.ViewModels
                 decoratorCtrl.GetConnectors(outConnectors);
                 // Connections are saved by block ID and connector name before removal, because the
                 // old connector objects go away with the block.
-                var saveConnections = outConnectors.SelectMany(c => c.Connections).Select(c => new ab<Guid, string, Guid, string,Visibility>(c.Source.ParentDesignerItem.ID, c.Source.Name, c.Sink.ParentDesignerItem.ID, c.Sink.Name, c.Visibility)).ToList();
+                var saveConnections = outConnectors.SelectMany(c => c.Connections).Select(c => new { SourceId = c.Source.ParentDesignerItem.ID, SourceName = c.Source.Name, SinkId = c.Sink.ParentDesignerItem.ID, SinkName = c.Sink.Name, c.Visibility }).ToList();
 
                 DesignerCanvas.RemoveItem(oldBlock);
 
