@@ -36,7 +36,6 @@ using System.Windows.Controls;
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using RegexTesterLanguage;
 using System.ServiceModel.Security;
-using ControlzEx.Standard;
 using System.Threading.Tasks;
 using Helpers;
 using ICSharpCode.AvalonEdit.Utils;

@@ -1,4 +1,3 @@
-using ControlzEx.Standard;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.ViewModels;
 using ICSharpCode.AvalonEdit;

@@ -1,5 +1,4 @@
 using System;
-using ControlzEx.Standard;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Infrastructure.WindowHelpers;
 using Helpers;
