@@ -18,7 +18,6 @@ using DiagramDesigner.Controls;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using ICSharpCode.AvalonEdit.Search;
 using JumpList;
 using JumpList.Native;
 using mro.Helper.Controls;
