@@ -70,8 +70,8 @@ namespace DiagramDesigner
                 PowerShellHost.FlaUIRecorderPSHost host = new PowerShellHost.FlaUIRecorderPSHost(ReadFunc, WriteFunc);
                 InitialSessionState defaultRunspace = InitialSessionState.CreateDefault();
                 // STA with a new thread per invocation gives each command its own single-threaded
-                // apartment thread.
-                defaultRunspace.ApartmentState = ApartmentState.STA;
+                // apartment thread. The reference assembly lacks the property, so it is set by name.
+                typeof(InitialSessionState).GetProperty("ApartmentState")?.SetValue(defaultRunspace, ApartmentState.STA);
                 defaultRunspace.AuthorizationManager = null;
                 defaultRunspace.ThreadOptions = PSThreadOptions.UseNewThread;
                 defaultRunspace.LanguageMode = PSLanguageMode.FullLanguage;

@@ -7,7 +7,6 @@ using MahApps.Metro.Controls.Dialogs;
 using MahApps.Metro.IconPacks;
 using Microsoft.Win32;
 using MVVM_Framework;
-using PowerShellLanguage;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;

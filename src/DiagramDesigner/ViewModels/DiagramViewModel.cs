@@ -24,7 +24,6 @@ using DiagramDesigner.Windows;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
 using ToolboxDesigner.Core;
-using DiagramDesigner.Infrastructure.PowerShellConvert;
 
 namespace DiagramDesigner.ViewModels
 {

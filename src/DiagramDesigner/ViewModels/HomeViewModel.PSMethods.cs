@@ -1,4 +1,3 @@
-using DesignerPSParser;
 using DiagramDesigner.Design;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Models;
@@ -7,7 +6,6 @@ using EditMyBlocks.Converters;
 using EditMyBlocks.Models;
 using Helpers;
 using Languages.Properties;
-using MethodsParser;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using PowerShellHost;

@@ -1,5 +1,4 @@
 using DiagramDesigner.Infrastructure;
-using DiagramDesigner.PowerShell;
 using MainHelpers;
 using Newtonsoft.Json;
 using PSHelpers;

@@ -2,7 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using DiagramDesigner.Models;
-using DiagramDesigner.PSHelpers;
+using PSHelpers;
 using MahApps.Metro.Controls;
 using MainHelpers;
 

@@ -9,7 +9,6 @@ using System.Windows.Interop;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
-using DiagramDesigner.PSHelpers;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.WindowsAPICodePack.Taskbar;

@@ -5,7 +5,6 @@ using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Infrastructure.Abstract;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
-using PowerShellHost.Helpers;
 using Helpers.Localization;
 using Helpers.Parsers;
 using DiagramDesigner.ViewModels;
