@@ -94,7 +94,7 @@ namespace DiagramDesigner.ViewModels
         {
             try
             {
-                List<DiagramDesigner.DiagramViewModel> diagrams = TabItemList.Select(item => item.Content).ToList();
+                List<DiagramViewModel> diagrams = TabItemList.Select(item => item.Content).ToList();
 
                 foreach (DiagramViewModel diagram in diagrams)
                 {
