@@ -305,22 +305,12 @@ namespace DiagramDesigner.ViewModels
                 }
                 else if (strarr[0] == "GoBlock")
                 {
-                    // GoBlock|||331fb43a...|||6cc2b177...|||UserPassword
+                    // GoBlock|||6cc2b177... (the block's ID, as LogItem writes it)
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                     =>
                     {
-                        if (!Guid.TryParse(strarr[1], out Guid diagramid)) return;
-                        if (!Guid.TryParse(strarr[2], out Guid blockid)) return;
-                        // activate diagram tab / or open the diagram tab
-
-                        LogCommand logcommand = new LogCommand()
-                        {
-                            IsSelected = true,
-                            DiagramGuid = diagramid,
-                            IDDesigner = blockid,
-                        };
-                        LogViewModel.Instance.SelectLog(logcommand);
-
+                        // opens the block's diagram tab and selects the block
+                        ShowBlock(strarr[1]);
                     }), DispatcherPriority.Render);
                 }
                 else if (strarr[0] == "GoDiagram")
@@ -328,11 +318,11 @@ namespace DiagramDesigner.ViewModels
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                       =>
                     {
-                        // GoDiagram||||d9a40bf0...
-                        if (!Guid.TryParse(strarr[1], out Guid diagramid)) return;
+                        // GoDiagram|||Main.ddFile (the diagram's short name, as LogItem writes it)
+                        var fileItem = Project.Diagrams.FirstOrDefault(d => d.Diagram.ShortDisplayName == strarr[1]);
 
                         // activate diagram
-                        SelectProjectItem(diagramid);
+                        if (fileItem != null) OpenFileItem(fileItem);
                     }), DispatcherPriority.Render);
                 }
                 else if (strarr[0] == "ShowFile")
@@ -348,22 +338,22 @@ namespace DiagramDesigner.ViewModels
                 }
                 else if (strarr[0] == "SelectProjectItem")
                 {
-                    // SelectProjectItem||||d9a40bf0...
+                    // SelectProjectItem|||C:\Projects\P1\Main.ddFile (the item's full path)
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                       =>
                     {
-                        if (!Guid.TryParse(strarr[1], out Guid guid)) return;
-                        SelectProjectItem(guid);
+                        Project.SelectProjectItem(strarr[1]);
                     }), DispatcherPriority.Render);
                 }
 
                 else if (strarr[0] == "RemoveFileItems")
                 {
-                    // RemoveFileItems||||||||
+                    // RemoveFileItems|||<project file>|||<path>|||... (the project file matches no item
+                    // and is skipped)
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                       =>
                     {
-                        this.RemoveAllItemsFromList();
+                        Project.RemoveFileItems(strarr);
                     }), DispatcherPriority.Render);
                 }
             }
