@@ -6,9 +6,10 @@ namespace PSHelpers
 {
     /// <summary>
     /// Web client of the project's web links: downloads through the program's proxy setting and
-    /// reports a failure in IsError, StatusCode and ErrorString instead of throwing.
+    /// reports a failure in IsError, StatusCode and ErrorString instead of throwing. Internal, so
+    /// that it does not stand beside the robot's PSHelpers.dll, which the runspace loads, for scripts.
     /// </summary>
-    public class ClassWebClient : WebClient
+    internal class ClassWebClient : WebClient
     {
         public bool IsError { get; private set; } = false;
 

@@ -9,7 +9,7 @@ namespace PowerShellHost
     /// PowerShell host of a runspace that has no console: every read and write of its user
     /// interface goes to the callbacks it is given.
     /// </summary>
-    public class FlaUIRecorderPSHost : PSHost
+    internal class FlaUIRecorderPSHost : PSHost
     {
         private readonly FlaUIRecorderPSHostUserInterface ui;
         private readonly CultureInfo currentCulture = Thread.CurrentThread.CurrentCulture;

@@ -6,7 +6,7 @@ namespace PowerShellHost
     /// One read or write of the host's user interface: the text written (or the prompt shown) and,
     /// for a read, the answer that the callback gives back.
     /// </summary>
-    public class HostEventArgs : EventArgs
+    internal class HostEventArgs : EventArgs
     {
         public HostEventArgs(string text)
         {

@@ -6,9 +6,10 @@ namespace System.Management.Automation
     /// <summary>
     /// Tokenizer in the form the expression checks call it; PowerShellStandard.Library holds only the
     /// language parser, so the work is handed on to Parser.ParseInput and its tokens and errors are
-    /// converted.
+    /// converted. Internal, so that scripts in the designer's runspace still find the engine's own
+    /// PSParser under this name.
     /// </summary>
-    public static class PSParser
+    internal static class PSParser
     {
         public static Collection<PSToken> Tokenize(string script, out Collection<PSParseError> errors)
         {
@@ -32,7 +33,7 @@ namespace System.Management.Automation
     /// <summary>
     /// A piece of the parsed text: its offset and length in the text.
     /// </summary>
-    public sealed class PSToken
+    internal sealed class PSToken
     {
         internal PSToken(IScriptExtent extent)
         {
@@ -48,7 +49,7 @@ namespace System.Management.Automation
     /// <summary>
     /// A parse error: the piece of text where it stands and the parser's message.
     /// </summary>
-    public sealed class PSParseError
+    internal sealed class PSParseError
     {
         internal PSParseError(PSToken token, string message)
         {
