@@ -1564,7 +1564,7 @@ namespace DiagramDesigner
         /// <param name="parent">Parent</param>
         /// <param name="childName">Name of the child class</param>
         /// <returns>Found child</returns>
-        public static T FindChild<T>(DependencyObject parent, string childName)
+        public static T FindChild<T>(DependencyObject parent, string childName = null)
            where T : DependencyObject
         {
             // Confirm parent and childName are valid. 

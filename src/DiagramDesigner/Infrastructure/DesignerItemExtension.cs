@@ -133,7 +133,7 @@ namespace DiagramDesigner.Infrastructure
         public static Point Center(this Rect rect) => new(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
 
         // Дочерние коннекторы
-        public static void GetConnectors(DependencyObject parent, List<Connector> connectors)
+        public static void GetConnectors(this DependencyObject parent, List<Connector> connectors)
         {
             // Walks depth-first and does not search inside a Connector. Matches are appended to
             // the given list without clearing it.
