@@ -32,7 +32,6 @@ namespace DiagramDesigner.Functionality
         {
             Width = 10;
             Height = 10;
-            Background = Brushes.Lavender;
             BorderBrush = Brushes.Gray;
             Cursor = Cursors.Cross;
             // The centre is recomputed after every layout pass, so moving or resizing the block
@@ -197,7 +196,7 @@ namespace DiagramDesigner.Functionality
         {
             base.OnRender(drawingContext);
             Point center = new Point(ActualWidth / 2, ActualHeight / 2);
-            drawingContext.DrawEllipse(Background, new Pen(BorderBrush, 1), center, ActualWidth / 2, ActualHeight / 2);
+            drawingContext.DrawEllipse(Background ?? Brushes.Lavender, new Pen(BorderBrush, 1), center, ActualWidth / 2, ActualHeight / 2);
             if (!string.IsNullOrEmpty(Caption))
             {
                 FormattedText text = new FormattedText(Caption, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,

@@ -244,7 +244,6 @@ namespace DiagramDesigner.Functionality
             DesignerItem item = CreateBlock(itemSettings, position);
             if (item == null) return null;
             if (select) SelectionService.SelectItem(item);
-            if (Settings.Instance.SettingAutoGlueBlocks) GlueBlocks(item, false, false);
             OnChildrenChanged();
             return item;
         }
