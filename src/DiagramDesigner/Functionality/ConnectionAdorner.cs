@@ -112,6 +112,9 @@ namespace DiagramDesigner.Functionality
                     designerCanvas.OnChildrenChanged();
                 }
             }
+            // A point connector shows its out marker only while no link leaves it.
+            dragConnector?.ParentDesignerItem?.UpdatePointConnector();
+            hitConnector?.ParentDesignerItem?.UpdatePointConnector();
             hitConnector = null;
             dragGeometry = null;
             InvalidateVisual();
