@@ -75,29 +75,13 @@ namespace ControlDataGrid
         public ScrollBar vScrollBar
         {
             get => verticalBar;
-            set
-            {
-                if (verticalBar != null)
-                    verticalBar.ValueChanged -= ScrollBar_ValueChanged;
-                verticalBar = value;
-                if (verticalBar != null)
-                    verticalBar.ValueChanged += ScrollBar_ValueChanged;
-                UpdateScrollBars();
-            }
+            set => AttachScrollBar(ref verticalBar, value);
         }
 
         public ScrollBar hScrollBar
         {
             get => horizontalBar;
-            set
-            {
-                if (horizontalBar != null)
-                    horizontalBar.ValueChanged -= ScrollBar_ValueChanged;
-                horizontalBar = value;
-                if (horizontalBar != null)
-                    horizontalBar.ValueChanged += ScrollBar_ValueChanged;
-                UpdateScrollBars();
-            }
+            set => AttachScrollBar(ref horizontalBar, value);
         }
 
         /// <summary>Takes the colours of the dark or the light theme.</summary>
@@ -353,6 +337,16 @@ namespace ControlDataGrid
             {
                 updatingBars = false;
             }
+        }
+
+        private void AttachScrollBar(ref ScrollBar field, ScrollBar bar)
+        {
+            if (field != null)
+                field.ValueChanged -= ScrollBar_ValueChanged;
+            field = bar;
+            if (field != null)
+                field.ValueChanged += ScrollBar_ValueChanged;
+            UpdateScrollBars();
         }
 
         private void ScrollBar_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
