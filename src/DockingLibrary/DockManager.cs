@@ -155,6 +155,7 @@ namespace DockingLibrary
                 foreach (UIElement document in documentHost.Children)
                     document.Visibility = Visibility.Collapsed;
                 documentHost.Children.Add(pane.Frame);
+                pane.Frame.Visibility = Visibility.Visible;
             }
             else
                 Host(pane).Children.Add(pane.Frame);
