@@ -12,7 +12,6 @@ using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.PSHelpers;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using MainHelpers;
 
 namespace DiagramDesigner.Windows

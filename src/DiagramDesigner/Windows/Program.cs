@@ -10,7 +10,6 @@ using Helpers.Localization;
 using Helpers.Parsers;
 using DiagramDesigner.ViewModels;
 using Forms = System.Windows.Forms;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using DiagramDesigner.Controls.TControls.Diag;
 using SherpaGit;
 using DiagramDesigner.Services;
