@@ -1,6 +1,4 @@
-using Swordfish.NET.Collections;
 using DiagramDesigner.Models;
-using Unclassified.TxLib;
 
 namespace DiagramDesigner.ViewModels
 {

@@ -19,8 +19,6 @@ using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
 using ICSharpCode.AvalonEdit.Search;
-using JumpList;
-using JumpList.Native;
 using mro.Helper.Controls;
 using MVVM_Framework;
 using Toolbox;

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Data;
-using LinqToVisualTree;
 using Newtonsoft.Json;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;

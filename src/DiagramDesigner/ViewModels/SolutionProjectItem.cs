@@ -1,7 +1,6 @@
 using DiagramDesigner.Models;
 using System.Collections;
 using System.IO;
-using Unclassified.TxLib;
 
 namespace DiagramDesigner.ViewModels
 {

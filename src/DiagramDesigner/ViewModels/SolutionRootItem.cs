@@ -1,7 +1,6 @@
 using DiagramDesigner.Models;
 using System.Collections;
 using System.Collections.ObjectModel;
-using Unclassified.TxLib;
 
 namespace DiagramDesigner.ViewModels
 {
