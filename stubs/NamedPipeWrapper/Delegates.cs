@@ -1,3 +1,4 @@
+// Stand-in for the NamedPipeWrapper library: only the members this program uses.
 using System;
 
 namespace NamedPipeWrapper

@@ -1,3 +1,4 @@
+// Stand-in for the LumenWorks.Framework.IO library (CSV reader): only the members this program uses.
 using System;
 
 namespace LumenWorks.Framework.IO.Csv

@@ -1,3 +1,4 @@
+// Stand-in for the SimpleLogger library: only the members this program uses.
 namespace SimpleLogger.Logging.Formatters
 {
     public interface ILoggerFormatter
