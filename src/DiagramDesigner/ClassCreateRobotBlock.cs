@@ -96,7 +96,7 @@ namespace DiagramDesigner
                 
                 // Everything else in this method works on this deserialized copy; nothing reaches
                 // the file until the whole dictionary is serialized and written near the end.
-                Data = Serializer.Deserialize<ResourceDictionary>(File.ReadAllText(robotblocksfile, System.Text.Encoding.UTF8));
+                Data = EditMyBlocks.Serializer.Deserialize<ResourceDictionary>(File.ReadAllText(robotblocksfile, System.Text.Encoding.UTF8));
                 CorrectDataProperties();
                 // Only the first toolbox section is searched and written to; other sections are
                 // carried through unchanged.

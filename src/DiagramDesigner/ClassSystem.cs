@@ -251,7 +251,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="value">The value.</param>
         /// <returns></returns>
-        internal static int ToInt32(string value)
+        internal static int ToInt32(this string value)
         {
             if (value.ToLower() == "false") value = "0";
             if (value.ToLower() == "true") value = "1";
@@ -1091,7 +1091,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="text">The text.</param>
         /// <returns></returns>
-        public static string Decrypt(string text)
+        public static string Decrypt(this string text)
         {
             try
             {
@@ -1119,7 +1119,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="value">The value.</param>
         /// <returns></returns>
-        internal static string ToBase64(string value)
+        internal static string ToBase64(this string value)
         {
             try
             {
@@ -1145,7 +1145,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="value">The value.</param>
         /// <returns></returns>
-        internal static string FromBase64(string value)
+        internal static string FromBase64(this string value)
         {
             try
             {
@@ -1892,7 +1892,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="DiagramName">Name of the diagram.</param>
         /// <returns></returns>
-        internal static string GetNameWithoutExtension(string diagramName)
+        internal static string GetNameWithoutExtension(this string diagramName)
         {
             try
             {

@@ -115,7 +115,7 @@ namespace ProgramProxy
 
                 FileIniDataParser parser = new FileIniDataParser();
                 // Save errors are swallowed, so settings may silently stay only in memory.
-                parser.SaveFile(FileProxy, data, Encoding.UTF8);
+                parser.WriteFile(FileProxy, data, Encoding.UTF8);
             }
             catch
             {

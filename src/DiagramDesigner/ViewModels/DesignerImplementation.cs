@@ -866,7 +866,7 @@ Please specify the correct selector.";
 
                     // The call passes the configured model together with the numeric limits 10000
                     // and 300.
-                    MainHelpers.PSResult result = App.MainModel.AutoDesigner.cChat.ChatCompletions
+                    PSResult result = App.MainModel.AutoDesigner.cChat.ChatCompletions
                         (session_name, dt, null, null, null,
                             null, App.MainModel.AutoDesigner.ChatCompletionsModel, null, 0, 10000, true, 300);
 

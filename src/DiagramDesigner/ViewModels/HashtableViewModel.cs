@@ -12,7 +12,6 @@ using DiagramDesigner.Models;
 using MahApps.Metro.Controls;
 using MVVM_Framework;
 using Newtonsoft.Json;
-using Serializer;
 
 namespace DiagramDesigner.ViewModels
 {

@@ -30,7 +30,6 @@ using Localization;
 using LocalizationHelper;
 using MahApps.Metro.Controls.Dialogs;
 using MVVM_Framework;
-using MVVM_Framework.Commands;
 using Newtonsoft.Json;
 using OfficeOpenXml.FormulaParsing.Excel.Functions.RefAndLookup;
 using SherpaWindowsClient;
