@@ -1,6 +1,5 @@
 using EditMyBlocks;
 using EditMyBlocks.XAML;
-using Helpers.WPF.Extensions;
 using Newtonsoft.Json;
 using System;
 using System.CodeDom.Compiler;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Helpers.DataModels;
 using Models = DiagramDesigner.Models;
 using ViewModels = DiagramDesigner.ViewModels;
 using ToolboxDesigner;

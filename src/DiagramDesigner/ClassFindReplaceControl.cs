@@ -1,5 +1,4 @@
 using DiagramDesigner.ViewModels;
-using Helpers.DataModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using DiagramDesigner.Helpers;
 using DiagramDesigner.Infrastructure;
 using Newtonsoft.Json;
 using Rest;

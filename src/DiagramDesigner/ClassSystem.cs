@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
-using System.Dialogs;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;

@@ -2,7 +2,6 @@ using static DiagramDesigner.Models.Globals;
 using Newtonsoft.Json;
 using System;
 using System.Text;
-using Localization;
 
 namespace DiagramDesigner
 {

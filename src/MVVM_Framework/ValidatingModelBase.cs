@@ -14,7 +14,7 @@ namespace MVVM_Framework
         readonly Dictionary<string, List<KeyValuePair<Func<bool>, string>>> _rules = new Dictionary<string, List<KeyValuePair<Func<bool>, string>>>();
         readonly Dictionary<string, string> _errors = new Dictionary<string, string>();
 
-        protected void AddValidationRule(string propertyName, Func<bool> rule, string errorMessage)
+        public void AddValidationRule(string propertyName, Func<bool> rule, string errorMessage)
         {
             if (!_rules.TryGetValue(propertyName, out var list))
                 _rules[propertyName] = list = new List<KeyValuePair<Func<bool>, string>>();

@@ -1,4 +1,3 @@
-using DiagramDesigner.Helpers;
 using DiagramDesigner.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using ControlDataGrid;
 using DiagramDesigner.ViewModels;
 using FileDiagram.ViewModels;
-using Helpers;
 using MahApps.Metro.IconPacks.Converter;
 using System;
 using System.Collections.Generic;

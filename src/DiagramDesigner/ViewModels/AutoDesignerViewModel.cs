@@ -28,7 +28,6 @@ using MainHelpers;
 
 using MVVM_Framework;
 
-using MyMessageBox;
 
 using Newtonsoft.Json;
 

@@ -13,7 +13,6 @@ using LightInject;
 using MVVM_Framework;
 using DiagramDesigner.Views;
 using System.Windows.Controls;
-using Localization;
 using EditMyBlocks;
 using DiagramDesigner.Windows;
 using System.Windows.Threading;

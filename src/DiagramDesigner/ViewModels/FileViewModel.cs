@@ -1,6 +1,5 @@
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using Localization;
 using System;
 using System.IO;
 using System.Windows;

@@ -26,8 +26,6 @@ using DiagramDesigner.Wizards.Views;
 using Infrastructure.ViewModels.ProjectCreation;
 using Infrastructure.Wizards;
 using Infrastructure.Wizards.Module;
-using Localization;
-using LocalizationHelper;
 using MahApps.Metro.Controls.Dialogs;
 using MVVM_Framework;
 using Newtonsoft.Json;

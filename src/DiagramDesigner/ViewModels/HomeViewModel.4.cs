@@ -1,5 +1,6 @@
 using Languages.Properties;
 using MainHelpers;
+using MVVM_Framework;
 using System;
 using System.Linq;
 using System.Threading;

@@ -7,7 +7,6 @@ using DiagramDesigner.Text;
 using DiagramDesigner.Views;
 using DiagramDesigner.Windows;
 using Languages.Properties;
-using Localization;
 using LightInject;
 using ToolboxDesigner.Core;
 using MahApps.Metro.Controls;

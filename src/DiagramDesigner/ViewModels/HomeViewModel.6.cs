@@ -1,7 +1,6 @@
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using Helpers;
 using MahApps.Metro.Controls.Dialogs;
 using MVVM_Framework;
 using System;

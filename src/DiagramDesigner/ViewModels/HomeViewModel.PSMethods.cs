@@ -5,7 +5,6 @@ using DiagramDesigner.Models;
 using EditMyBlocks;
 using EditMyBlocks.Converters;
 using EditMyBlocks.Models;
-using Helpers;
 using Languages.Properties;
 using MethodsParser;
 using Microsoft.Win32;

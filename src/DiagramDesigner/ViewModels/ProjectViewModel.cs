@@ -1,5 +1,4 @@
 using DiagramDesigner.Functionality;
-using DiagramDesigner.Helpers;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;

@@ -1,4 +1,3 @@
-using DiagramDesigner.Helpers;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;

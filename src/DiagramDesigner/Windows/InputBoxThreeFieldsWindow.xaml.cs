@@ -1,7 +1,6 @@
 using System.Windows;
 using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.ViewModels;
-using Helpers;
 using MVVM_Framework;
 using System.Windows.Input;
 using System.Windows.Threading;

@@ -1,6 +1,5 @@
 using System.Windows;
 using static DiagramDesigner.Models.Globals;
-using Helpers;
 using MVVM_Framework;
 using System;
 using Xceed.Wpf.Toolkit;

@@ -6,8 +6,6 @@ using DiagramDesigner.Infrastructure.Abstract;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
 using PowerShellHost.Helpers;
-using Helpers.Localization;
-using Helpers.Parsers;
 using DiagramDesigner.ViewModels;
 using Forms = System.Windows.Forms;
 using Microsoft.WindowsAPICodePack.Taskbar;

@@ -1,4 +1,3 @@
-using DiagramDesigner.Helpers;
 using DiagramDesigner.Infrastructure;
 using MVVM_Framework;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System;
 using ControlzEx.Standard;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Infrastructure.WindowHelpers;
-using Helpers;
 using MainHelpers;
 using System.Collections.ObjectModel;
 using System.Windows;
