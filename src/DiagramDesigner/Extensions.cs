@@ -67,6 +67,18 @@ namespace DiagramDesigner
         }
 
         /// <summary>
+        /// The error as one line of text: its message, then the messages of its inner errors,
+        /// e.g. "Access denied : The file is in use".
+        /// </summary>
+        public static string toString(this Exception ex)
+        {
+            var text = new System.Text.StringBuilder(ex.Message);
+            for (var inner = ex.InnerException; inner != null; inner = inner.InnerException)
+                text.Append(" : ").Append(inner.Message);
+            return text.ToString();
+        }
+
+        /// <summary>
         /// The bitmap as a frozen WPF image, through its PNG bytes.
         /// </summary>
         public static ImageSource ToImageSource(this Bitmap bitmap)
