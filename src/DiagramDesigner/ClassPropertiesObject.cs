@@ -320,7 +320,7 @@ namespace DiagramDesigner
                     }
                     else if (t.Contains("Hashtable") || t.Contains("Dictionary"))
                     {
-                        foreach (dynamic line in item.Value)
+                        foreach (dynamic line in (System.Collections.IEnumerable)item.Value)
                         {
                             if (sb.Length > 0) sb.Append(System.Environment.NewLine);
                             try
@@ -336,7 +336,7 @@ namespace DiagramDesigner
                     }
                     else if (t.Contains("List") || t.Contains("[]"))
                     {
-                        foreach (object cell in item.Value)
+                        foreach (object cell in (System.Collections.IEnumerable)item.Value)
                         {
                             if (sb.Length > 0) sb.Append(System.Environment.NewLine);
                             sb.AppendLine(string.Format("{0}", cell));

@@ -2,6 +2,7 @@ using static DiagramDesigner.Models.Globals;
 using Newtonsoft.Json;
 using System;
 using System.Text;
+using DiagramDesigner.Infrastructure;
 
 namespace DiagramDesigner
 {

@@ -1,4 +1,3 @@
-using DiagramDesigner.Framework;
 using System;
 using System.Data;
 using System.Drawing;
