@@ -15,7 +15,6 @@ using System.Windows.Media;
 using DiagramDesigner.Controls;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
-using DiagramDesigner.Logger;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Module;
