@@ -1,7 +1,6 @@
 using System;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Infrastructure.WindowHelpers;
-using Helpers;
 using MainHelpers;
 using System.Collections.ObjectModel;
 using System.Windows;
