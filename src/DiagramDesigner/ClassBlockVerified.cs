@@ -48,7 +48,7 @@ namespace DiagramDesigner
             logitem.IsBold = true;
             logitem.Text = Languages.Properties.Resources.InDiagramErrors + ": \"" + holder.Diagram.InnerHeader + "\" - \"" + content.DisplayName + "\" - \"" + diagramName + "\"";
             logitem.SetBlock(holder, designerItem);
-            LogViewModel.AddLog(logitem);
+            App.MainModel.LogViewModel.AddLog(logitem);
             App.MainModel.CountDiagramNotFoundError++;
         }
     }
