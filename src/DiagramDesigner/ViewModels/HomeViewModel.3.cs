@@ -15,25 +15,15 @@ using System.Windows.Media;
 using DiagramDesigner.Controls;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
-using DiagramDesigner.Logger;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
-using DiagramDesigner.Module;
-using DiagramDesigner.Utils;
 using DiagramDesigner.Windows;
-using DiagramDesigner.Windows.ConvertDiagram;
-using DiagramDesigner.Wizards.Views;
-using Infrastructure.ViewModels.ProjectCreation;
-using Infrastructure.Wizards;
-using Infrastructure.Wizards.Module;
 using Localization;
-using LocalizationHelper;
 using MahApps.Metro.Controls.Dialogs;
 using MVVM_Framework;
 using MVVM_Framework.Commands;
 using Newtonsoft.Json;
 using OfficeOpenXml.FormulaParsing.Excel.Functions.RefAndLookup;
-using SherpaWindowsClient;
 using ToolboxDesigner.Core;
 
 #endregion

@@ -1,5 +1,3 @@
-using DesignerPSParser;
-using DiagramDesigner.Design;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Models;
 using EditMyBlocks;
@@ -7,11 +5,9 @@ using EditMyBlocks.Converters;
 using EditMyBlocks.Models;
 using Helpers;
 using Languages.Properties;
-using MethodsParser;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using PowerShellHost;
-using SherpaSettingsManager;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -96,7 +92,7 @@ namespace DiagramDesigner.ViewModels
         {
             try
             {
-                List<DiagramDesigner.DiagramViewModel> diagrams = TabItemList.Select(item => item.Content).ToList();
+                List<DiagramViewModel> diagrams = TabItemList.Select(item => item.Content).ToList();
 
                 foreach (DiagramViewModel diagram in diagrams)
                 {
