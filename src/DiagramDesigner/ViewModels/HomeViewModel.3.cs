@@ -17,19 +17,11 @@ using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
-using DiagramDesigner.Module;
-using DiagramDesigner.Utils;
 using DiagramDesigner.Windows;
-using DiagramDesigner.Windows.ConvertDiagram;
-using DiagramDesigner.Wizards.Views;
-using Infrastructure.ViewModels.ProjectCreation;
-using Infrastructure.Wizards;
-using Infrastructure.Wizards.Module;
 using MahApps.Metro.Controls.Dialogs;
 using MVVM_Framework;
 using Newtonsoft.Json;
 using OfficeOpenXml.FormulaParsing.Excel.Functions.RefAndLookup;
-using SherpaWindowsClient;
 using ToolboxDesigner.Core;
 
 #endregion

@@ -1,16 +1,12 @@
-using DesignerPSParser;
-using DiagramDesigner.Design;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Models;
 using EditMyBlocks;
 using EditMyBlocks.Converters;
 using EditMyBlocks.Models;
 using Languages.Properties;
-using MethodsParser;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using PowerShellHost;
-using SherpaSettingsManager;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -95,7 +91,7 @@ namespace DiagramDesigner.ViewModels
         {
             try
             {
-                List<DiagramDesigner.DiagramViewModel> diagrams = TabItemList.Select(item => item.Content).ToList();
+                List<DiagramViewModel> diagrams = TabItemList.Select(item => item.Content).ToList();
 
                 foreach (DiagramViewModel diagram in diagrams)
                 {
