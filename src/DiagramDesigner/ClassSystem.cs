@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
-using System.Dialogs;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -251,7 +250,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="value">The value.</param>
         /// <returns></returns>
-        internal static int ToInt32(string value)
+        internal static int ToInt32(this string value)
         {
             if (value.ToLower() == "false") value = "0";
             if (value.ToLower() == "true") value = "1";
@@ -1091,7 +1090,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="text">The text.</param>
         /// <returns></returns>
-        public static string Decrypt(string text)
+        public static string Decrypt(this string text)
         {
             try
             {
@@ -1119,7 +1118,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="value">The value.</param>
         /// <returns></returns>
-        internal static string ToBase64(string value)
+        internal static string ToBase64(this string value)
         {
             try
             {
@@ -1145,7 +1144,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="value">The value.</param>
         /// <returns></returns>
-        internal static string FromBase64(string value)
+        internal static string FromBase64(this string value)
         {
             try
             {
@@ -1564,7 +1563,7 @@ namespace DiagramDesigner
         /// <param name="parent">Parent</param>
         /// <param name="childName">Name of the child class</param>
         /// <returns>Found child</returns>
-        public static T FindChild<T>(DependencyObject parent, string childName)
+        public static T FindChild<T>(DependencyObject parent, string childName = null)
            where T : DependencyObject
         {
             // Confirm parent and childName are valid. 
@@ -1892,7 +1891,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="DiagramName">Name of the diagram.</param>
         /// <returns></returns>
-        internal static string GetNameWithoutExtension(string diagramName)
+        internal static string GetNameWithoutExtension(this string diagramName)
         {
             try
             {

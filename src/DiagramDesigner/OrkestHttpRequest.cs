@@ -2,7 +2,7 @@ using static DiagramDesigner.Models.Globals;
 using Newtonsoft.Json;
 using System;
 using System.Text;
-using Localization;
+using DiagramDesigner.Infrastructure;
 
 namespace DiagramDesigner
 {

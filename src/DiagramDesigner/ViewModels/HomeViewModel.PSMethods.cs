@@ -1,15 +1,12 @@
-using DiagramDesigner.Design;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Models;
 using EditMyBlocks;
 using EditMyBlocks.Converters;
 using EditMyBlocks.Models;
-using Helpers;
 using Languages.Properties;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using PowerShellHost;
-using SherpaSettingsManager;
 using System;
 using System.Collections;
 using System.Collections.Generic;

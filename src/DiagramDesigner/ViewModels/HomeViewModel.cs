@@ -18,8 +18,6 @@ using DiagramDesigner.Controls;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using JumpList;
-using JumpList.Native;
 using mro.Helper.Controls;
 using MVVM_Framework;
 using Toolbox;

@@ -11,7 +11,6 @@ using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using MainHelpers;
 
 namespace DiagramDesigner.Windows
