@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Models = DiagramDesigner.Models;
-using ViewModels = DiagramDesigner.ViewModels;
-using ToolboxDesigner;
-using ToolboxDesigner.Core;
 
 namespace DiagramDesigner
 {

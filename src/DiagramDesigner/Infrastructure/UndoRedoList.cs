@@ -46,9 +46,9 @@ namespace DiagramDesigner.Infrastructure
                 RemoveRange(++UndoIndex, Count - UndoIndex);
 
             Add(Serialize());
-            UndoIndex = Count - 1;
             if (Count > _maxSize)
                 RemoveAt(0);
+            UndoIndex = Count - 1;
         }
 
         /// <summary>
