@@ -109,10 +109,10 @@ namespace Rest
                 }
                 catch (WebException ex) when (ex.Response is HttpWebResponse errorResponse)
                 {
-                    string body;
+                    string message;
                     using (errorResponse)
-                        body = ReadBody(errorResponse);
-                    throw new WebException($"{(int)errorResponse.StatusCode} {errorResponse.StatusDescription}: {body}", ex, ex.Status, null);
+                        message = $"{(int)errorResponse.StatusCode} {errorResponse.StatusDescription}: {ReadBody(errorResponse)}";
+                    throw new WebException(message, ex, ex.Status, null);
                 }
             }
             finally
