@@ -61,5 +61,29 @@ namespace DiagramDesigner.Tests
             Assert.Equal("$ORDER -or $b", refactoring.Refactoring("$ORDER -or $b"));
             Assert.Equal("[Math]::Abs($x)", refactoring.Refactoring("[Math]::Abs($x)"));
         }
+
+        [Fact]
+        public void Refactoring100_ConvertsTheTextOutsideQuotesOnly()
+        {
+            var refactoring = new ClassRefactoringExpression100();
+            Assert.Equal("$a  -ge  1  -and  \"x AND y\" -eq 'a OR b'  -or  [Math]::Max($c, 2)",
+                refactoring.Processed("$a >= 1 and \"x AND y\" -eq 'a OR b' OR Max($c, 2)"));
+        }
+
+        [Fact]
+        public void Consts_LongerOperatorsWinOverTheirParts()
+        {
+            var consts = new ClassExpressionConsts();
+            Assert.Equal("$a  -notlike  'x*'", consts.Processed("$a NOT LIKE 'x*'"));
+            Assert.Equal("$a  -le  $b  -ne  $c", consts.Processed("$a <= $b <> $c"));
+        }
+
+        [Fact]
+        public void Consts_LeaveNamesMembersAndConvertedOperatorsAlone()
+        {
+            var consts = new ClassExpressionConsts();
+            Assert.Equal("$BAND + $ANDY + $x.Max($y) + $OR_1", consts.Processed("$BAND + $ANDY + $x.Max($y) + $OR_1"));
+            Assert.Equal("$a -and $b -or [Math]::Abs($c)", consts.Processed("$a -and $b -or [Math]::Abs($c)"));
+        }
     }
 }
