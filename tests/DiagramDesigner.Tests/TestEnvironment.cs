@@ -23,6 +23,7 @@ namespace DiagramDesigner.Tests
         {
             DataFolder = Path.Combine(Path.GetTempPath(), "DiagramDesigner.Tests." + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataFolder);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(DataFolder, true);
             var designer = Directory.CreateDirectory(Path.Combine(DataFolder, "Sherpa RPA Data", "Settings", "Designer"));
             File.WriteAllText(Path.Combine(designer.FullName, "DesignerSetting.json"), "{ \"DiagramZoom\": 80, \"CertificateThumbprint\": \"AB12\" }");
         }
