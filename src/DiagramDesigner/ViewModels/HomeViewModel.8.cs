@@ -36,7 +36,7 @@ using RegexTesterLanguage;
 using System.ServiceModel.Security;
 using System.Threading.Tasks;
 using System.Threading;
-using ClassOrkestrData;
+using static ClassOrkestrData;
 using TabItem = DiagramDesigner.Models.TabItem;
 
 namespace DiagramDesigner.ViewModels

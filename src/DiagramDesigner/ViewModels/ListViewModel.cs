@@ -15,9 +15,6 @@ using System.Windows.Controls;
 
 using System.Windows.Media.Animation;
 using Newtonsoft.Json.Linq;
-using EditMyBlocks.Models.Blocks.Structure;
-using EditMyBlocks.Models.Blocks.Languages;
-using EditMyBlocks.Models.Dto;
 using System.IO;
 using System.Windows.Forms;
 

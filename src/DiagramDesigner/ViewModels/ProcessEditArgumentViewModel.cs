@@ -3,7 +3,6 @@ using System.Linq;
 using MVVM_Framework;
 using ToolboxDesigner.Core;
 using DiagramDesigner.Models;
-using EditMyBlocks.Code;
 using System;
 using System.Web;
 using System.Windows.Input;

@@ -21,7 +21,7 @@ using System.Windows.Threading;
 using ToolboxDesigner.Windows;
 using System.Xml;
 using MahApps.Metro.Controls;
-using ClassOrkestrData;
+using static ClassOrkestrData;
 using ICSharpCode.AvalonEdit;
 using DiagramDesigner.Controls.DatabaseExplorer;
 using Microsoft.WindowsAPICodePack.Dialogs;
