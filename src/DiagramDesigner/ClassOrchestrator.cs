@@ -71,7 +71,7 @@ namespace DiagramDesigner
             try
             {
                 var parser = new IniParser.FileIniDataParser();
-                var data = parser.ReadFileAsBytes(fileSetting, Encoding.UTF8);
+                var data = parser.ReadFile(fileSetting, Encoding.UTF8);
 
                 // Both values are stored Base64-encoded in the [Main] section and decoded here.
                 OrkestrServer = ClassSystem.FromBase64(data["Main"]["OrkestrServer"]);

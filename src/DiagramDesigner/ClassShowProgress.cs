@@ -21,7 +21,7 @@ namespace DiagramDesigner
         #endregion
 
         #region Functions
-        public void StartProgress(string windowText, int maximum, bool isIndeterminate)
+        public void StartProgress(string windowText, int maximum = 0, bool isIndeterminate = true)
         {
             try
             {

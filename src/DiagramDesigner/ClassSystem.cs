@@ -1708,7 +1708,7 @@ namespace DiagramDesigner
         /// <param name="offset">mouse offset (cursor width)</param>
         /// <param name="margin">screen margin</param>
         /// <returns>Return Point object</returns>
-        public static System.Drawing.Point AdjustScreenPosition(System.Drawing.Point topLeft, int width, int height, int offset, int margin)
+        public static System.Drawing.Point AdjustScreenPosition(System.Drawing.Point topLeft, int width, int height, int offset = 0, int margin = 0)
         {
             // Get a System.Drawing.Rectangle representing the working area of //
             // the desktop.                                                    //

@@ -14,6 +14,16 @@ namespace DiagramDesigner
     /// </summary>
     public static class Extensions
     {
+        /// <summary>
+        /// Shows the wait cursor over the whole window while it works (true) and the normal one
+        /// again after (false), as a Windows Forms form's UseWaitCursor does.
+        /// </summary>
+        public static void UseWaitCursor(this System.Windows.Window window, bool value)
+        {
+            window.Cursor = value ? System.Windows.Input.Cursors.Wait : null;
+            window.ForceCursor = value;
+        }
+
         public static bool IsEmpty(this string value) => string.IsNullOrEmpty(value);
 
         public static bool IsNotEmpty(this string value) => !string.IsNullOrEmpty(value);

@@ -1,6 +1,6 @@
 using DiagramDesigner.Framework;
 using DiagramDesigner.Infrastructure;
-using DiagramDesigner.Server;
+using Server;
 using System;
 using System.Threading.Tasks;
 using System.Xml.Linq;

@@ -1,7 +1,7 @@
 using DiagramDesigner.Framework;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Server;
+using Server;
 using System;
 using System.Drawing;
 using System.Windows;

@@ -402,7 +402,7 @@ namespace DiagramDesigner.Functionality
             EnabledConnectedError = 0;
         }
 
-        public DesignerItem(Guid _id, object content, bool isFastLoad)
+        public DesignerItem(Guid _id, object content, bool isFastLoad = false)
         {
             id = _id;
             Content = content;

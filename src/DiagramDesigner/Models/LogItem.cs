@@ -130,7 +130,7 @@ namespace DiagramDesigner.Models
             }
             else
             {
-                var trim = ToolboxDesigner.ClassSystem.TrimAll(MessageBlock);
+                var trim = ClassSystem.TrimAll(MessageBlock);
 
                 // If trimming leaves nothing, an empty name is returned.
                 if (trim.Length == 0)

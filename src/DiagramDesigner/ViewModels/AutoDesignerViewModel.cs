@@ -263,11 +263,11 @@ namespace DiagramDesigner.ViewModels
 			{
 			get
 				{
-				return Settings.Instance.ModelSherpaAIServer;
+				return Settings.Instance.ModelZenratoAIServer;
 				}
 			set
 				{
-				Settings.Instance.ModelSherpaAIServer = value;
+				Settings.Instance.ModelZenratoAIServer = value;
 				Settings.Instance.Save();
 				OnPropertyChanged("ModelSherpaAIServer");
 				}

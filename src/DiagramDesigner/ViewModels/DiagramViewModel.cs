@@ -1110,7 +1110,7 @@ namespace DiagramDesigner.ViewModels
             return false;
         }
 
-        public void UpdateBlocks(bool isForced, bool isUpdateToolboxList, string onlyToolboxName, string onlyToolboxFileName)
+        public void UpdateBlocks(bool isForced, bool isUpdateToolboxList, string onlyToolboxName = "", string onlyToolboxFileName = "")
         {
             try
             {

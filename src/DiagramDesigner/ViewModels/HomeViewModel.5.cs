@@ -269,7 +269,7 @@ namespace DiagramDesigner.ViewModels
             catch { }
         }
 
-        internal void CloseTabItem(Models.TabItem item, bool isCloseAllButThis, bool isCloseAll)
+        internal void CloseTabItem(Models.TabItem item, bool isCloseAllButThis = false, bool isCloseAll = false)
         {
             var itemsToClose = isCloseAll
                 ? TabItemList.ToArray()

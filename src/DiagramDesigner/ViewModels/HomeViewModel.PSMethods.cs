@@ -307,7 +307,7 @@ namespace DiagramDesigner.ViewModels
                     =>
                     {
                         if (!Guid.TryParse(strarr[1], out Guid diagramid)) return;
-                        if (!Guid.TryParse(strarr[2], out Guid blockid)) return;
+                        if (!Guid.TryParse(strarr.Length > 2 ? strarr[2] : strarr[1], out Guid blockid)) return;
                         // activate diagram tab / or open the diagram tab
 
                         LogCommand logcommand = new LogCommand()
@@ -316,7 +316,7 @@ namespace DiagramDesigner.ViewModels
                             DiagramGuid = diagramid,
                             IDDesigner = blockid,
                         };
-                        LogViewModel.Instance.SelectLog(logcommand);
+                        LogViewModel.SelectLog(logcommand);
 
                     }), DispatcherPriority.Render);
                 }
@@ -325,11 +325,9 @@ namespace DiagramDesigner.ViewModels
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                       =>
                     {
-                        // GoDiagram||||d9a40bf0...
-                        if (!Guid.TryParse(strarr[1], out Guid diagramid)) return;
-
+                        // GoDiagram|||<diagram name>
                         // activate diagram
-                        SelectProjectItem(diagramid);
+                        FindDiagram(strarr[1], true, out _);
                     }), DispatcherPriority.Render);
                 }
                 else if (strarr[0] == "ShowFile")
@@ -345,12 +343,11 @@ namespace DiagramDesigner.ViewModels
                 }
                 else if (strarr[0] == "SelectProjectItem")
                 {
-                    // SelectProjectItem||||d9a40bf0...
+                    // SelectProjectItem|||<full path>
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                       =>
                     {
-                        if (!Guid.TryParse(strarr[1], out Guid guid)) return;
-                        SelectProjectItem(guid);
+                        Project?.SelectProjectItem(strarr[1]);
                     }), DispatcherPriority.Render);
                 }
 
@@ -360,7 +357,7 @@ namespace DiagramDesigner.ViewModels
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                       =>
                     {
-                        this.RemoveAllItemsFromList();
+                        GetAllProjects().FirstOrDefault(p => p.ProjectFile?.FullName == strarr[1])?.RemoveFileItems(strarr.Skip(2).ToArray());
                     }), DispatcherPriority.Render);
                 }
             }

@@ -4,6 +4,7 @@ using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.Windows;
 using Microsoft.WindowsAPICodePack.Dialogs;
+using LightInject;
 using MVVM_Framework;
 using System;
 using System.Collections.Generic;

@@ -152,6 +152,28 @@ namespace DiagramDesigner.ViewModels
             ListLogItems.Add(item);
         }
 
+        /// <summary>
+        /// Opens the diagram that holds the command's block and, when IsSelected, selects and
+        /// centres the block. Blocks are found by ID across the project's diagrams.
+        /// </summary>
+        public void SelectLog(LogCommand logCommand)
+        {
+            try
+            {
+                if (logCommand == null) return;
+                if (logCommand.IsSelected)
+                {
+                    App.MainModel.ShowBlock(logCommand.IDDesigner);
+                    return;
+                }
+                App.MainModel.FindBlock(logCommand.IDDesigner.ToString(), false, out ProjectFileItem diagram, out _);
+                if (diagram != null) App.MainModel.FindDiagram(diagram.ShortDisplayName, true, out _);
+            }
+            catch
+            {
+            }
+        }
+
         public void OnButPanelViewClear()
         {
             try

@@ -3,7 +3,6 @@ using static DiagramDesigner.Models.Globals;
 using MVVM_Framework;
 using System;
 using Xceed.Wpf.Toolkit;
-using ValueType = DiagramDesigner.Models.Globals.ValueType;
 using FontWeights = System.Windows.FontWeights;
 using System.Windows.Controls;
 using ICSharpCode.AvalonEdit.Rendering;

@@ -1,6 +1,5 @@
 using System;
 using DiagramDesigner.Infrastructure;
-using DiagramDesigner.Infrastructure.WindowHelpers;
 using MainHelpers;
 using System.Collections.ObjectModel;
 using System.Windows;

@@ -285,7 +285,7 @@ namespace ToolboxDesigner.Core
         /// or is cancelled, or on any exception. A name containing "$" yields the
         /// "{{{IsExpression}}}" marker instead of a file name.
         /// </summary>
-        public string GetNestedDiagramName(bool isShowDialog)
+        public string GetNestedDiagramName(bool isShowDialog = false)
         {
             string retVal = "";
             try
