@@ -55,7 +55,7 @@ namespace DiagramDesigner.Infrastructure
             return isfound;
         }
 
-        public static System.Xml.Linq.XElement ToXElement<T>(this object obj)
+        public static System.Xml.Linq.XElement ToXElement<T>(this T obj)
         {
             using (var memoryStream = new MemoryStream())
             {

@@ -935,7 +935,7 @@ namespace DiagramDesigner.ViewModels
                     IsProjectPublished(false, Settings.Instance.ModeDebugRemote);
                     // The breakpoint mode is passed explicitly so the global run mode is not
                     // changed.
-                    SendCommand(Project.ProjectRobot.FullName, CurrentRunMode: (int)Models.CurrentRunMode.CR_RUNBREAKPOINT);
+                    SendCommand(Project.ProjectRobot.FullName, CurrentRunMode: (int)Models.CurrentRunMode.CR_SETBREAKPOINTS);
                 }
             }
             catch { }

@@ -833,7 +833,7 @@ namespace DiagramDesigner.Infrastructure.Compare
             bool equal = AreValuesEqual(leftValue, rightValue, options.IgnoreEmptyDifferences);
             // A warning row keeps Kind Warning even when both load messages are equal; Message
             // still reflects the equality test.
-            DiffKind kind = isWarning ? DiffKind.Warning : (equal ? DiffKind.Equal : DiffKind.Difference);
+            DiffKind kind = isWarning ? DiffKind.Warning : (equal ? DiffKind.Equal : DiffKind.Changed);
             items.Add(new DiffItem
             {
                 Kind = kind,
