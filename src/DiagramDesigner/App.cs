@@ -137,8 +137,6 @@ namespace DiagramDesigner
 				AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnAppDomainUnhandledException);
 				this.Dispatcher.UnhandledException += new System.Windows.Threading.DispatcherUnhandledExceptionEventHandler(OnDispatcherUnhandledException);
 
-				OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
-
 				//Language
 				var lang = DiagramDesigner.Infrastructure.Settings.Instance.Language;
 				CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(lang);

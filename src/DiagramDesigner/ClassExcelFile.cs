@@ -252,9 +252,6 @@ namespace DiagramDesigner
                 if (datagrid == null) return;
                 if (File.Exists(filename)) File.Delete(filename);
                 var wsName = Path.GetFileNameWithoutExtension(filename);
-                // EPPlus requires a license context to be set before a package is used; this
-                // overload sets it itself.
-                ExcelPackage.LicenseContext = LicenseContext.Commercial;
                 using (var p = new ExcelPackage(new FileInfo(filename)))
                 {
                     ExcelWorksheet ws = p.Workbook.Worksheets.Add(wsName);

@@ -68,10 +68,6 @@ namespace DiagramDesigner.Infrastructure.Compare
         /// </summary>
         private static void SaveAsExcel(string fileName, IEnumerable<DiffItem> items, string leftProjectPath, string rightProjectPath)
         {
-            // This is a static, process-wide EPPlus setting, and it must be set before a package
-            // is created.
-            OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
-
             using (OfficeOpenXml.ExcelPackage excel = new OfficeOpenXml.ExcelPackage(new FileInfo(fileName)))
             {
                 // The sheet is matched by its localized name with case-sensitive equality. A sheet
