@@ -1109,7 +1109,7 @@ namespace DiagramDesigner.ViewModels
             return false;
         }
 
-        public void UpdateBlocks(bool isForced, bool isUpdateToolboxList, string onlyToolboxName, string onlyToolboxFileName)
+        public void UpdateBlocks(bool isForced, bool isUpdateToolboxList, string onlyToolboxName = "", string onlyToolboxFileName = "")
         {
             try
             {

@@ -1,6 +1,8 @@
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Models;
 using EditMyBlocks;
+using EditMyBlocks.Converters;
+using EditMyBlocks.Models;
 using Languages.Properties;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -300,12 +302,22 @@ namespace DiagramDesigner.ViewModels
                 }
                 else if (strarr[0] == "GoBlock")
                 {
-                    // GoBlock|||6cc2b177... (the block's ID, as LogItem writes it)
+                    // GoBlock|||331fb43a...|||6cc2b177...|||UserPassword
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                     =>
                     {
-                        // opens the block's diagram tab and selects the block
-                        ShowBlock(strarr[1]);
+                        if (!Guid.TryParse(strarr[1], out Guid diagramid)) return;
+                        if (!Guid.TryParse(strarr.Length > 2 ? strarr[2] : strarr[1], out Guid blockid)) return;
+                        // activate diagram tab / or open the diagram tab
+
+                        LogCommand logcommand = new LogCommand()
+                        {
+                            IsSelected = true,
+                            DiagramGuid = diagramid,
+                            IDDesigner = blockid,
+                        };
+                        LogViewModel.SelectLog(logcommand);
+
                     }), DispatcherPriority.Render);
                 }
                 else if (strarr[0] == "GoDiagram")
@@ -313,11 +325,9 @@ namespace DiagramDesigner.ViewModels
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                       =>
                     {
-                        // GoDiagram|||Main.ddFile (the diagram's short name, as LogItem writes it)
-                        var fileItem = Project.Diagrams.FirstOrDefault(d => d.Diagram.ShortDisplayName == strarr[1]);
-
+                        // GoDiagram|||<diagram name>
                         // activate diagram
-                        if (fileItem != null) OpenFileItem(fileItem);
+                        FindDiagram(strarr[1], true, out _);
                     }), DispatcherPriority.Render);
                 }
                 else if (strarr[0] == "ShowFile")
@@ -333,22 +343,21 @@ namespace DiagramDesigner.ViewModels
                 }
                 else if (strarr[0] == "SelectProjectItem")
                 {
-                    // SelectProjectItem|||C:\Projects\P1\Main.ddFile (the item's full path)
+                    // SelectProjectItem|||<full path>
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                       =>
                     {
-                        Project.SelectProjectItem(strarr[1]);
+                        Project?.SelectProjectItem(strarr[1]);
                     }), DispatcherPriority.Render);
                 }
 
                 else if (strarr[0] == "RemoveFileItems")
                 {
-                    // RemoveFileItems|||<project file>|||<path>|||... (the project file matches no item
-                    // and is skipped)
+                    // RemoveFileItems||||||||
                     App.Current.Dispatcher.BeginInvoke((Action)(()
                       =>
                     {
-                        Project.RemoveFileItems(strarr);
+                        GetAllProjects().FirstOrDefault(p => p.ProjectFile?.FullName == strarr[1])?.RemoveFileItems(strarr.Skip(2).ToArray());
                     }), DispatcherPriority.Render);
                 }
             }
