@@ -81,7 +81,7 @@ namespace DiagramDesigner.UserControls {
         /// Registered without a CLR wrapper, so XAML can set it but code reads it only through
         /// GetValue.
         /// </summary>
-        public static DependencyProperty IsHighlightProperty = DependencyProperty.Register(nameof(IsHighlight), typeof(bool), typeof(EditBoxLibrary), new FrameworkPropertyMetadata(false));
+        public static DependencyProperty IsHighlightProperty = DependencyProperty.Register("IsHighlight", typeof(bool), typeof(EditBoxLibrary), new FrameworkPropertyMetadata(false));
 
         #endregion
 
