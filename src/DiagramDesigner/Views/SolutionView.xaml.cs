@@ -6,11 +6,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DiagramDesigner.Models;
 using System.Windows.Controls;
-using DiagramDesigner.Models.Enums;
 using DiagramDesigner.Services;
 using DiagramDesigner.ViewModels;
 using System;
-using DiagramDesigner.ViewModels.Base;
 using TreeViewItem = System.Windows.Controls.TreeViewItem;
 
 namespace DiagramDesigner.Views
