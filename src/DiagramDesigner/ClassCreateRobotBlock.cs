@@ -10,7 +10,6 @@ using System.Linq;
 using System.ServiceModel;
 using System.Web;
 using System.Xml.Serialization;
-using DiagramDesigner.Annotations;
 using DiagramDesigner.ViewModels;
 using DiagramDesigner.Infrastructure;
 using MahApps.Metro.IconPacks;

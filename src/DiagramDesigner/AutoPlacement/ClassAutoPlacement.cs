@@ -5,8 +5,6 @@ using System.Windows;
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using DiagramDesigner.ViewModels.AttributeForm;
-using static DiagramDesigner.DiagramView;
 using ToolboxDesigner.Core;
 
 namespace DiagramDesigner.AutoPlacement

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using DiagramDesigner.Functionality;
-using DiagramDesigner.ServiceInterface;
 
 namespace DiagramDesigner.Controls
 {

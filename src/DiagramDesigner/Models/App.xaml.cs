@@ -1,10 +1,8 @@
 using ControlDataGrid;
 using DiagramDesigner.ViewModels;
-using FileDiagram.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using ToolboxDesigner.AutoPilot.ViewModels;
 
 namespace DiagramDesigner.Models
 {

@@ -18,7 +18,6 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using ToolboxDesigner;
 using ToolboxDesigner.Core;
-using ToolboxDesigner.Options;
 
 
 namespace DiagramDesigner.Models

@@ -5,7 +5,6 @@ using MahApps.Metro.Controls;
 using MVVM_Framework;
 using System.ComponentModel;
 using DiagramDesigner.Infrastructure;
-using PythonDebugger.Util;
 using System.Linq;
 
 namespace DiagramDesigner.ViewModels

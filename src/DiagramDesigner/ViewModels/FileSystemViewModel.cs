@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using static DiagramDesigner.Models.Globals.Variables;
 
 namespace DiagramDesigner.ViewModels
 {

@@ -3,7 +3,6 @@ using DiagramDesigner.Models;
 using System;
 using System.IO;
 using System.Windows;
-using static DiagramDesigner.Models.Globals.Variables;
 
 namespace DiagramDesigner.ViewModels
 {

@@ -1,9 +1,7 @@
 using DiagramDesigner;
-using DiagramDesigner.Common;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Text;
 using DiagramDesigner.Views;
 using DiagramDesigner.Windows;
 using Languages.Properties;

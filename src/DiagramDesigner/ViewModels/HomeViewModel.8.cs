@@ -27,7 +27,6 @@ using System.Windows.Threading;
 using ToolboxDesigner.Core;
 using System.IO.Compression;
 using System.Windows.Media;
-using EncodingConverterLite;
 using Microsoft.Win32;
 using System.Linq.Expressions;
 using System.Windows.Controls;

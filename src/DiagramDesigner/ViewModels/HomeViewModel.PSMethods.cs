@@ -1,8 +1,6 @@
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Models;
 using EditMyBlocks;
-using EditMyBlocks.Converters;
-using EditMyBlocks.Models;
 using Languages.Properties;
 using Microsoft.Win32;
 using Newtonsoft.Json;

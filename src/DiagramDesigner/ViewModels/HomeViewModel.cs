@@ -18,13 +18,8 @@ using DiagramDesigner.Controls;
 using DiagramDesigner.Functionality;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using mro.Helper.Controls;
 using MVVM_Framework;
-using Toolbox;
-using ToolboxDesigner.Controls;
 using ToolboxDesigner.Core;
-using ToolboxDesigner.Functionality;
-using ToolboxDesigner.ViewModels;
 using ToolboxDesigner.Windows;
 
 namespace DiagramDesigner.ViewModels

@@ -1,6 +1,5 @@
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
-using DiagramDesigner.Models.Dto;
 using static DiagramDesigner.Models.Globals;
 using MahApps.Metro.Controls;
 using MVVM_Framework;

@@ -1,5 +1,4 @@
 using DiagramDesigner.Infrastructure;
-using DiagramDesigner.Infrastructure.Helper;
 using DiagramDesigner.Services;
 using MVVM_Framework;
 using System;

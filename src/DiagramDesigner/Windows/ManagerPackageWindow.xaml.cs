@@ -23,7 +23,6 @@ using System.Xml;
 using MahApps.Metro.Controls;
 using static ClassOrkestrData;
 using ICSharpCode.AvalonEdit;
-using DiagramDesigner.Controls.DatabaseExplorer;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Threading.Tasks;
 

@@ -11,8 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using static DiagramDesigner.DesignerMainWindow;
-using static DiagramDesigner.ViewModels.MainModel;
 
 namespace DiagramDesigner.Windows
 {

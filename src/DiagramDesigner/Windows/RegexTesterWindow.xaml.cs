@@ -1,4 +1,3 @@
-using ClassControl_RichTextBoxColors;
 using DiagramDesigner.Models;
 using static DiagramDesigner.Models.Globals;
 using DiagramDesigner.ViewModels;

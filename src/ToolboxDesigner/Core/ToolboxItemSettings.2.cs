@@ -7,7 +7,6 @@ using System.Windows;
 using System.Xml.Serialization;
 using DiagramDesigner;
 using DiagramDesigner.AutoDesigner;
-using DiagramDesigner.ChromiumHtmlToXaml;
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
 using MVVM_Framework;
@@ -20,7 +19,6 @@ using System.Windows.Media.Animation;
 using Languages.Properties;
 using ToolboxDesigner.Core;
 using DiagramDesigner.Services;
-using DiagramDesigner.Collections;
 using System.Windows.Controls;
 
 namespace ToolboxDesigner.Core
