@@ -1077,7 +1077,7 @@ namespace DiagramDesigner
         /// </summary>
         /// <param name="text">The text.</param>
         /// <returns></returns>
-        public static string Crypt(string text)
+        public static string Crypt(this string text)
         {
             try
             {

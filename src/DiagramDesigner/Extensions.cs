@@ -24,6 +24,11 @@ namespace DiagramDesigner
             window.ForceCursor = value;
         }
 
+        /// <summary>
+        /// The window that holds the element, as the owner of a dialog opened from it.
+        /// </summary>
+        public static System.Windows.Window GetWindow(this System.Windows.DependencyObject element) => System.Windows.Window.GetWindow(element);
+
         public static bool IsEmpty(this string value) => string.IsNullOrEmpty(value);
 
         public static bool IsNotEmpty(this string value) => !string.IsNullOrEmpty(value);

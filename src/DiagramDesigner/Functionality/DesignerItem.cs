@@ -20,6 +20,7 @@ using System.Windows.Media.Effects;
 using ToolboxDesigner.Core;
 using ToolboxDesigner.Windows;
 using TabItem = DiagramDesigner.Models.TabItem;
+using Expression = ToolboxDesigner.Core.Expression;
 
 #endregion
 

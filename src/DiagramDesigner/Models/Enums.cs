@@ -42,4 +42,23 @@ namespace DiagramDesigner.Models
     TopImageDock = 4,
     TopImageDockSmall = 5,
   }
+
+  /// <summary>
+  /// Where the blocks will run (Settings.WorkModeBlocks); the Linux modes hide the blocks that
+  /// Linux cannot run.
+  /// </summary>
+  public enum ERunningMode
+  {
+    Windows = 0,
+    LinuxHeadless = 1,
+    LinuxUI = 2,
+  }
+
+  /// <summary>
+  /// Tabs of the project properties window; the debug parameters are on the settings tab.
+  /// </summary>
+  public enum ProjectPropertyTabEnum
+  {
+    Debug = 2,
+  }
 }

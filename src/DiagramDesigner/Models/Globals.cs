@@ -217,7 +217,7 @@ namespace DiagramDesigner.Models
                 var parser = new FileIniDataParser();
                 // The file is always written back as UTF-8. Save errors are ignored without
                 // notice.
-                parser.SaveFile(fileSetting, _orkestrSetting, Encoding.UTF8);
+                parser.WriteFile(fileSetting, _orkestrSetting, Encoding.UTF8);
             }
             catch { }
         }

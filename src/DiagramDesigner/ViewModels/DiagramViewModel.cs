@@ -268,7 +268,7 @@ namespace DiagramDesigner.ViewModels
             // canvas copy uses.
             PasteCommand = new DelegateCommand(DesignerCanvas.Paste, () => Clipboard.ContainsData(DataFormats.Xaml));
 
-            CutCommand = new DelegateCommand(DesignerCanvas.Cut, delegate
+            CutCommand = new DelegateCommand(DesignerCanvas.Cut, () =>
             {
                 return SelectionService?.CurrentSelection?.Any() ?? false;
             });

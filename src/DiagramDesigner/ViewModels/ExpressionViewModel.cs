@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows;
 using ToolboxDesigner.Windows;
 using ToolboxDesigner.Core;
+using Expression = ToolboxDesigner.Core.Expression;
 using System.Collections.ObjectModel;
 using DiagramDesigner.Models;
 using DiagramDesigner.Infrastructure;

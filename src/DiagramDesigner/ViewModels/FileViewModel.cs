@@ -1,5 +1,6 @@
 using DiagramDesigner.Infrastructure;
 using DiagramDesigner.Models;
+using static DiagramDesigner.Models.Globals;
 using System;
 using System.IO;
 using System.Windows;
@@ -40,7 +41,7 @@ namespace DiagramDesigner.ViewModels
                 {
                     // Any extension the user typed is replaced with the diagram extension, so
                     // "a.txt" becomes "a." plus DiagramExtension.
-                    var newFileName = Path.GetFileNameWithoutExtension(DisplayName) + "." + DiagramExtension;
+                    var newFileName = Path.GetFileNameWithoutExtension(DisplayName) + "." + Variables.DiagramExtension;
                     var newName = Path.Combine(File.DirectoryName, newFileName);
                     File.MoveTo(newName);
                 }

@@ -6,7 +6,7 @@ using Models = DiagramDesigner.Models;
 using System.Windows.Input;
 using Infrastructure= DiagramDesigner.Infrastructure;
 using System.Collections.ObjectModel;
-using controls = ClassFindReplaceControl;
+using controls = DiagramDesigner.ClassFindReplaceControl;
 using System.Windows;
 using System.Windows.Media;
 

@@ -211,7 +211,7 @@ namespace DiagramDesigner.ViewModels
 
                 // When the project cannot be added, the new solution has been created in memory
                 // but is never saved or added to the recent list.
-                if (!Solution.AddProject(openDialog.FileName, true, recalcIncludeExcludeListHost: false))
+                if (!Solution.AddProject(openDialog.FileName, true, saveAfterAdd: false))
                     return;
 
                 Solution.Save();
@@ -395,7 +395,7 @@ namespace DiagramDesigner.ViewModels
                 // above never wrote into a solution file.
                 ResetSolution();
                 Solution.CreateEmpty(solution_path);
-                Solution.AttachProject(Project, true, recalcIncludeExcludeListHost: false);
+                Solution.AttachProject(Project, true, saveAfterAdd: false);
                 Solution.Save();
                 LastTenProjects.AddRemove(solution_path);
             }
@@ -547,7 +547,7 @@ namespace DiagramDesigner.ViewModels
                 Project.FromFile(path);
                 ResetSolution();
                 Solution.CreateEmpty(solutionPath);
-                Solution.AttachProject(Project, true, recalcIncludeExcludeListHost: false);
+                Solution.AttachProject(Project, true, saveAfterAdd: false);
                 // A failed save is ignored and the project still opens. The File.Exists check
                 // below then keeps an unsaved solution out of the recent list.
                 try
@@ -725,7 +725,7 @@ namespace DiagramDesigner.ViewModels
 
                 // A false result covers both a duplicate project and a project that could not be
                 // opened. Both show the same message.
-                if (!Solution.AddProject(dialog.FileName, true, recalcIncludeExcludeListHost: false))
+                if (!Solution.AddProject(dialog.FileName, true, saveAfterAdd: false))
                 {
                     System.Windows.MessageBox.Show(Languages.Properties.Resources.SolutionProjectAlreadyAddedOrCannotOpen, "Sherpa Designer", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.IO;
-using Variables = DiagramDesigner.Models.Globals.Variables;
+using static DiagramDesigner.Models.Globals;
 
 namespace DiagramDesigner.ViewModels
 {

@@ -3,7 +3,7 @@ using DiagramDesigner.Models;
 using System;
 using System.Collections.Specialized;
 using System.IO;
-using Variables = DiagramDesigner.Models.Globals.Variables;
+using static DiagramDesigner.Models.Globals;
 
 namespace DiagramDesigner.ViewModels
 {

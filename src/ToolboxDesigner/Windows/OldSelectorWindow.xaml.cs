@@ -322,14 +322,14 @@ namespace ToolboxDesigner.Windows
 
                 // Maps the saved label to the wire mode. Default, and any label that is not
                 // recognised, send null.
-                if (Settings.Instance.LastCaptureMode == Resources.CaptureDefault)
+                if (Settings.Instance.LastCaptureMode == Languages.Properties.Resources.CaptureDefault)
                 {
                 }
-                else if (Settings.Instance.LastCaptureMode == Resources.CaptureMSAA)
+                else if (Settings.Instance.LastCaptureMode == Languages.Properties.Resources.CaptureMSAA)
                 {
                     captureMode = "MSAA";
                 }
-                else if (Settings.Instance.LastCaptureMode == Resources.CaptureCV)
+                else if (Settings.Instance.LastCaptureMode == Languages.Properties.Resources.CaptureCV)
                 {
                     captureMode = "CV";
                 }
@@ -338,7 +338,7 @@ namespace ToolboxDesigner.Windows
 
                 Command command = new Command
                 {
-                    CurrentRunMode = (int)CurrentRunMode.CR_GETSELECTOR,
+                    CurrentRunMode = (int)CurrentRunMode.CR_STARTCAPTURE,
                     BlockID = ID,
                     BlockInternalName = internalName,
                     BlockInternalType = internalType,
@@ -384,7 +384,7 @@ namespace ToolboxDesigner.Windows
                     return;
                 }
 
-                Settings.Instance.LastCaptureMode = Resources.CaptureDefault;
+                Settings.Instance.LastCaptureMode = Languages.Properties.Resources.CaptureDefault;
                 Settings.Instance.Save();
 
                 CaptureLastName.Text = Settings.Instance.LastCaptureMode;
@@ -393,7 +393,7 @@ namespace ToolboxDesigner.Windows
 
                 Command command = new Command
                 {
-                    CurrentRunMode = (int)CurrentRunMode.CR_GETSELECTOR,
+                    CurrentRunMode = (int)CurrentRunMode.CR_STARTCAPTURE,
                     BlockID = ID,
                     BlockInternalName = internalName,
                     BlockInternalType = internalType,
@@ -424,13 +424,13 @@ namespace ToolboxDesigner.Windows
 
                 if (!Settings.Instance.ModeDebugRemote)
                 {
-                    App.MainModel.AddLogError(Resources.DebugRemoteNeed);
+                    App.MainModel.AddLogError(Languages.Properties.Resources.DebugRemoteNeed);
                     return;
                 }
 
                 if (App.MainModel.DebugRemoteScreenWnd == null || App.MainModel.DebugRemoteScreenWnd.IsClosed)
                 {
-                    App.MainModel.AddLogError(Resources.DebugRemoteNeed);
+                    App.MainModel.AddLogError(Languages.Properties.Resources.DebugRemoteNeed);
                     return;
                 }
 
@@ -451,14 +451,14 @@ namespace ToolboxDesigner.Windows
 
                 string captureMode = null;
 
-                if (Settings.Instance.LastCaptureMode == Resources.CaptureDefault)
+                if (Settings.Instance.LastCaptureMode == Languages.Properties.Resources.CaptureDefault)
                 {
                 }
-                else if (Settings.Instance.LastCaptureMode == Resources.CaptureMSAA)
+                else if (Settings.Instance.LastCaptureMode == Languages.Properties.Resources.CaptureMSAA)
                 {
                     captureMode = "MSAA";
                 }
-                else if (Settings.Instance.LastCaptureMode == Resources.CaptureCV)
+                else if (Settings.Instance.LastCaptureMode == Languages.Properties.Resources.CaptureCV)
                 {
                     captureMode = "CV";
                 }
@@ -471,7 +471,7 @@ namespace ToolboxDesigner.Windows
 
                 Command command = new Command
                 {
-                    CurrentRunMode = (int)CurrentRunMode.CR_GETSELECTOR,
+                    CurrentRunMode = (int)CurrentRunMode.CR_STARTCAPTURE,
                     BlockID = ID,
                     BlockInternalName = internalName,
                     BlockInternalType = internalType,
@@ -501,7 +501,7 @@ namespace ToolboxDesigner.Windows
 
                 if (Settings.Instance.ModeDebugRemote)
                 {
-                    App.MainModel.AddLogError(Resources.DebugRemoteIncorrectMode);
+                    App.MainModel.AddLogError(Languages.Properties.Resources.DebugRemoteIncorrectMode);
                     return;
                 }
 
@@ -519,7 +519,7 @@ namespace ToolboxDesigner.Windows
                     return;
                 }
 
-                Settings.Instance.LastCaptureMode = Resources.CaptureCV;
+                Settings.Instance.LastCaptureMode = Languages.Properties.Resources.CaptureCV;
                 Settings.Instance.Save();
 
                 CaptureLastName.Text = Settings.Instance.LastCaptureMode;
@@ -528,7 +528,7 @@ namespace ToolboxDesigner.Windows
 
                 Command command = new Command
                 {
-                    CurrentRunMode = (int)CurrentRunMode.CR_GETSELECTOR,
+                    CurrentRunMode = (int)CurrentRunMode.CR_STARTCAPTURE,
                     BlockID = ID,
                     BlockInternalName = internalName,
                     BlockInternalType = internalType,
@@ -554,7 +554,7 @@ namespace ToolboxDesigner.Windows
 
                 if (Settings.Instance.ModeDebugRemote)
                 {
-                    App.MainModel.AddLogError(Resources.DebugRemoteIncorrectMode);
+                    App.MainModel.AddLogError(Languages.Properties.Resources.DebugRemoteIncorrectMode);
                     return;
                 }
 
@@ -570,7 +570,7 @@ namespace ToolboxDesigner.Windows
                     return;
                 }
 
-                Settings.Instance.LastCaptureMode = Resources.CaptureMSAA;
+                Settings.Instance.LastCaptureMode = Languages.Properties.Resources.CaptureMSAA;
                 Settings.Instance.Save();
 
                 CaptureLastName.Text = Settings.Instance.LastCaptureMode;
@@ -579,7 +579,7 @@ namespace ToolboxDesigner.Windows
 
                 Command command = new Command
                 {
-                    CurrentRunMode = (int)CurrentRunMode.CR_GETSELECTOR,
+                    CurrentRunMode = (int)CurrentRunMode.CR_STARTCAPTURE,
                     BlockID = ID,
                     BlockInternalName = internalName,
                     BlockInternalType = internalType,
@@ -696,7 +696,7 @@ namespace ToolboxDesigner.Windows
                     button.HorizontalContentAlignment = HorizontalAlignment.Left;
                     button.IsTabStop = false;
                     button.MinWidth = 80;
-                    button.Content = Resources.InsertVariableNotFound;
+                    button.Content = Languages.Properties.Resources.InsertVariableNotFound;
                     button.Margin = new Thickness(5, 0, 5, 0);
                     button.IsEnabled = false;
                     button.Style = FindResource("SquareButtonWithoutBorderStyle") as Style;
@@ -1012,7 +1012,7 @@ namespace ToolboxDesigner.Windows
             {
                 if (selectedBlock.ToolboxItemSettings.InternalName.Contains("CV"))
                 {
-                    Settings.Instance.LastCaptureMode = Resources.CaptureCV;
+                    Settings.Instance.LastCaptureMode = Languages.Properties.Resources.CaptureCV;
                     Settings.Instance.Save();
                 }
 
@@ -1048,7 +1048,7 @@ namespace ToolboxDesigner.Windows
                 // back until a capture button saves it.
                 if (DiagramDesigner.Extensions.IsEmpty(Settings.Instance.LastCaptureMode))
                 {
-                    Settings.Instance.LastCaptureMode = Resources.CaptureDefault;
+                    Settings.Instance.LastCaptureMode = Languages.Properties.Resources.CaptureDefault;
                 }
 
                 CaptureLastName.Text = Settings.Instance.LastCaptureMode;
