@@ -35,7 +35,7 @@ namespace DiagramDesigner
                         request.AddParam("MaxTokens", "2000"); // This is the max tokens
                         request.AddParam("Timeout", Timeout.ToString());
 
-                        string httpResult = request.Post("https://ai.service.example/processagent/openai.php").ToString();
+                        string httpResult = request.Post(Settings.Instance.AIServer).ToString();
                         var responseFromServer = JsonConvert.DeserializeObject<JsonResponse.Root>(httpResult);
                         // Any failure leaves the result as an empty string.
                         result = responseFromServer.GetAnswer();
@@ -122,7 +122,7 @@ namespace DiagramDesigner
                     request.AddParam("Temperature", Temperature);
                     request.AddParam("Timeout", Timeout.ToString());
 
-                    string httpResult = request.Post("https://ai.service.example/processagent/openai.php").ToString();
+                    string httpResult = request.Post(Settings.Instance.AIServer).ToString();
                     var responseFromServer = JsonConvert.DeserializeObject<JsonResponse.Root>(httpResult);
                     result = responseFromServer.GetAnswer();
                 }
@@ -133,6 +133,26 @@ namespace DiagramDesigner
 
             // Network and parse errors yield an empty string rather than an exception.
             return result;
+        }
+
+        /// <summary>
+        /// Send a chat request: the parameters as the chat server takes them (messages and tools
+        /// as JSON). Network and server errors are thrown, with the server's reply in the message.
+        /// </summary>
+        public JsonResponse.Root SendChatRequest(System.Collections.Generic.Dictionary<string, string> parameters, int Timeout)
+        {
+            using (HttpRequest request = new HttpRequest())
+            {
+                // As above, the HTTP timeout is 10 s longer than the timeout sent to the server.
+                request.Timeout = (Timeout + 10) * 1000;
+
+                foreach (var parameter in parameters)
+                    request.AddParam(parameter.Key, parameter.Value);
+                request.AddParam("Timeout", Timeout.ToString());
+
+                string httpResult = request.Post(Settings.Instance.AIServer).ToString();
+                return JsonConvert.DeserializeObject<JsonResponse.Root>(httpResult);
+            }
         }
     }
 
@@ -145,6 +165,33 @@ namespace DiagramDesigner
             public int index { get; set; }
             public object logprobs { get; set; }
             public string finish_reason { get; set; }
+            public ChatMessage message { get; set; }
+        }
+
+        /// <summary>
+        /// The reply of a chat request: its text, and the tools the assistant calls.
+        /// </summary>
+        public class ChatMessage
+        {
+            public string role { get; set; }
+            public string content { get; set; }
+            public System.Collections.Generic.List<ToolCall> tool_calls { get; set; }
+        }
+
+        public class ToolCall
+        {
+            public string id { get; set; }
+            public string type { get; set; }
+            public ToolFunction function { get; set; }
+        }
+
+        /// <summary>
+        /// The arguments are a JSON object in a string.
+        /// </summary>
+        public class ToolFunction
+        {
+            public string name { get; set; }
+            public string arguments { get; set; }
         }
 
         public class Root

@@ -1,5 +1,4 @@
 using ConvertToPS;
-using DiagramDesigner.Json;
 using DiagramDesigner.Models;
 using ExcelDataReader;
 using MainHelpers;
@@ -20,7 +19,6 @@ using System.Web;
 using System.Windows;
 using System.Windows.Documents;
 using System.Xml;
-using UIPathSelectorConverter;
 
 namespace DiagramDesigner.AutoDesigner
 {

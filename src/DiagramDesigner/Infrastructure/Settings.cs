@@ -336,6 +336,11 @@ namespace DiagramDesigner.Infrastructure
 
         public string ModelZenratoAIServer { get; set; } = "";
 
+        /// <summary>
+        /// The address of the AI chat server that the assistants post their requests to.
+        /// </summary>
+        public string AIServer { get; set; } = "https://ai.service.example/processagent/openai.php";
+
         public string ProjectVersion { get; set; } = "1.25";
         public string MyBlocksBackupPath { get; set; } = "";
         public bool CompileInvokeCodeBlocksAfterClose { get; set; } = false;

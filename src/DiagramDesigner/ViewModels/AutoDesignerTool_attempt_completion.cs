@@ -1,5 +1,4 @@
 using DiagramDesigner.AutoDesigner;
-using DiagramDesigner.Models.Compilers;
 using DiagramDesigner.Services;
 using Newtonsoft.Json;
 using System;

@@ -41,7 +41,7 @@ namespace DiagramDesigner.ViewModels
 
 		public Logger Log { get; set; } = null;
 
-		public ClassAIHelpers cChat { get; set; } = null;
+		public ClassAIHelpers cChat { get; set; } = new ClassAIHelpers();
 		public SherpaAutoDesignerSession ThisSession { get; set; } = null;
 		public ObservableCollection<ChatItem> Chats { get; set; } = new ObservableCollection<ChatItem>();
 		public ObservableCollection<ChatItem> ChatsToday { get; set; } = new ObservableCollection<ChatItem>();
