@@ -31,7 +31,7 @@ namespace DiagramDesigner
 			Height = position.Height;
 			WindowState = settings.WindowState;
 
-			App.MainModel.LastTenProjects = new ObservableCollection<string>(DiagramDesigner.Infrastructure.Settings.Instance.LastTenProjects ?? new string[0]);
+			foreach (string path in DiagramDesigner.Infrastructure.Settings.Instance.LastTenProjects ?? new string[0]) App.MainModel.LastTenProjects.Add(path);
 			App.MainModel.WelcomeInitialize();
 			App.ThisMainWindow = this;
 		}
