@@ -102,13 +102,15 @@ namespace DiagramDesigner.Functionality
         }
 
         /// <summary>
-        /// Called when a press on a block ends: the block's own selection is done, so the next
-        /// press on the empty canvas may clear it again, and selection-bound commands refresh.
+        /// Called when a press on a block or the canvas ends: the block's own selection is done, so
+        /// the next press on the empty canvas may clear it again, selection-bound commands refresh,
+        /// and the property grid shows the properties of the single selected block (or nothing).
         /// </summary>
         internal void OnSelectedItemChanged()
         {
             SelectionService.SelectedBlocking = false;
             CommandManager.InvalidateRequerySuggested();
+            if (App.ItemPropertyGrid != null) App.ItemPropertyGrid.SelectedObject = SelectionService.GetSelectedDesignItem()?.ToolboxItemSettings?.DynamicProperties;
         }
 
         #region layout and mouse
@@ -180,8 +182,7 @@ namespace DiagramDesigner.Functionality
         {
             base.OnMouseUp(e);
             rubberbandSelectionStartPoint = null;
-            SelectionService.SelectedBlocking = false;
-            CommandManager.InvalidateRequerySuggested();
+            OnSelectedItemChanged();
         }
 
         protected override void OnDragOver(DragEventArgs e)

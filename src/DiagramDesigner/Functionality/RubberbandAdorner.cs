@@ -44,6 +44,7 @@ namespace DiagramDesigner.Functionality
         {
             if (IsMouseCaptured) ReleaseMouseCapture();
             AdornerLayer.GetAdornerLayer(designerCanvas)?.Remove(this);
+            designerCanvas.OnSelectedItemChanged();
             e.Handled = true;
         }
 
