@@ -17,6 +17,8 @@ namespace DiagramDesigner.Views
         public AutoDesignerView()
         {
             InitializeComponent();
+            // A new chat message scrolls into view.
+            new Functionality.BringNewItemIntoViewBehavior().Attach(MessagesItemsCtrl);
         }
 
         private DateTime downTime;
