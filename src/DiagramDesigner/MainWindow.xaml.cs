@@ -18,10 +18,12 @@ namespace DiagramDesigner
 
 		public MainWindow()
 		{
+			// The main model comes first: the dock panes that HomeView creates with this window
+			// read App.MainModel in their constructors.
+			DataContext = new HomeViewModel();
 			InitializeComponent();
 			this.Loaded += MainWindow_Loaded;
 			this.Activated += MainWindow_Activated;
-			DataContext = new HomeViewModel();
 
 			var settings = DiagramDesigner.Infrastructure.Settings.Instance;
 			Rect position = CorrectRect(settings.WindowPosition);
