@@ -23,6 +23,7 @@ namespace DiagramDesigner.Views
                 if (IsInternalLoaded)
                     return;
                 IsInternalLoaded = true;
+                (DataContext as ViewModels.ImageViewModel)?.LoadedCommand.Execute(null);
             }
             catch
             {
