@@ -16,6 +16,17 @@ namespace DiagramDesigner.Views
             InitializeComponent();
         }
         /// <summary>
+        /// Selects the block that was to be selected once the diagram is shown.
+        /// </summary>
+        private void diagram_Loaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                (DataContext as ViewModels.DiagramViewModel)?.OnViewLoadedCommand.Execute(null);
+            }
+            catch { }
+        }
+        /// <summary>
         /// Nur zum Rechts-Klickmenü
         /// höhlt er die aktuelle Koordinate
         /// (aktuelle Mausposition)
