@@ -37,10 +37,15 @@ namespace Xceed.Wpf.Toolkit.Primitives
         }
     }
 
+    public delegate void ItemSelectionChangedEventHandler(object sender, ItemSelectionChangedEventArgs e);
+
     /// <summary>
-    /// Only the type is used by the program (a handler's parameter).
+    /// Raised by CheckComboBox when an item is checked or unchecked.
     /// </summary>
     public class ItemSelectionChangedEventArgs : RoutedEventArgs
     {
+        public ItemSelectionChangedEventArgs(RoutedEvent routedEvent, object source) : base(routedEvent, source)
+        {
+        }
     }
 }

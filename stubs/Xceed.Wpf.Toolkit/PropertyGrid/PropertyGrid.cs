@@ -20,6 +20,11 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
         public static readonly DependencyProperty SelectedObjectNameProperty = DependencyProperty.Register("SelectedObjectName", typeof(string), typeof(PropertyGrid), new PropertyMetadata(null, (d, e) => ((PropertyGrid)d).Update()));
         public static readonly RoutedEvent PropertyValueChangedEvent = EventManager.RegisterRoutedEvent("PropertyValueChanged", RoutingStrategy.Bubble, typeof(PropertyValueChangedEventHandler), typeof(PropertyGrid));
 
+        /// <summary>
+        /// Editors that the grid's markup gives for properties by name or by type.
+        /// </summary>
+        public EditorDefinitionCollection EditorDefinitions { get; } = new EditorDefinitionCollection();
+
         public object SelectedObject
         {
             get { return GetValue(SelectedObjectProperty); }
@@ -65,7 +70,7 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
                 {
                     var rows = new StackPanel();
                     foreach (var property in category.OrderBy(p => p.Attributes.OfType<PropertyOrderAttribute>().FirstOrDefault()?.Order ?? 0).ThenBy(p => p.DisplayName))
-                        rows.Children.Add(new PropertyItem(instance, property));
+                        rows.Children.Add(new PropertyItem(instance, property, EditorDefinitions));
                     panel.Children.Add(new Expander { Header = category.Key, IsExpanded = true, Content = rows });
                 }
             }

@@ -22,8 +22,11 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
 
         bool loading;
 
-        internal PropertyItem(object instance, PropertyDescriptor propertyDescriptor)
+        readonly EditorDefinitionCollection editorDefinitions;
+
+        internal PropertyItem(object instance, PropertyDescriptor propertyDescriptor, EditorDefinitionCollection editorDefinitions)
         {
+            this.editorDefinitions = editorDefinitions;
             Instance = instance;
             PropertyDescriptor = propertyDescriptor;
             loading = true;
@@ -67,8 +70,9 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
         }
 
         /// <summary>
-        /// The ITypeEditor named by the property's EditorAttribute, else a check box for bool, a
-        /// combo box for an enum and a text box that converts with the type's converter.
+        /// The ITypeEditor named by the property's EditorAttribute, else the grid's EditingTemplate
+        /// for the property's name or type, else a check box for bool, a combo box for an enum and
+        /// a text box that converts with the type's converter.
         /// </summary>
         FrameworkElement CreateEditor()
         {
@@ -81,6 +85,9 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             Type type;
             try { type = PropertyDescriptor.PropertyType; }
             catch (Exception) { type = typeof(object); }
+            var definition = editorDefinitions.Find(PropertyName, type);
+            if (definition != null)
+                return new ContentPresenter { Content = this, ContentTemplate = definition.EditingTemplate };
             var binding = new Binding("Value") { Source = this, Mode = IsReadOnly ? BindingMode.OneWay : BindingMode.TwoWay, ValidatesOnExceptions = true };
             if (type == typeof(bool))
             {
