@@ -1065,6 +1065,21 @@ namespace DiagramDesigner.ViewModels
             return Project;
         }
 
+        /// <summary>
+        /// Adds the diagram of the current tab, opened from outside the project, to the project's root.
+        /// </summary>
+        private void OnAddCurrentDiagramIntoProjectCommand(string o)
+        {
+            try
+            {
+                AddToProjectFromFile(null, CurrentTabItem.Content.ThisPath.FullName);
+            }
+            catch (Exception ex)
+            {
+                App.cLog.Error(ex);
+            }
+        }
+
         private bool CanAddCurrentDiagramIntoProjectCommand(string o)
         {
             try

@@ -274,6 +274,7 @@ namespace DiagramDesigner.ViewModels
             // key, so they are enabled and disabled together with OCR capture.
             CaptureIECommand = new DelegateCommand(SendCaptureIE, CanExecuteCommands, "CaptureOcrCommand");
             AddDiagramToLibraryCommand = new DelegateCommand<DirectoryInfo>(OnAddDiagramToLibraryCommand, CanAddDiagramToLibraryCommand);
+            AddCurrentDiagramIntoProjectCommand = new DelegateCommand<string>(OnAddCurrentDiagramIntoProjectCommand, CanAddCurrentDiagramIntoProjectCommand);
             AddTemplateToProjectCommand = new DelegateCommand<FileViewModel>(AddTemplateToProject, e => e != null);
 
 
