@@ -52,7 +52,7 @@ namespace DiagramDesigner.ViewModels
                         {
                             foreach (Property propertyv in toolboxitemsettings.Properties)
                             {
-                                if (PropertyName == propertyv.Name)
+                                if (PropertyName.Split(',').Contains(propertyv.Name))
                                 {
                                     propertyv.IsPSVerified = false;
 
