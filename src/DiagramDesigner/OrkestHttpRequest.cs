@@ -30,8 +30,8 @@ namespace DiagramDesigner
                 }
             }
 
-            string s = ClassSystem.FromBase64(Variables.OrkestrSetting["Main"]["OrkestServer"]);
-            string l = ClassSystem.FromBase64(Variables.OrkestrSetting["Main"]["OrkestLogin"]);
+            string s = ClassSystem.FromBase64(Variables.OrkestrSetting["Main"]["OrkestServer"]) ?? "";
+            string l = ClassSystem.FromBase64(Variables.OrkestrSetting["Main"]["OrkestLogin"]) ?? "";
             string p = ClassSystem.Decrypt(Variables.OrkestrSetting["Main"]["OrkestPassword"]);
 
             if (s.Length > 0)
