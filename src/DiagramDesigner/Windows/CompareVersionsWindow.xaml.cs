@@ -130,7 +130,7 @@ namespace DiagramDesigner.Windows
         private string SelectProjectFile(string currentValue)
         {
             var dialog = new OpenFileDialog();
-            dialog.Filter = "Sherpa projects (*.sherpa)|*.sherpa|All files (*.*)|*.*";
+            dialog.Filter = $"Projects (*.{Models.Globals.Variables.ProjectExtension})|*.{Models.Globals.Variables.ProjectExtension}|All files (*.*)|*.*";
             dialog.CheckFileExists = true;
             dialog.Multiselect = false;
 

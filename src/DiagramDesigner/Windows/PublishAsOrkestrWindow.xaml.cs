@@ -699,13 +699,13 @@ namespace DiagramDesigner.Windows
                 MessageBoxResult res1 = ClassSystem.MessageQuestion(this, Languages.Properties.Resources.QuestionOpenProject);
                 if (res1 == MessageBoxResult.Yes)
                 {
-                    // Only the first *.sherpa file in the top folder is opened. Subfolders are not
+                    // Only the first project file in the top folder is opened. Subfolders are not
                     // searched. With no match, the "ERROR:" prefix makes SetStatus show the
                     // message in red.
-                    string[] sherpaFiles = Directory.GetFiles(destPath, "*.sherpa");
+                    string[] sherpaFiles = Directory.GetFiles(destPath, "*." + Variables.ProjectExtension);
                     if (sherpaFiles.Length == 0)
                     {
-                        errorMessage = "ERROR:" + Languages.Properties.Resources.FileNotFound + " *.sherpa";
+                        errorMessage = "ERROR:" + Languages.Properties.Resources.FileNotFound + " *." + Variables.ProjectExtension;
                         return;
                     }
                     string sherpafile = sherpaFiles[0];
