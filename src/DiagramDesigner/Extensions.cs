@@ -82,12 +82,12 @@ namespace DiagramDesigner
         }
 
         /// <summary>
-        /// The error as one line of text: its message, then the messages of its inner errors,
-        /// e.g. "Access denied : The file is in use".
+        /// The error as one line of text after "Error: ": its message, then the messages of its
+        /// inner errors, e.g. "Error: Access denied : The file is in use".
         /// </summary>
         public static string toString(this Exception ex)
         {
-            var text = new System.Text.StringBuilder(ex.Message);
+            var text = new System.Text.StringBuilder("Error: ").Append(ex.Message);
             for (var inner = ex.InnerException; inner != null; inner = inner.InnerException)
                 text.Append(" : ").Append(inner.Message);
             return text.ToString();
