@@ -16,7 +16,7 @@ namespace DiagramDesigner
     /// The session of DebugRemoteDefaultClient (or the only one connected) gets the commands:
     /// start the robot agent so it connects back to this designer, start it for capturing a
     /// selector, stop it, save a published robot, mouse clicks and screen requests. A command is
-    /// text of the form "|Name~arg~arg|".
+    /// text of the form "|Name~arg~arg|" ended by "###".
     /// </summary>
     public class DebugRemoteService
     {
@@ -142,7 +142,7 @@ namespace DiagramDesigner
         {
             var session = ActiveSession;
             if (session == null) return false;
-            return session.SendAsync(command);
+            return session.SendAsync(command + "###");
         }
 
         private async Task AcceptLoop(TcpListener thisListener)
