@@ -67,7 +67,7 @@ namespace DiagramDesigner.AutoDesigner
             try
             {
                 result = ViewModel.cChat.ChatCompletions(Chat.UniqueId, chats, CreateTools(), "required", null, null,
-                    ViewModel.ChatCompletionsModel, null, 0, 10000, true, 300);
+                    ViewModel.ModelAutoDesigner, null, 0, 10000, true, 300);
             }
             catch (Exception ex)
             {
@@ -91,7 +91,17 @@ namespace DiagramDesigner.AutoDesigner
             {
                 data.ToolId = call.id;
                 data.ToolName = call.function.name ?? "";
-                data.ToolArguments = ParseArguments(call.function.arguments);
+                try
+                {
+                    data.ToolArguments = ParseArguments(call.function.arguments);
+                }
+                catch (Exception ex)
+                {
+                    // Arguments that are not a JSON object are reported as that tool's error.
+                    string error = PSResult.Error(ex, data.ToolName).ErrorMessage;
+                    ViewModel.OnAddLog(SherpaAutoDesignerStatusEnum.Error, error, error);
+                    return;
+                }
             }
             ViewModel.OnAddLog(SherpaAutoDesignerStatusEnum.End, result.Result2, data);
         }
