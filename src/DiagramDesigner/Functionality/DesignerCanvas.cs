@@ -110,7 +110,17 @@ namespace DiagramDesigner.Functionality
         {
             SelectionService.SelectedBlocking = false;
             CommandManager.InvalidateRequerySuggested();
-            if (App.ItemPropertyGrid != null) App.ItemPropertyGrid.SelectedObject = SelectionService.GetSelectedDesignItem()?.ToolboxItemSettings?.DynamicProperties;
+            ShowSelectionInPropertyGrid();
+        }
+
+        /// <summary>
+        /// The property grid shows the properties of the single selected block of the current
+        /// tab's canvas (or nothing). Called on every change of a selection and of the current tab.
+        /// </summary>
+        internal static void ShowSelectionInPropertyGrid()
+        {
+            DesignerCanvas canvas = App.MainModel?.CurrentTabItem?.Content?.DesignerCanvas;
+            if (App.ItemPropertyGrid != null) App.ItemPropertyGrid.SelectedObject = canvas?.SelectionService.GetSelectedDesignItem()?.ToolboxItemSettings?.DynamicProperties;
         }
 
         #region layout and mouse

@@ -48,6 +48,7 @@ namespace DiagramDesigner.Functionality
                 item.IsSelected = true;
                 if (!CurrentSelection.Contains(item)) CurrentSelection.Add(item);
             }
+            DesignerCanvas.ShowSelectionInPropertyGrid();
         }
 
         internal void RemoveFromSelection(ISelectable item)
@@ -65,12 +66,14 @@ namespace DiagramDesigner.Functionality
                 item.IsSelected = false;
                 CurrentSelection.Remove(item);
             }
+            DesignerCanvas.ShowSelectionInPropertyGrid();
         }
 
         internal void ClearSelection()
         {
             foreach (ISelectable item in CurrentSelection) item.IsSelected = false;
             CurrentSelection.Clear();
+            DesignerCanvas.ShowSelectionInPropertyGrid();
         }
 
         /// <summary>
@@ -101,6 +104,7 @@ namespace DiagramDesigner.Functionality
                 selectable.IsSelected = true;
                 CurrentSelection.Add(selectable);
             }
+            DesignerCanvas.ShowSelectionInPropertyGrid();
         }
 
         internal bool Contains(ISelectable item)

@@ -56,8 +56,9 @@ namespace DiagramDesigner.ViewModels
         public ICommand PublishAsRobotBlockCommand { get; }
 
         /// <summary>
-        /// The backing field is set first, then the project status is refreshed. UpdateStatProject
-        /// runs even when the index has not changed, because the SetProperty result is ignored.
+        /// The backing field is set first, then the project status is refreshed and the property
+        /// grid shows the new tab's selection. UpdateStatProject runs even when the index has not
+        /// changed, because the SetProperty result is ignored.
         /// </summary>
         public int SelectedTabIndex
         {
@@ -66,6 +67,7 @@ namespace DiagramDesigner.ViewModels
             {
                 SetProperty(ref _tabSelectedIndex, value);
                 UpdateStatProject();
+                Functionality.DesignerCanvas.ShowSelectionInPropertyGrid();
             }
         }
 
