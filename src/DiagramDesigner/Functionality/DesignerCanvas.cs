@@ -113,14 +113,23 @@ namespace DiagramDesigner.Functionality
             ShowSelectionInPropertyGrid();
         }
 
+        private static bool propertyGridPending;
+
         /// <summary>
         /// The property grid shows the properties of the single selected block of the current
-        /// tab's canvas (or nothing). Called on every change of a selection and of the current tab.
+        /// tab's canvas (or nothing). Called on every change of a selection and of the current tab;
+        /// the calls of one pass (a rubber band's clear and adds) hand over once, when it is done.
         /// </summary>
         internal static void ShowSelectionInPropertyGrid()
         {
-            DesignerCanvas canvas = App.MainModel?.CurrentTabItem?.Content?.DesignerCanvas;
-            if (App.ItemPropertyGrid != null) App.ItemPropertyGrid.SelectedObject = canvas?.SelectionService.GetSelectedDesignItem()?.ToolboxItemSettings?.DynamicProperties;
+            if (propertyGridPending) return;
+            propertyGridPending = true;
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                propertyGridPending = false;
+                DesignerCanvas canvas = App.MainModel?.CurrentTabItem?.Content?.DesignerCanvas;
+                if (App.ItemPropertyGrid != null) App.ItemPropertyGrid.SelectedObject = canvas?.SelectionService.GetSelectedDesignItem()?.ToolboxItemSettings?.DynamicProperties;
+            }));
         }
 
         #region layout and mouse
