@@ -1,4 +1,5 @@
 // Stand-in for the Xceed.Wpf.Toolkit library: only the members this program uses.
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
@@ -17,7 +18,6 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
     public class PropertyGrid : UserControl
     {
         public static readonly DependencyProperty SelectedObjectProperty = DependencyProperty.Register("SelectedObject", typeof(object), typeof(PropertyGrid), new PropertyMetadata(null, (d, e) => ((PropertyGrid)d).Update()));
-        public static readonly DependencyProperty SelectedObjectNameProperty = DependencyProperty.Register("SelectedObjectName", typeof(string), typeof(PropertyGrid), new PropertyMetadata(null, (d, e) => ((PropertyGrid)d).Update()));
         public static readonly RoutedEvent PropertyValueChangedEvent = EventManager.RegisterRoutedEvent("PropertyValueChanged", RoutingStrategy.Bubble, typeof(PropertyValueChangedEventHandler), typeof(PropertyGrid));
 
         /// <summary>
@@ -25,16 +25,15 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
         /// </summary>
         public EditorDefinitionCollection EditorDefinitions { get; } = new EditorDefinitionCollection();
 
+        /// <summary>
+        /// The rows shown, which follow the selected object until the list is rebuilt.
+        /// </summary>
+        readonly List<PropertyItem> items = new List<PropertyItem>();
+
         public object SelectedObject
         {
             get { return GetValue(SelectedObjectProperty); }
             set { SetValue(SelectedObjectProperty, value); }
-        }
-
-        public string SelectedObjectName
-        {
-            get { return (string)GetValue(SelectedObjectNameProperty); }
-            set { SetValue(SelectedObjectNameProperty, value); }
         }
 
         /// <summary>
@@ -51,10 +50,10 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
         /// </summary>
         public void Update()
         {
+            items.ForEach(i => i.Detach());
+            items.Clear();
             var panel = new StackPanel();
             Grid.SetIsSharedSizeScope(panel, true);
-            if (!string.IsNullOrEmpty(SelectedObjectName))
-                panel.Children.Add(new TextBlock { Text = SelectedObjectName, FontWeight = FontWeights.Bold, Margin = new Thickness(4) });
 
             object instance = SelectedObject;
             if (instance != null)
@@ -70,7 +69,11 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
                 {
                     var rows = new StackPanel();
                     foreach (var property in category.OrderBy(p => p.Attributes.OfType<PropertyOrderAttribute>().FirstOrDefault()?.Order ?? 0).ThenBy(p => p.DisplayName))
-                        rows.Children.Add(new PropertyItem(instance, property, EditorDefinitions));
+                    {
+                        var item = new PropertyItem(instance, property, EditorDefinitions);
+                        items.Add(item);
+                        rows.Children.Add(item);
+                    }
                     panel.Children.Add(new Expander { Header = category.Key, IsExpanded = true, Content = rows });
                 }
             }

@@ -12,9 +12,9 @@ using Xceed.Wpf.Toolkit.PropertyGrid.Editors;
 namespace Xceed.Wpf.Toolkit.PropertyGrid
 {
     /// <summary>
-    /// One row of the grid: the property's name and its editor. Value is read from the instance
-    /// once; each later change is written back through the descriptor and raises
-    /// PropertyGrid.PropertyValueChanged.
+    /// One row of the grid: the property's name and its editor. Value is read from the instance,
+    /// and again whenever the instance raises PropertyChanged for this property; each change made
+    /// here is written back through the descriptor and raises PropertyGrid.PropertyValueChanged.
     /// </summary>
     public class PropertyItem : ContentControl
     {
@@ -29,9 +29,8 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             this.editorDefinitions = editorDefinitions;
             Instance = instance;
             PropertyDescriptor = propertyDescriptor;
-            loading = true;
-            Value = propertyDescriptor.GetValue(instance);
-            loading = false;
+            ReadValue();
+            if (instance is INotifyPropertyChanged notifying) notifying.PropertyChanged += OnInstancePropertyChanged;
 
             var row = new Grid();
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto, SharedSizeGroup = "PropertyName" });
@@ -61,6 +60,26 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             set { SetValue(ValueProperty, value); }
         }
 
+        void ReadValue()
+        {
+            loading = true;
+            Value = PropertyDescriptor.GetValue(Instance);
+            loading = false;
+        }
+
+        void OnInstancePropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == PropertyName) ReadValue();
+        }
+
+        /// <summary>
+        /// Stops following the instance; the grid calls it when it drops this row.
+        /// </summary>
+        internal void Detach()
+        {
+            if (Instance is INotifyPropertyChanged notifying) notifying.PropertyChanged -= OnInstancePropertyChanged;
+        }
+
         static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var item = (PropertyItem)d;
@@ -70,7 +89,8 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
         }
 
         /// <summary>
-        /// The ITypeEditor named by the property's EditorAttribute, else the grid's EditingTemplate
+        /// The ITypeEditor named by the property's EditorAttribute (its DataContext, unless it sets
+        /// one, is this item), else the grid's EditingTemplate
         /// for the property's name or type, else a check box for bool, a combo box for an enum and
         /// a text box that converts with the type's converter.
         /// </summary>
@@ -80,7 +100,11 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
                 .Select(a => Type.GetType(a.EditorTypeName))
                 .FirstOrDefault(t => t != null && typeof(ITypeEditor).IsAssignableFrom(t));
             if (editorType != null)
-                return ((ITypeEditor)Activator.CreateInstance(editorType)).ResolveEditor(this);
+            {
+                var editor = ((ITypeEditor)Activator.CreateInstance(editorType)).ResolveEditor(this);
+                if (editor.DataContext == null) editor.DataContext = this;
+                return editor;
+            }
 
             Type type;
             try { type = PropertyDescriptor.PropertyType; }
