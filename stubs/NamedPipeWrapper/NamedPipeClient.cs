@@ -89,7 +89,7 @@ namespace NamedPipeWrapper
           }
         }
 
-        var connection = new NamedPipeConnection<TReadWrite, TReadWrite>(0, _pipeName, stream);
+        var connection = new NamedPipeConnection<TReadWrite, TReadWrite>(stream);
         connection.ReceiveMessage += (c, message) => ServerMessage?.Invoke(c, message);
         connection.Disconnected += c =>
         {

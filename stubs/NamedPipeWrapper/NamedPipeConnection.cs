@@ -20,18 +20,13 @@ namespace NamedPipeWrapper
     where TRead : class
     where TWrite : class
   {
-    public readonly int Id;
-    public readonly string Name;
-
     private readonly PipeStream _stream;
     private readonly PipeStreamWrapper<TRead, TWrite> _wrapper;
     private readonly BlockingCollection<TWrite> _writeQueue = new BlockingCollection<TWrite>();
     private int _closed;
 
-    internal NamedPipeConnection(int id, string name, PipeStream stream)
+    internal NamedPipeConnection(PipeStream stream)
     {
-      Id = id;
-      Name = name;
       _stream = stream;
       _wrapper = new PipeStreamWrapper<TRead, TWrite>(stream);
     }
@@ -40,18 +35,17 @@ namespace NamedPipeWrapper
 
     internal event ConnectionEventHandler<TRead, TWrite> Disconnected;
     internal event ConnectionMessageEventHandler<TRead, TWrite> ReceiveMessage;
-    internal event ConnectionExceptionEventHandler<TRead, TWrite> Error;
 
     internal void Open()
     {
       var reader = new Worker();
       reader.Succeeded += Close;
-      reader.Error += OnError;
+      reader.Error += exception => Close();
       reader.DoWork(ReadMessages);
 
       var writer = new Worker();
       writer.Succeeded += Close;
-      writer.Error += OnError;
+      writer.Error += exception => Close();
       writer.DoWork(WriteMessages);
     }
 
@@ -93,14 +87,6 @@ namespace NamedPipeWrapper
       {
         _wrapper.WriteObject(message);
       }
-    }
-
-    private void OnError(Exception exception)
-    {
-      // A pipe that another thread closed ends its read with an error: that is the end, not a fault.
-      if (_closed == 0)
-        Error?.Invoke(this, exception);
-      Close();
     }
   }
 }

@@ -17,7 +17,6 @@ namespace NamedPipeWrapper
     private readonly List<NamedPipeConnection<TReadWrite, TReadWrite>> _connections = new List<NamedPipeConnection<TReadWrite, TReadWrite>>();
     private CancellationTokenSource _stop;
     private NamedPipeServerStream _waiting;
-    private int _nextId;
 
     public NamedPipeServer(string pipeName)
     {
@@ -80,8 +79,7 @@ namespace NamedPipeWrapper
           return;
         }
 
-        int id = Interlocked.Increment(ref _nextId);
-        var connection = new NamedPipeConnection<TReadWrite, TReadWrite>(id, "Client " + id, stream);
+        var connection = new NamedPipeConnection<TReadWrite, TReadWrite>(stream);
         connection.ReceiveMessage += (c, message) => ClientMessage?.Invoke(c, message);
         connection.Disconnected += c =>
         {

@@ -14,8 +14,9 @@ namespace Xceed.Wpf.Toolkit
     public class CheckComboBox : ItemsControl
     {
         public static readonly DependencyProperty SelectedValueProperty = DependencyProperty.Register("SelectedValue", typeof(string), typeof(CheckComboBox), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((CheckComboBox)d).UpdateChecks()));
-        public static readonly DependencyProperty DelimiterProperty = DependencyProperty.Register("Delimiter", typeof(string), typeof(CheckComboBox), new PropertyMetadata(",", (d, e) => ((CheckComboBox)d).UpdateChecks()));
         public static readonly RoutedEvent ItemSelectionChangedEvent = EventManager.RegisterRoutedEvent("ItemSelectionChanged", RoutingStrategy.Bubble, typeof(ItemSelectionChangedEventHandler), typeof(CheckComboBox));
+
+        const string Delimiter = ",";
 
         bool updating;
 
@@ -23,12 +24,6 @@ namespace Xceed.Wpf.Toolkit
         {
             get { return (string)GetValue(SelectedValueProperty); }
             set { SetValue(SelectedValueProperty, value); }
-        }
-
-        public string Delimiter
-        {
-            get { return (string)GetValue(DelimiterProperty); }
-            set { SetValue(DelimiterProperty, value); }
         }
 
         public event ItemSelectionChangedEventHandler ItemSelectionChanged

@@ -52,10 +52,10 @@ namespace LumenWorks.Framework.IO.Csv
     public event EventHandler<DuplicateHeaderEventArgs> DuplicateHeaderEncountered;
 
     /// <summary>What a record with fewer fields than the header gets in the missing ones.</summary>
-    public MissingFieldAction MissingFieldAction { get; set; } = MissingFieldAction.ParseError;
+    public MissingFieldAction MissingFieldAction { get; } = MissingFieldAction.ParseError;
 
     /// <summary>Which values lose their leading and trailing white space.</summary>
-    public ValueTrimmingOptions ValueTrimmingOptions { get; set; } = ValueTrimmingOptions.UnquotedOnly;
+    public ValueTrimmingOptions ValueTrimmingOptions { get; } = ValueTrimmingOptions.UnquotedOnly;
 
     /// <summary>
     /// Reads the header (or, without one, the first record to count its fields) on first use, so a

@@ -3,20 +3,17 @@ namespace Microsoft.WindowsAPICodePack.Dialogs.Controls
 {
     public abstract class CommonFileDialogControl
     {
-        protected CommonFileDialogControl(string name, string text)
+        protected CommonFileDialogControl(string text)
         {
-            Name = name;
             Text = text;
         }
-
-        public string Name { get; }
 
         public string Text { get; }
     }
 
     public class CommonFileDialogCheckBox : CommonFileDialogControl
     {
-        public CommonFileDialogCheckBox(string name, string text, bool isChecked) : base(name, text)
+        public CommonFileDialogCheckBox(string name, string text, bool isChecked) : base(text)
         {
             IsChecked = isChecked;
         }

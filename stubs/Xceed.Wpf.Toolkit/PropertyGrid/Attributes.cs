@@ -29,12 +29,9 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid.Attributes
         public PropertyOrderAttribute(int order, UsageContextEnum usageContext)
         {
             Order = order;
-            UsageContext = usageContext;
         }
 
         public int Order { get; }
-
-        public UsageContextEnum UsageContext { get; }
     }
 
     public enum UsageContextEnum
