@@ -1,3 +1,4 @@
+// Stand-in for the ICSharpCode.AvalonEdit library: only the members this program uses.
 using System;
 using System.Collections.Generic;
 
