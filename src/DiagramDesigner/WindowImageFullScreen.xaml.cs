@@ -11,14 +11,14 @@ namespace DiagramDesigner
         public WindowImageFullScreen()
         {
             InitializeComponent();
-            // Binds the XAML to this window's own properties, such as MessageImage.
-            this.DataContext = this;
         }
         public BitmapImage MessageImage { get; set; } = null;
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            
+            // Binds the XAML to this window's own properties, such as MessageImage. Set on Loaded,
+            // as the caller sets MessageImage after construction and it raises no change.
+            this.DataContext = this;
         }
 
         /// <summary>
