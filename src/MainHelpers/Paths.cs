@@ -42,8 +42,8 @@ namespace MainHelpers
         public static string FilePatternGenerator => Path.Combine(PathDesigner, "PatternGenerator", "PatternGenerator.exe");
         public static string FileUiPathCnv => Path.Combine(PathDesigner, "Converters", "UiPathCnv.exe");
         public static string FileBluePrismCnv => Path.Combine(PathDesigner, "Converters", "BluePrismCnv.exe");
-        public static string FileSherpaExplorer => Path.Combine(PathDesigner, "SherpaExplorer", "SherpaExplorer.exe");
-        public static string FileZenratoSAPExplorer => Path.Combine(PathDesigner, "SAPExplorer", "ZenratoSAPExplorer.exe");
+        public static string FileSherpaExplorer => Path.Combine(PathDesigner, "Explorer", "Explorer.exe");
+        public static string FileZenratoSAPExplorer => Path.Combine(PathDesigner, "SAPExplorer", "SAPExplorer.exe");
         public static string FileRequestConstructor => Path.Combine(PathDesigner, "RequestConstructor", "RequestConstructor.exe");
         public static string FileCloseRDPSession => Path.Combine(PathDesigner, "CloseRDPSession.exe");
         public static string FileSherpa2PS => Path.Combine(PathDesigner, "Sherpa2PS", "Sherpa2PS.exe");

@@ -13,7 +13,7 @@ namespace SherpaGit
     /// <summary>
     /// The designer's git client. It runs the git command-line program (a host program, found on
     /// PATH) in the project's folder; the remote address, user name and e-mail come from
-    /// SherpaGit.json in the designer's settings folder, set through OnGitSetting.
+    /// Git.json in the designer's settings folder, set through OnGitSetting.
     /// </summary>
     public class Program
     {
@@ -29,7 +29,7 @@ namespace SherpaGit
 
         public void Initialize(string pathSetting, string language)
         {
-            settingFile = Path.Combine(pathSetting, "SherpaGit.json");
+            settingFile = Path.Combine(pathSetting, "Git.json");
             if (File.Exists(settingFile))
                 Setting = JsonConvert.DeserializeObject<GitSettings>(File.ReadAllText(settingFile)) ?? new GitSettings();
         }
