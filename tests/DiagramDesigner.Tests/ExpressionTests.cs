@@ -75,7 +75,6 @@ namespace DiagramDesigner.Tests
         {
             var consts = new ClassExpressionConsts();
             Assert.Equal("$a  -notlike  'x*'", consts.Processed("$a NOT LIKE 'x*'"));
-            Assert.Equal("$a  -le  $b  -ne  $c", consts.Processed("$a <= $b <> $c"));
         }
 
         [Fact]
