@@ -111,7 +111,7 @@ namespace Rest
                 {
                     string message;
                     using (errorResponse)
-                        message = $"{(int)errorResponse.StatusCode} {errorResponse.StatusDescription}: {ReadBody(errorResponse)}";
+                        message = $"{(int)errorResponse.StatusCode} - {errorResponse.StatusDescription}: {ReadBody(errorResponse)}";
                     throw new WebException(message, ex, ex.Status, null);
                 }
             }
