@@ -27,9 +27,9 @@ namespace DiagramDesigner.Functionality
             foreach (ConnectorSettings settings in itemSettings.ConnectorsSettings)
             {
                 if (settings == null) continue;
-                FrameworkElementFactory connector = string.IsNullOrEmpty(settings.Name)
-                    ? new FrameworkElementFactory(typeof(Connector))
-                    : new FrameworkElementFactory(typeof(Connector), settings.Name);
+                FrameworkElementFactory connector = new FrameworkElementFactory(typeof(Connector));
+                // Links, their saved form and the code find a connector by its own Name.
+                if (!string.IsNullOrEmpty(settings.Name)) connector.SetValue(FrameworkElement.NameProperty, settings.Name);
                 connector.SetValue(Connector.CaptionProperty, settings.Caption ?? "");
                 connector.SetValue(Connector.OrientationProperty, settings.Orientation);
                 connector.SetValue(Connector.MaxInConnectionsProperty, settings.MaxInConnections);
@@ -128,7 +128,10 @@ namespace DiagramDesigner.Functionality
             resizeDecorator.SetBinding(UIElement.VisibilityProperty, new Binding("IsSelected") { RelativeSource = RelativeSource.TemplatedParent, Converter = visibility });
             grid.AppendChild(resizeDecorator);
 
-            grid.AppendChild(new FrameworkElementFactory(typeof(Control), "PART_ConnectorDecorator"));
+            // The connectors' DataContext is their block, as the thumbs' is.
+            FrameworkElementFactory connectorDecorator = new FrameworkElementFactory(typeof(Control), "PART_ConnectorDecorator");
+            connectorDecorator.SetBinding(FrameworkElement.DataContextProperty, TemplatedParent());
+            grid.AppendChild(connectorDecorator);
 
             return new ControlTemplate(typeof(DesignerItem)) { VisualTree = grid };
         }
