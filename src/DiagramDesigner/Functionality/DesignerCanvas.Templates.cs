@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using DiagramDesigner.Controls;
@@ -11,7 +12,7 @@ namespace DiagramDesigner.Functionality
     /// <summary>
     /// The look of blocks and their connectors. The program ships no theme style for
     /// DesignerItem, so a block without a template gets the plain one built here: a frame, the
-    /// content, a drag thumb, resize handles while selected and the connector decorator.
+    /// shape, the content, a drag thumb, resize handles while selected and the connector decorator.
     /// </summary>
     public partial class DesignerCanvas
     {
@@ -100,24 +101,28 @@ namespace DiagramDesigner.Functionality
             frame.SetBinding(UIElement.VisibilityProperty, new Binding("IsSelected") { RelativeSource = RelativeSource.TemplatedParent, Converter = visibility });
             grid.AppendChild(frame);
 
-            FrameworkElementFactory border = new FrameworkElementFactory(typeof(Border));
-            border.SetValue(Border.BackgroundProperty, Brushes.White);
-            border.SetValue(Border.BorderBrushProperty, Brushes.Gray);
-            border.SetValue(Border.BorderThicknessProperty, new Thickness(1));
-            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(3));
-            grid.AppendChild(border);
+            // The block's shape is the Path style its settings name (PathStyle).
+            FrameworkElementFactory shape = new FrameworkElementFactory(typeof(Path));
+            shape.SetBinding(FrameworkElement.StyleProperty, TemplatedParent("Content.PathStyle"));
+            grid.AppendChild(shape);
 
-            // The thumb lies under the content, which takes the mouse only in edit mode.
-            FrameworkElementFactory thumbFill = new FrameworkElementFactory(typeof(Rectangle));
-            thumbFill.SetValue(Shape.FillProperty, Brushes.Transparent);
+            // The thumb lies under the content, which takes the mouse only in edit mode. It is the
+            // shape of PathStyle_DragThumb, so the block is dragged where that shape is filled; its
+            // DataContext is the block.
+            FrameworkElementFactory thumbShape = new FrameworkElementFactory(typeof(Path));
+            thumbShape.SetBinding(FrameworkElement.StyleProperty, new Binding("Content.PathStyle_DragThumb"));
             FrameworkElementFactory dragThumb = new FrameworkElementFactory(typeof(DragThumb), "PART_DragThumb");
-            dragThumb.SetValue(Control.TemplateProperty, new ControlTemplate(typeof(DragThumb)) { VisualTree = thumbFill });
+            dragThumb.SetValue(Control.TemplateProperty, new ControlTemplate(typeof(DragThumb)) { VisualTree = thumbShape });
             dragThumb.SetValue(FrameworkElement.CursorProperty, System.Windows.Input.Cursors.SizeAll);
             dragThumb.SetBinding(FrameworkElement.DataContextProperty, TemplatedParent());
             grid.AppendChild(dragThumb);
 
             FrameworkElementFactory content = new FrameworkElementFactory(typeof(ContentPresenter), "PART_ContentPresenter");
             content.SetBinding(ContentPresenter.ContentProperty, TemplatedParent("Content"));
+            // The settings are drawn by the application's block templates: the name, with the
+            // image where ImageType puts it, in the block's text colour.
+            content.SetResourceReference(ContentPresenter.ContentTemplateSelectorProperty, "BlockTemplateSelector");
+            content.SetBinding(TextElement.ForegroundProperty, TemplatedParent("ForegroundColor"));
             content.SetValue(FrameworkElement.MarginProperty, new Thickness(4));
             content.SetBinding(UIElement.IsHitTestVisibleProperty, TemplatedParent("IsEditMode"));
             grid.AppendChild(content);
