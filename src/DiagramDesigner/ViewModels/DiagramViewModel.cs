@@ -2252,6 +2252,8 @@ namespace DiagramDesigner.ViewModels
                 App.DoEvents();
                 // The UI is pumped between placement passes so layout reflects the first pass.
                 autoPlacement.StartDragon();
+                // Moved blocks change the scrollable area, which the canvas sizes on measure.
+                DesignerCanvas.InvalidateMeasure();
 				SetChanged(true);
                 // Start is centred after pending layout work finishes.
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>

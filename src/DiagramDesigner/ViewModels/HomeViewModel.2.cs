@@ -1053,13 +1053,12 @@ namespace DiagramDesigner.ViewModels
         {
             try
             {
-                // The timer is stopped during the tick so a slow verify cannot overlap the next
-                // tick. It is restarted at the end. An exception leaves it stopped, which ends the
-                // run.
-                FullVerifyBlockTimer.Stop();
-
+                // The timer stays enabled while a block is verified, so PSVerifiedEnd logs its
+                // errors. It is stopped when the queue is empty; an exception also stops it, which
+                // ends the run.
                 if (FullVerifyBlockList.Count == 0)
                 {
+                    FullVerifyBlockTimer.Stop();
                     AddLogMessage(Languages.Properties.Resources.FullVerifyBlockEnd, true);
 
                     if (CountPSVerifiedError > 0)
@@ -1117,10 +1116,8 @@ namespace DiagramDesigner.ViewModels
                         AddLogMessage(string.Format(Languages.Properties.Resources.FullVerifyBlockCount, FullVerifyBlockList.Count), false);
                     }
                 }
-
-                FullVerifyBlockTimer.Start();
             }
-            catch { }
+            catch { FullVerifyBlockTimer.Stop(); }
         }
         #endregion
 

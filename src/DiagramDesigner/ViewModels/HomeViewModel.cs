@@ -453,6 +453,8 @@ namespace DiagramDesigner.ViewModels
                 }
                 newText += prop.ValueType;
 
+                // The Toolbox tab is the left pane's second tab.
+                SelectLeftTabControlIndex?.Invoke(this, 1);
                 Toolbox.OnSetSearchText(newText);
 
             }

@@ -332,8 +332,12 @@ namespace DiagramDesigner.ViewModels
             }
         }
 
+        // Kept for a toolbox view that loads only after the search was asked for.
+        public string RequestedSearchText { get; private set; }
+
         public void OnSetSearchText(string text)
         {
+            RequestedSearchText = text;
             SetSearchText?.Invoke(this, text);
         }
 

@@ -36,6 +36,7 @@ namespace DiagramDesigner.Views
                 TextChangedTimer.Tick += TextChangedTimer_Tick;
                 TextChangedTimer.Interval = TimeSpan.FromMilliseconds(1000);
                 IsFirstLoad = false;
+                if (!string.IsNullOrEmpty(ThisModel.RequestedSearchText)) ThisModel_SetSearchText(this, ThisModel.RequestedSearchText);
             }
         }
 
