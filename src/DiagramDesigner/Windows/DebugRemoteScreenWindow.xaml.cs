@@ -225,7 +225,7 @@ namespace DiagramDesigner.Windows
 
         private void checkSendMouse_Checked(object sender, RoutedEventArgs e)
         {
-            // Bound only to Checked, so this line runs when the box is checked.
+            // Handles both Checked and Unchecked, so the canvas follows the box.
             thisCanvas.IsSendMouse = checkSendMouse.IsChecked ?? false;
         }
     }

@@ -212,7 +212,7 @@ namespace DiagramDesigner.Windows
 
             try
             {
-                butSettingTopMainWindow.IsChecked = Settings.Instance.WatchWindowTopMainWindow;
+                butSettingTopMainWindow.IsChecked = Settings.Instance.RemoteConsoleWindowTopMainWindow;
             }
             catch { }
 
@@ -673,7 +673,7 @@ namespace DiagramDesigner.Windows
                 // The MenuItem is not checkable in the XAML and does not toggle itself, so the
                 // check state is flipped here and stored in Settings.
                 butSettingTopMainWindow.IsChecked = !butSettingTopMainWindow.IsChecked;
-                Settings.Instance.WatchWindowTopMainWindow = butSettingTopMainWindow.IsChecked;
+                Settings.Instance.RemoteConsoleWindowTopMainWindow = butSettingTopMainWindow.IsChecked;
             }
             catch { }
         }
