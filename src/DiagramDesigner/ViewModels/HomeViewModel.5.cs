@@ -470,10 +470,11 @@ namespace DiagramDesigner.ViewModels
                     return;
                 }
 
-                // No solution is created when the project already belongs to a saved solution, or
-                // when a solution holding other projects is open. Only a standalone project gets
-                // its own solution, named after the project and placed in its folder.
-                if (Solution?.SolutionFile != null && Solution.ContainsProject(project.ProjectFile.FullName))
+                // No solution is created when a saved solution is open, including one whose
+                // projects are still loading, or when a solution holding other projects is open.
+                // Only a standalone project gets its own solution, named after the project and
+                // placed in its folder.
+                if (Solution?.SolutionFile != null)
                 {
                     return;
                 }

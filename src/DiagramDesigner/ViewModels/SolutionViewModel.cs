@@ -1384,7 +1384,18 @@ namespace DiagramDesigner.ViewModels
                     return;
                 }
 
-                fileItem.DisplayName = newName;
+                // Rename checks names and renames calls in App.MainModel.Project, so it points at
+                // the owning project for the rename, as in AddProject, and is restored after.
+                ProjectViewModel currentProject = App.MainModel?.Project;
+                if (App.MainModel != null) App.MainModel.Project = project;
+                try
+                {
+                    fileItem.DisplayName = newName;
+                }
+                finally
+                {
+                    if (App.MainModel != null) App.MainModel.Project = currentProject;
+                }
                 project.OnChangeInstance();
                 RefreshProjectTree(project);
                 RaiseSolutionCommandPropertiesChanged();

@@ -37,6 +37,49 @@ namespace DiagramDesigner.Windows
                 new EventHandler<int>(MainModel_SelectLeftTabControlIndex);
 
             this.ConfigureDragDrop(SolutionTreeView);
+            App.MainModel.Solution.Projects.CollectionChanged += SolutionProjects_CollectionChanged;
+        }
+
+        /// <summary>
+        /// Log links to a project item raise these events on its project; this tree shows the
+        /// same items, so it selects them. Removing first keeps a re-attached project hooked once.
+        /// </summary>
+        private void SolutionProjects_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        {
+            foreach (SolutionProjectItem item in e.NewItems ?? new SolutionProjectItem[0])
+            {
+                if (item.Project == null)
+                    continue;
+                item.Project.SelectFolderItem -= Project_SelectItem;
+                item.Project.SelectFolderItem += Project_SelectItem;
+                item.Project.SelectFileItem -= Project_SelectItem;
+                item.Project.SelectFileItem += Project_SelectItem;
+                item.Project.SelectLinkItem -= Project_SelectItem;
+                item.Project.SelectLinkItem += Project_SelectItem;
+            }
+        }
+
+        private void Project_SelectItem(object sender, Models.TreeViewItem e)
+        {
+            try
+            {
+                SolutionTreeView.Focus();
+                SolutionTreeView.UpdateLayout();
+                e.IsSelected = true;
+                // Every ancestor folder and the project's own entry are expanded, so the item is
+                // visible.
+                for (ProjectFolderItem xFolder = (e as ProjectFolderItem)?.Folder ?? (e as ProjectFileItem)?.Folder ?? (e as ProjectLinkItem)?.Folder; xFolder != null; xFolder = xFolder.Folder)
+                {
+                    xFolder.IsExpanded = true;
+                }
+                SolutionProjectItem projectItem = App.MainModel.Solution.Projects.FirstOrDefault(p => p.Project == sender);
+                if (projectItem != null)
+                    projectItem.IsExpanded = true;
+                SolutionTreeView.UpdateLayout();
+            }
+            catch
+            {
+            }
         }
 
         private void MainModel_SelectLeftTabControlIndex(object sender, int e)
