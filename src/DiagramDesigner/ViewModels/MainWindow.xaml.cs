@@ -61,7 +61,7 @@ namespace DiagramDesigner.ViewModels
         private AutoDesignerViewModel _AutoDesigner = new AutoDesignerViewModel();
         private ClassNavigation cNavigation = new ClassNavigation();
         private ClassPiPControl cPiPControl = new ClassPiPControl();
-        internal ClassShowProgress cShowProgress = null;
+        internal ClassShowProgress cShowProgress = new ClassShowProgress();
         //Control Remote Packages
         internal ClassControlRemotePackages cRemotePackages = new ClassControlRemotePackages();
 
