@@ -539,8 +539,9 @@ namespace DiagramDesigner
 		}
 		void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
 		{
-			// Every UI-thread exception is marked handled, so it is swallowed without logging and
-			// the app keeps running.
+			// Every UI-thread exception is logged and marked handled, so the app keeps running.
+			if (cLog != null) cLog.Error(e.Exception?.ToString());
+			else AddInnerLog(e.Exception?.ToString());
 			e.Handled = true;
 		}
 		void OnAppDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)
