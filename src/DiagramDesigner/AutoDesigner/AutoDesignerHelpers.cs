@@ -424,10 +424,12 @@ namespace DiagramDesigner.AutoDesigner
                 {
                     using (var errorReader = new StreamReader(execProcess.StandardError.BaseStream, Encoding.UTF8))
                     {
+                        Task<string> errorTask = errorReader.ReadToEndAsync();
+                        Task<string> outputTask = outputReader.ReadToEndAsync();
 						execProcess.WaitForExit(10000);
 
-                        string errorsSb = errorReader.ReadToEnd();
-                        string outputSb = outputReader.ReadToEnd();
+                        string errorsSb = errorTask.Result;
+                        string outputSb = outputTask.Result;
                         
                         if (errorsSb == "[]") errorsSb = "";
                         if (outputSb == "[]") outputSb = "";
@@ -538,21 +540,28 @@ namespace DiagramDesigner.AutoDesigner
 
                 Process execProcess = new Process() { StartInfo = psi };
                 execProcess.Start();
+                using (execProcess)
                 using (var outputReader = new StreamReader(execProcess.StandardOutput.BaseStream, Encoding.UTF8))
                 {
                     using (var errorReader = new StreamReader(execProcess.StandardError.BaseStream, Encoding.UTF8))
                     {
+                        Task<string> errorTask = errorReader.ReadToEndAsync();
+                        Task<string> outputTask = outputReader.ReadToEndAsync();
                         using (var inputWriter = new StreamWriter(execProcess.StandardInput.BaseStream, Encoding.UTF8))
                         {
                             sourceCode.GetLines().ToList().ForEach(line => inputWriter.WriteLine(line));
                         }
-                        execProcess.WaitForExit(10000);
+                        if (!execProcess.WaitForExit(10000))
+                        {
+                            try { execProcess.Kill(); } catch (InvalidOperationException) { }
+                            return ClassPowerShellCnv.CallScriptUtilResult.Critical("Process did not finish within 10 seconds");
+                        }
                         if (execProcess.ExitCode != 0)
 						{
 							return ClassPowerShellCnv.CallScriptUtilResult.Critical("Returned exit code: " + execProcess.ExitCode);
                         }
-						string errorsSb = errorReader.ReadToEnd();
-						string outputSb = outputReader.ReadToEnd();
+						string errorsSb = errorTask.Result;
+						string outputSb = outputTask.Result;
 						if (errorsSb == "[]") errorsSb = "";
 						if (outputSb == "[]") outputSb = "";
 
