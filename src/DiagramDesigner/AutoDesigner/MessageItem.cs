@@ -380,7 +380,8 @@ namespace DiagramDesigner.AutoDesigner
                 }
             }
             // If the last row holds a single short field, it has not been counted yet; the closing
-            // step does not run when col_value is 1.
+            // step does not run when col_value is 1, so that row is counted here.
+            if (col_value != 0) row_value += 1;
             FormGridRowCount = row_value;
         }
     }
