@@ -257,7 +257,7 @@ namespace DiagramDesigner.AutoPlacement
                 {
                     // Only sinks captured later than this block count as children; this bars edges
                     // back to earlier blocks and keeps the walk from cycling.
-                    if (mainBlock.Index < item.Sink.Index)
+                    if (mainBlock.Index < item.Sink.Index && !blocks.Contains(item.Sink))
                     {
                         blocks.Add(item.Sink);
                         GetChildBlocks(item.Sink, ref blocks); 
