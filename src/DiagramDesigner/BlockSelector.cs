@@ -377,21 +377,20 @@ namespace DiagramDesigner
             }
         }
         /// <summary>
-        /// Values are appended without XML escaping, so text containing '&lt;' or '&amp;' produces
-        /// markup that Parse cannot read back.
+        /// Values are XML-escaped before being appended, so Parse can read them back.
         /// </summary>
         internal string Create()
         {
 
             StringBuilder sb = new StringBuilder();
             sb.Append("<cssselector>");
-            if (Index != null) sb.Append("<index>" + Index + "</index>");
-            if (CSS != null) sb.Append("<css>" + CSS + "</css>");
-            if (Attribute != null) sb.Append("<attribute>" + Attribute + "</attribute>");
-            if (Text != null) sb.Append("<text>" + Text + "</text>");
-            if (ParentIndent != null) sb.Append("<parentindent>" + ParentIndent + "</parentindent>");
-            if (RawParentCSS != null) sb.Append("<rawparentcss>" + RawParentCSS + "</rawparentcss>");
-            if (PoorScore != null) sb.Append("<poorscore>" + PoorScore + "</poorscore>");
+            if (Index != null) sb.Append("<index>" + System.Security.SecurityElement.Escape(Index) + "</index>");
+            if (CSS != null) sb.Append("<css>" + System.Security.SecurityElement.Escape(CSS) + "</css>");
+            if (Attribute != null) sb.Append("<attribute>" + System.Security.SecurityElement.Escape(Attribute) + "</attribute>");
+            if (Text != null) sb.Append("<text>" + System.Security.SecurityElement.Escape(Text) + "</text>");
+            if (ParentIndent != null) sb.Append("<parentindent>" + System.Security.SecurityElement.Escape(ParentIndent) + "</parentindent>");
+            if (RawParentCSS != null) sb.Append("<rawparentcss>" + System.Security.SecurityElement.Escape(RawParentCSS) + "</rawparentcss>");
+            if (PoorScore != null) sb.Append("<poorscore>" + System.Security.SecurityElement.Escape(PoorScore) + "</poorscore>");
             sb.Append("</cssselector>");
             return sb.ToString();
         }
