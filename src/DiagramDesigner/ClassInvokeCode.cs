@@ -45,14 +45,7 @@ namespace DiagramDesigner
                 // Compile editor with automtic compilation, if a change was done
                 if (IsAutoCompile && sresult != jsonConf)
                 {
-                    // StopProgress is not reached if CompileLibrary throws, because the exception
-                    // goes straight to the catch.
-                    App.MainModel.cShowProgress.StartProgress(Languages.Properties.Resources.WaitCompilationFinish);
-
-                    var method2 = typeClass.GetMethod("CompileLibrary");
-                    method2.Invoke(null, new object[] { sresult, pathProject });
-
-                    App.MainModel.cShowProgress.StopProgress();
+                    CompileAfterClose(typeClass, sresult, pathProject);
                 }
 
                 // The returned text is the same as sresult.
@@ -91,13 +84,7 @@ namespace DiagramDesigner
                 // Compile editor with automtic compilation, if a change was done
                 if (IsAutoCompile && sresult != jsonConf)
                 {
-                    // StopProgress is not reached if CompileLibrary throws.
-                    App.MainModel.cShowProgress.StartProgress(Languages.Properties.Resources.WaitCompilationFinish);
-
-                    var method2 = typeClass.GetMethod("CompileLibrary");
-                    method2.Invoke(null, new object[] { sresult, pathProject });
-
-                    App.MainModel.cShowProgress.StopProgress();
+                    CompileAfterClose(typeClass, sresult, pathProject);
                 }
 
                 return $"{result}";
@@ -133,13 +120,7 @@ namespace DiagramDesigner
                 // Compile editor with automtic compilation, if a change was done
                 if (IsAutoCompile && sresult != jsonConf)
                 {
-                    // StopProgress is not reached if CompileLibrary throws.
-                    App.MainModel.cShowProgress.StartProgress(Languages.Properties.Resources.WaitCompilationFinish);
-
-                    var method2 = typeClass.GetMethod("CompileLibrary");
-                    method2.Invoke(null, new object[] { sresult, pathProject });
-
-                    App.MainModel.cShowProgress.StopProgress();
+                    CompileAfterClose(typeClass, sresult, pathProject);
                 }
 
                 return $"{result}";
@@ -206,13 +187,7 @@ namespace DiagramDesigner
                 // Compile editor with automtic compilation, if a change was done
                 if (IsAutoCompile && sresult != jsonConf)
                 {
-                    // StopProgress is not reached if CompileLibrary throws.
-                    App.MainModel.cShowProgress.StartProgress(Languages.Properties.Resources.WaitCompilationFinish);
-
-                    var method2 = typeClass.GetMethod("CompileLibrary");
-                    method2.Invoke(null, new object[] { sresult, pathProject });
-
-                    App.MainModel.cShowProgress.StopProgress();
+                    CompileAfterClose(typeClass, sresult, pathProject);
                 }
 
                 return $"{result}";
@@ -221,6 +196,29 @@ namespace DiagramDesigner
             {
                 App.cLog.Information(ex.ToString());
                 return "";
+            }
+        }
+
+        /// <summary>
+        /// Compiles the edited code behind a progress window. A compile failure is logged, so the
+        /// editor's result is still returned, and the progress window is closed either way.
+        /// </summary>
+        private static void CompileAfterClose(Type typeClass, string sresult, string pathProject)
+        {
+            App.MainModel.cShowProgress.StartProgress(Languages.Properties.Resources.WaitCompilationFinish);
+
+            try
+            {
+                var method2 = typeClass.GetMethod("CompileLibrary");
+                method2.Invoke(null, new object[] { sresult, pathProject });
+            }
+            catch (Exception ex)
+            {
+                App.cLog.Information(ex.ToString());
+            }
+            finally
+            {
+                App.MainModel.cShowProgress.StopProgress();
             }
         }
 
