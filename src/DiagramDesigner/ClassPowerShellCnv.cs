@@ -75,9 +75,8 @@ namespace DiagramDesigner
                 text = text.ToLower();
                 foreach (ResultItem x in Items)
                 {
-                    // Assumes Message is not null; a null throws, unlike GetMessage which allows
-                    // it.
-                    if (x.Message.ToLower().Contains(text))
+                    // A null Message is treated as empty, as in GetMessage.
+                    if ((x.Message ?? "").ToLower().Contains(text))
                     {
                         return true;
                     }
