@@ -155,6 +155,7 @@ namespace DiagramDesigner
                     // Each Add-Type runs as its own Invoke on the same PowerShell object, so one
                     // command is added and run per call.
                     powershell.AddCommand("Add-Type").AddParameter("AssemblyName", "System.Web").Invoke();
+                    powershell.Commands.Clear();
                     powershell.AddCommand("Add-Type").AddParameter("AssemblyName", "System.Text.Encoding").Invoke();
                     // In debug mode the helper assemblies under the robot folder are not loaded,
                     // and scripts that depend on them fail.
@@ -162,13 +163,18 @@ namespace DiagramDesigner
                     {
                         // These four have no try of their own; if one fails, the outer catch ends
                         // the method and the later assemblies never load.
+                        powershell.Commands.Clear();
                         powershell.AddCommand("Add-Type").AddParameter("Path", Path.Combine(Paths.PathRobot, "Helpers.dll")).Invoke();
+                        powershell.Commands.Clear();
                         powershell.AddCommand("Add-Type").AddParameter("Path", Path.Combine(Paths.PathRobot, "PSHelpers.dll")).Invoke();
+                        powershell.Commands.Clear();
                         powershell.AddCommand("Add-Type").AddParameter("Path", Path.Combine(Paths.PathRobot, "OCRModules.dll")).Invoke();
+                        powershell.Commands.Clear();
                         powershell.AddCommand("Add-Type").AddParameter("Path", Path.Combine(Paths.PathRobot, "EWShelpers.dll")).Invoke();
                         // Optional assemblies: a failure is swallowed so the rest still load.
                         try
                         {
+                            powershell.Commands.Clear();
                             powershell.AddCommand("Add-Type").AddParameter("Path", Path.Combine(Paths.PathRobot, "SAPhelpers.dll")).Invoke();
                         }
                         catch
@@ -176,6 +182,7 @@ namespace DiagramDesigner
                         }
                         try
                         {
+                            powershell.Commands.Clear();
                             powershell.AddCommand("Add-Type").AddParameter("Path", Path.Combine(Paths.PathRobot, "WindowEditor.dll")).Invoke();
                         }
                         catch
@@ -183,6 +190,7 @@ namespace DiagramDesigner
                         }
                         try
                         {
+                            powershell.Commands.Clear();
                             powershell.AddCommand("Add-Type").AddParameter("Path", Path.Combine(Paths.PathRobot, "terminal", "TerminalHelpers.dll")).Invoke();
                         }
                         catch
