@@ -18,8 +18,7 @@ namespace DiagramDesigner
 
         /// <summary>
         /// Each quote kind toggles its own counter between 0 and 1; a quote of the other kind
-        /// inside a literal is also treated as an opening or closing quote, since both branches run
-        /// regardless of the other counter.
+        /// inside a literal is copied as literal text.
         /// </summary>
         public string RefactoringExpression(string value)
         {
@@ -32,7 +31,7 @@ namespace DiagramDesigner
                 int oneQoute = 0;//Счетчик одинарных кавычек
                 for (int i = 0; i < value.Length; i++)
                 {
-                    if (value[i] == '\"')
+                    if (value[i] == '\"' && oneQoute == 0)
                     {
                         if (doubleQuote == 0)
                         {
@@ -52,7 +51,7 @@ namespace DiagramDesigner
                             result += value[i].ToString();
                         }
                     }
-                    else if (value[i] == '\'')
+                    else if (value[i] == '\'' && doubleQuote == 0)
                     {
                         if (oneQoute == 0)
                         {
