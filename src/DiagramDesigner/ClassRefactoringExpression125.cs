@@ -393,7 +393,7 @@ namespace DiagramDesigner
                 int oneQoute = 0;//Счетчик одинарных кавычек
                 for (int i = 0; i < value.Length; i++)
                 {
-                    if (value[i] == '\"')
+                    if (value[i] == '\"' && oneQoute == 0)
                     {
                         if (doubleQuote == 0)
                         {
@@ -411,7 +411,7 @@ namespace DiagramDesigner
                             result += value[i].ToString();
                         }
                     }
-                    else if (value[i] == '\'')
+                    else if (value[i] == '\'' && doubleQuote == 0)
                     {
                         if (oneQoute == 0)
                         {
