@@ -731,17 +731,26 @@ namespace DiagramDesigner
     public class SelectorConverterUiPath
     {
         private static System.Type[] knownTypes = new Type[] { typeof(html), typeof(wnd), typeof(ctrl), typeof(uia), typeof(webctrl), typeof(java), typeof(btn), typeof(txt), typeof(nav) };
+        private static readonly Dictionary<Type, XmlSerializer> serializerCache = new Dictionary<Type, XmlSerializer>();
 
         /// <summary>
         /// Picks the known type whose XmlRoot element name equals the local name of the element. If
-        /// no type matches, typeToDeserialize is null and the XmlSerializer constructor throws,
+        /// no type matches, typeToDeserialize is null and the serializer lookup throws,
         /// which the caller catches.
         /// </summary>
         internal static object FromXElement(XElement xElement)
         {
             var serializer = new XmlSerializer(typeof(object));
             var typeToDeserialize = knownTypes.FirstOrDefault(t => t.GetCustomAttributes(typeof(XmlRootAttribute), true).OfType<XmlRootAttribute>().Any(a => a.ElementName == xElement.Name.LocalName));
-            var xmlSerializer = new XmlSerializer(typeToDeserialize, knownTypes);
+            XmlSerializer xmlSerializer;
+            lock (serializerCache)
+            {
+                if (!serializerCache.TryGetValue(typeToDeserialize, out xmlSerializer))
+                {
+                    xmlSerializer = new XmlSerializer(typeToDeserialize, knownTypes);
+                    serializerCache[typeToDeserialize] = xmlSerializer;
+                }
+            }
             return xmlSerializer.Deserialize(xElement.CreateReader());
         }
 
