@@ -536,9 +536,9 @@ namespace DiagramDesigner
         /// <returns></returns>
         internal static float ToFloat(string value)
         {
-            value = value.Replace('.', ',');
+            value = value.Replace(',', '.');
             float result = 0;
-            return float.TryParse(value.ToString(), out result) ? result : (float)0;
+            return float.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : (float)0;
         }
         /// <summary>
         /// To the double.
@@ -558,9 +558,9 @@ namespace DiagramDesigner
         /// <returns></returns>
         internal static double ToDouble(string value)
         {
-            value = value.Replace('.', ',');
+            value = value.Replace(',', '.');
             double result = 0;
-            return double.TryParse(value.ToString(), out result) ? result : (double)0;
+            return double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : (double)0;
         }
         /// <summary>
         /// Toes the date.
@@ -971,6 +971,8 @@ namespace DiagramDesigner
         {
             byte[] result = new byte[maxcount];
             int endcount = (value.Length < maxcount) ? value.Length : maxcount;
+            while (endcount > 0 && System.Text.Encoding.Default.GetByteCount(value.ToCharArray(), 0, endcount) > maxcount)
+                endcount--;
             System.Text.Encoding.Default.GetBytes(value, 0, endcount, result, 0);
             return result;
         }
