@@ -58,9 +58,9 @@ namespace DiagramDesigner.Controls
                 Vector change = currentLocation - _lastMousePosition;
                 // Outside the inset area the mouse delta becomes a fixed step of 5 per tick. An
                 // axis still inside keeps the raw delta since the last tick.
-                if (currentLocation.X > viewport.Width)
+                if (currentLocation.X > viewport.Right)
                     change.X = 5;
-                if (currentLocation.Y > viewport.Height)
+                if (currentLocation.Y > viewport.Bottom)
                     change.Y = 5;
                 if (currentLocation.X < viewport.X)
                     change.X = -5;
@@ -95,6 +95,29 @@ namespace DiagramDesigner.Controls
                             else if (this._designerItem.IsConnectLeft()) { changeY = 0; }
                         }
                         item.AddToLeft(changeX).AddToTop(changeY);
+
+                        bool includeAttached = Settings.Instance.InvertAltKeyOnDrag
+                            ? Keyboard.Modifiers == ModifierKeys.Alt
+                            : Keyboard.Modifiers != ModifierKeys.Alt;
+                        if (includeAttached)
+                        {
+                            if (item.IsCollapsedEnabled)
+                            {
+                                foreach (var attached in _designer.GetConnectedBlocks(item, false))
+                                {
+                                    if (!_designer.SelectionService.Contains(attached))
+                                        attached.AddToLeft(changeX).AddToTop(changeY);
+                                }
+                            }
+                            else
+                            {
+                                foreach (var attached in _designer.GetGlueBlocks(item))
+                                {
+                                    if (!_designer.SelectionService.Contains(attached))
+                                        attached.AddToLeft(changeX).AddToTop(changeY);
+                                }
+                            }
+                        }
                     }
                     this._designerItem.BringIntoView();
                     this._designer.InvalidateMeasure();
@@ -359,6 +382,13 @@ namespace DiagramDesigner.Controls
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                this._dragStarted = false;
+                this._timer.Stop();
+                this._lastHorizontalChange = 0;
+                this._lastVerticalChange = 0;
             }
         }
     }
