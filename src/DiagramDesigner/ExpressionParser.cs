@@ -363,8 +363,9 @@ namespace DiagramDesigner
                         }
                         else
                         if (IsTwoQuote) {
+                            // A token ending here keeps the state; the next call starts at this quote and clears it.
+                            if (i > startPosition) { endPosition = i; break; }
                             IsTwoQuote = false;
-                            endPosition = i; break;
                         }
                     }
                     else //Обработка других символов
