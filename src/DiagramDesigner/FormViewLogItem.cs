@@ -18,6 +18,7 @@ namespace DiagramDesigner
         }
 
         LogItem ThisItem = null;
+        object GridObject = null;
         ToolStripMenuItem ItemWordWrap = null;
         /// <summary>
         /// The new Show and ShowDialog hide the base methods, so the log item must be set before
@@ -294,6 +295,7 @@ namespace DiagramDesigner
         }
         private void ShowHashtableDictionary(object rawObject)
         {
+            this.GridObject = rawObject;
             try
             {
                 try
@@ -331,6 +333,7 @@ namespace DiagramDesigner
         }
         private void ShowListArray(object rawObject)
         {
+            this.GridObject = rawObject;
             try
             {
                 try
@@ -506,17 +509,18 @@ namespace DiagramDesigner
                     return;
                 }
 
-                string rawTyoeName = this.ThisItem.RawObject.GetType().Name;
+                object gridObject = this.GridObject ?? this.ThisItem.RawObject;
+                string rawTyoeName = gridObject.GetType().Name;
 
                 //double click a list array
                 if ((e.ColumnIndex == 0 && rawTyoeName.Contains("List")) || rawTyoeName.Contains("[]"))
                 {
-                    DoubleClickListArray(ThisItem.RawObject, e.RowIndex);
+                    DoubleClickListArray(gridObject, e.RowIndex);
                     return;
                 }
                 else if ((e.ColumnIndex == 1 && rawTyoeName.Contains("Hashtable")) || rawTyoeName.Contains("Dictionary"))
                 {
-                    DoubleClickHashtableDictionary(ThisItem.RawObject, e.RowIndex);
+                    DoubleClickHashtableDictionary(gridObject, e.RowIndex);
                     return;
                 }
             }
