@@ -775,8 +775,8 @@ namespace DiagramDesigner.Infrastructure.Compare
             // The identity key is already lower-cased by NormalizeKey, so the case-insensitive
             // comparer only matters for keys built some other way; the two maps are matched key by
             // key below.
-            Dictionary<string, ExternalItemSnapshot> leftMap = leftItems.ToDictionary(i => i.IdentityKey, StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, ExternalItemSnapshot> rightMap = rightItems.ToDictionary(i => i.IdentityKey, StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, ExternalItemSnapshot> leftMap = leftItems.GroupBy(i => i.IdentityKey, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, ExternalItemSnapshot> rightMap = rightItems.GroupBy(i => i.IdentityKey, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             SortedSet<string> keys = new SortedSet<string>(leftMap.Keys, StringComparer.OrdinalIgnoreCase);
             keys.UnionWith(rightMap.Keys);
