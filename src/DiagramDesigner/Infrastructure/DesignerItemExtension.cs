@@ -16,7 +16,7 @@ namespace DiagramDesigner.Infrastructure
         /// Unset Canvas coordinates are NaN too.
         /// </summary>
         public static Point GetCenter(this FrameworkElement item) => new Point((Canvas.GetLeft(item) + (item.Width / 2)), (Canvas.GetTop(item) + (item.Height / 2)));
-        public static double GetTopCenter(this FrameworkElement item) => Canvas.GetTop(item) + (item.Height / 2);
+        public static double GetTopCenter(this FrameworkElement item) => Canvas.GetTop(item) + (item.ActualHeight / 2);
         public static double GetLeftCenter(this FrameworkElement item) => Canvas.GetLeft(item) + (item.ActualWidth / 2);
 
         public static double GetTopDelta(this FrameworkElement item, FrameworkElement item2) => GetTopCenter(item) - GetTopCenter(item2);
