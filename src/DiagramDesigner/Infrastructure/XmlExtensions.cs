@@ -83,6 +83,8 @@ namespace DiagramDesigner.Infrastructure
             , typeof(Models.Var), typeof(Models.Block), typeof(Models.BlockList)
             , typeof(Models.PSInfo) };
 
+        static Dictionary<Type, XmlSerializer> serializerCache = new Dictionary<Type, XmlSerializer>();
+
         public static object FromXElement(this System.Xml.Linq.XElement xElement)
         {
             Type type = knownTypes
@@ -90,7 +92,15 @@ namespace DiagramDesigner.Infrastructure
                     .OfType<XmlRootAttribute>()
                     .Any(a => a.ElementName == xElement.Name.LocalName));
 
-            var serializer = new XmlSerializer(type, knownTypes);
+            XmlSerializer serializer;
+            lock (serializerCache)
+            {
+                if (!serializerCache.TryGetValue(type, out serializer))
+                {
+                    serializer = new XmlSerializer(type, knownTypes);
+                    serializerCache[type] = serializer;
+                }
+            }
             return serializer.Deserialize(xElement.CreateReader());
         }
 
