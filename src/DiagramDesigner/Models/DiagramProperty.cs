@@ -247,9 +247,21 @@ namespace DiagramDesigner.Models
 
         public DiagramProperty Copy()
         {
-            // A shallow copy: the clone shares its validation rules and backup reference with the
-            // original.
-            return MemberwiseClone() as DiagramProperty;
+            // A field-by-field copy: the clone registers its own validation rules and shares the
+            // backup reference with the original.
+            return new DiagramProperty
+            {
+                _backupCopy = _backupCopy,
+                _inEdit = _inEdit,
+                _prefix = _prefix,
+                IsDescription = IsDescription,
+                _name = _name,
+                _type = _type,
+                _defaultValue = _defaultValue,
+                _value = _value,
+                _description = _description,
+                _isglobal = _isglobal
+            };
         }
 
         public void BeginEdit()
@@ -258,6 +270,7 @@ namespace DiagramDesigner.Models
                 return;
 
             _backupCopy = MemberwiseClone() as DiagramProperty;
+            _inEdit = true;
         }
 
         public void CancelEdit()
