@@ -187,6 +187,12 @@ namespace DiagramDesigner
             // 0.5 and offset (40,0), a click at (140,100) maps to (200,200).
             double x = xx != 0 ? tx / xx : tx;
             double y = xx != 0 ? ty / xx : ty;
+            if (!IsFitWindow && OutImage != null && this.ActualWidth > 0 && this.ActualHeight > 0)
+            {
+                // Without fit the image is stretched per axis over the whole control.
+                x = position.X * OutImage.Width / this.ActualWidth;
+                y = position.Y * OutImage.Height / this.ActualHeight;
+            }
 
             System.Drawing.Point point = new System.Drawing.Point((int)x, (int)y);
             // Every mapped point is also raised to listeners, including points from clicks.
@@ -256,8 +262,8 @@ namespace DiagramDesigner
                 }
                 else
                 {
-                    // Without fit, the full image is stretched to the control size, and the scale
-                    // and offset used by GetPoint keep their last values.
+                    // Without fit, the full image is stretched to the control size, and GetPoint
+                    // maps by the per-axis control-to-image ratio.
                     bitmap = (Bitmap)OutImage.Clone();
                 }
                 drawingContext.DrawImage(bitmap.ToImageSource(), new Rect(new Point(0, 0), new System.Windows.Size(this.ActualWidth, this.ActualHeight)));
