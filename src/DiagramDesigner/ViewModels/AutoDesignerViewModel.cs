@@ -315,6 +315,8 @@ namespace DiagramDesigner.ViewModels
 			Log = Logger.InitializeDates(MainHelpers.Paths.PathAutoDesignerLog, "", 20000000L, 7);
 			}
 
+		private bool historyLoadFailed = false;
+
 		private void UploadFiles_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 			{
 			IsShowUploadFiles = UploadFiles.Count > 0;
@@ -328,6 +330,7 @@ namespace DiagramDesigner.ViewModels
 			{
 			try
 				{
+				historyLoadFailed = false;
 				Chats.Clear();
 				string jsons = File.ReadAllText(MainHelpers.Paths.FileScriptGeneratorHistoryChats, Encoding.UTF8);
 				jsons = ClassSystem.Decrypt(jsons);
@@ -342,13 +345,14 @@ namespace DiagramDesigner.ViewModels
 					Chats.Add(chat);
 					}
 				}
-			catch { }
+			catch { historyLoadFailed = File.Exists(MainHelpers.Paths.FileScriptGeneratorHistoryChats); }
 			NewChat();
 			}
 		internal void SaveHistory()
 			{
 			try
 				{
+				if (historyLoadFailed) return;
 				// Empty chats are filtered from a copy, so the visible list is not changed during
 				// a save.
 				var chats = Chats.ToList();
@@ -653,12 +657,12 @@ namespace DiagramDesigner.ViewModels
 			{
 			try
 				{
-				AutoDesignerToolBase tool;
+				AutoDesignerToolBase finalTool;
 				while (true)
 					{
 
 					MessageSessionData data = (MessageSessionData)obj;
-					tool = AutoDesignerToolBase.Create(data);
+					AutoDesignerToolBase tool = AutoDesignerToolBase.Create(data);
 					if (tool == null)
 						{
 						Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -891,14 +895,15 @@ namespace DiagramDesigner.ViewModels
 								}
 							}
 						}
+					finalTool = tool;
 					break;
 					}
 
-				LastTool = tool;
+				LastTool = finalTool;
 
 				// Queued after the result update above, so Continue sends only once the result is
 				// stored in the chat.
-				if (tool.AfterExecuteSendMessage)
+				if (finalTool.AfterExecuteSendMessage)
 					{
 					Application.Current.Dispatcher.BeginInvoke(new Action(() =>
 					{
