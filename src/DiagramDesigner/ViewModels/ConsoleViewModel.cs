@@ -259,10 +259,12 @@ namespace DiagramDesigner.ViewModels
                 {
                     isPublic = true;
                     textCommand = textCommand.Trim(new char[] { '.' }).Trim();
-                    if (CheckIsClass(textCommand) >= 0)
+                    int classIndex = CheckIsClass(textCommand);
+                    if (classIndex >= 0)
                     {
                         isPublic = false;
                         isClass = true;
+                        textCommand = textCommand.Substring(classIndex);
                     }
                 }
                 // A trailing ':' asks for static members. This is checked after the '.' trim, so
@@ -383,7 +385,8 @@ namespace DiagramDesigner.ViewModels
         }
         /// <summary>
         /// Walking back, an unmatched '{' or '(' returns what follows it. A balanced pair that is
-        /// closed returns the text from the opener on, for example "a (b)" gives "(b)".
+        /// closed returns the text from the opener on, for example "a (b)" gives "(b)", unless
+        /// the opener follows a name, as in the method call "$a.f(b)".
         /// </summary>
         private string CheckBrackets(string command)
         {
@@ -406,7 +409,7 @@ namespace DiagramDesigner.ViewModels
                         {
                             return command.Substring(i + 1);
                         }
-                        if (brackets == 0)
+                        if (brackets == 0 && (i == 0 || !char.IsLetterOrDigit(command[i - 1])))
                         {
                             return command.Substring(i);
                         }
