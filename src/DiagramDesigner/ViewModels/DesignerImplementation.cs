@@ -806,7 +806,7 @@ namespace DiagramDesigner.ViewModels
 
                 // The old selector is stored before asking, so the block counts as seen even when
                 // no new selector is returned.
-                if (currentSelector.IsNotEmpty()) ErrorSelector[Models.Globals.Variables.__NextBlockID] = currentSelector;
+                ErrorSelector[Models.Globals.Variables.__NextBlockID] = currentSelector ?? "";
 
                 string systemMessage = @"We are debugging PowerShell-based RPA automation script which uses selectors. One of selectors just failed and you need to provide the correct one instead. User gives you current automation task, current RPA automation code, the line the selector failed and error message it failed with, current browser or desktop DOM tree and a screenshot of the problem.
 
