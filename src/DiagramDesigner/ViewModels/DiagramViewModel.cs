@@ -1524,7 +1524,7 @@ namespace DiagramDesigner.ViewModels
                     }
                 }
             }
-            catch { }
+            catch { throw; }
         }
 
         public void ExportToFileAs()
@@ -2091,8 +2091,8 @@ namespace DiagramDesigner.ViewModels
 
                 DesignerCanvas.UpdateLayout();
                 List <DesignerItem> list= DesignerCanvas.PasteTemplate(template.Diagram, point);
-                // A null paste returns early with undo pushes still disabled.
-                if (list == null) return;
+                // A null paste re-enables undo pushes and returns early.
+                if (list == null) { UndoList.EnablePush(); return; }
 
                 foreach (DiagramProperty property in template.Properties)
                 {
@@ -2116,7 +2116,7 @@ namespace DiagramDesigner.ViewModels
                 PushToUndoList();
                 SelectionService.ClearSelection();
             }
-            catch { }
+            catch { UndoList.EnablePush(); }
         }
 
         public void UpdateSelectedDesignerItem()
@@ -2370,9 +2370,10 @@ namespace DiagramDesigner.ViewModels
                 try
                 {
                     FileInfo fileInfo = new FileInfo(fileName);
+                    if (fileInfo.Exists) fileInfo.Attributes = FileAttributes.Normal;
                     SaveToFile(fileInfo.FullName);
-                    // The file is hidden after writing. On later writes WriteAllText still works,
-                    // since only read-only attributes block it.
+                    // The file is hidden after writing. Before later writes the attribute is
+                    // cleared, since WriteAllText cannot overwrite a hidden file.
                     fileInfo.Attributes = FileAttributes.Hidden;
                 }
                 catch { }
