@@ -166,6 +166,8 @@ namespace DiagramDesigner.ViewModels
                     return;
 
                 string jsonvalues = ToJson();
+                if (jsonvalues == null)
+                    return;
                 System.IO.File.WriteAllText(saveFileDialog.FileName, jsonvalues, System.Text.Encoding.UTF8);
             }
             catch
@@ -187,7 +189,7 @@ namespace DiagramDesigner.ViewModels
 
         /// <summary>
         /// This mirrors TrySerialize: null keys are skipped and any failure, such as a duplicate
-        /// key, yields an empty string, which then gets written to the file.
+        /// key, shows the message and yields null, so nothing gets written to the file.
         /// </summary>
         private string ToJson()
         {
@@ -200,9 +202,10 @@ namespace DiagramDesigner.ViewModels
                 }
                 return Newtonsoft.Json.JsonConvert.SerializeObject(dictionary);
             }
-            catch
+            catch (Exception e)
             {
-                return "";
+                System.Windows.Forms.MessageBox.Show(e.Message, "", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return null;
             }
         }
     }
