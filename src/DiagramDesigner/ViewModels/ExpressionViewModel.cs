@@ -757,7 +757,7 @@ namespace DiagramDesigner.ViewModels
         /// <summary>
         /// Scans backward to the start of the last top-level token. The token starts after a space
         /// or comma that is outside quotes and outside brackets, or at a '[' that brings the
-        /// bracket level back to 0.
+        /// bracket level back to 0 or leaves it open.
         /// </summary>
         private string CheckFullExpression(string command)
         {
@@ -785,7 +785,7 @@ namespace DiagramDesigner.ViewModels
                     else if (ch == '[')
                     {
                         level++;
-                        if (level == 0)
+                        if (level >= 0)
                         {
                             return command.Substring(i);
                         }
@@ -805,7 +805,8 @@ namespace DiagramDesigner.ViewModels
 
         /// <summary>
         /// Scans backward. An unmatched '(' or '{' returns the text after it. A balanced open brace
-        /// returns from that brace onward. Example: "f(a.b" gives "a.b".
+        /// returns from that brace onward, unless it follows a name, as in a method call. Example:
+        /// "f(a.b" gives "a.b".
         /// </summary>
         private string CheckBrackets(string command)
         {
@@ -826,7 +827,7 @@ namespace DiagramDesigner.ViewModels
                         {
                             return command.Substring(i + 1);
                         }
-                        else if (level == 0)
+                        else if (level == 0 && (i == 0 || !char.IsLetterOrDigit(command[i - 1])))
                         {
                             return command.Substring(i);
                         }
