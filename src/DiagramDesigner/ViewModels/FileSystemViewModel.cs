@@ -140,7 +140,7 @@ namespace DiagramDesigner.ViewModels
             {
                 int ind = -1;
                 FileSystemInfo newItem = null;
-                var dirs = Folder.GetDirectories();
+                var dirs = Folder.GetDirectories().Where(d => !d.Attributes.HasFlag(FileAttributes.Hidden));
                 foreach (var dir in dirs)
                 {
                     ind++;
