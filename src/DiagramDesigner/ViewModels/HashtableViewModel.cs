@@ -167,6 +167,7 @@ namespace DiagramDesigner.ViewModels
                 dlg.DefaultExt = "json";
                 if (dlg.ShowDialog() != DialogResult.OK) return;
                 string sValue = ToJson();
+                if (string.IsNullOrEmpty(sValue)) return;
                 File.WriteAllText(dlg.FileName, sValue, Encoding.UTF8);
             }
             catch
@@ -198,8 +199,9 @@ namespace DiagramDesigner.ViewModels
                 }
                 return JsonConvert.SerializeObject(ht);
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message,"",MessageBoxButtons.OK,MessageBoxIcon.Warning);
                 return "";
             }
         }
