@@ -72,10 +72,10 @@ namespace DiagramDesigner.ViewModels
                         {
                             AddLogMessageInfo(string.Format(Languages.Properties.Resources.PddGeneratorEnd, saveFile.FileName), true, "", "");
                         }
-                        // Opens the result even after an error message, so a missing or stale
-                        // document can be launched; the delete above keeps an older file from
-                        // being shown as the new one.
-                        Process.Start(saveFile.FileName);
+                        // Opens the result, if it exists, even after an error message; the delete
+                        // above keeps an older file from being shown as the new one.
+                        if (File.Exists(saveFile.FileName))
+                            Process.Start(saveFile.FileName);
                     }), DispatcherPriority.Background);
                     //---
                 }
@@ -126,12 +126,12 @@ namespace DiagramDesigner.ViewModels
                         // Waits at most 10 seconds; after that both pipes are read to the end
                         // anyway, so a tool that is still running keeps this call, and the UI
                         // thread it runs on, blocked until it closes its output streams.
+                        // Standard output is read on a worker thread while standard error is
+                        // drained here, so neither pipe can fill and stall the child.
+                        Task<string> stdOutTask = Task.Run(() => sr.ReadToEnd());
                         executingProcess.WaitForExit(10000);
-                        // Standard error is drained fully before standard output is read, so a
-                        // child that fills the standard output pipe while still writing errors can
-                        // stall both sides until it exits.
                         string errOut = err.ReadToEnd();
-                        string stdOut = sr.ReadToEnd();
+                        string stdOut = stdOutTask.Result;
                         //---
                         resultOutput = errOut + stdOut;
                     }
