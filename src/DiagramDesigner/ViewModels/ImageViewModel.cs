@@ -95,6 +95,15 @@ namespace DiagramDesigner.ViewModels
         {
             try
             {
+                // The stored image is deleted only here, once it has been cleared or replaced, so
+                // Cancel keeps it.
+                if (ImageType.Id != Guid.Empty && _imageDirectory.Exists && ImageFile?.DirectoryName != _imageDirectory.FullName)
+                {
+                    var name = ImageType.Id.ToString();
+                    foreach (var f in _imageDirectory.EnumerateFiles().Where(f => Path.GetFileNameWithoutExtension(f.Name).Equals(name)).ToList())
+                        f.Delete();
+                }
+
                 // A file already in the images folder is already stored, so only outside files get
                 // copied.
                 if (ImageFile != null && ImageFile.DirectoryName != _imageDirectory.FullName)
@@ -149,23 +158,9 @@ namespace DiagramDesigner.ViewModels
         {
             try
             {
-                // A file inside the images folder is owned by the block and gets deleted; an
-                // outside file is only deselected.
-                if (ImageFile != null)
-                    if (_imageDirectory.FullName.Equals(ImageFile.DirectoryName))
-                    {
-                        var file = ImageFile.FullName;
-
-                        // Cleared before deleting so the view lets go of the file first.
-                        ImageFile = null;
-
-                        File.Delete(file);
-                        ImageType.Id = Guid.Empty;
-                    }
-                    else
-                    {
-                        ImageFile = null;
-                    }
+                // A file inside the images folder is owned by the block and gets deleted in OnOk,
+                // so Cancel keeps it; an outside file is only deselected.
+                ImageFile = null;
             }
             catch
             {
