@@ -194,6 +194,7 @@ namespace DiagramDesigner.ViewModels
 	                // first on-disk folder not yet shown.
 	                foreach (var dir in libraryDirectory.GetDirectories())
 	                {
+		                if (dir.Attributes.HasFlag(FileAttributes.Hidden)) continue;
 		                if (!FileSystem.OfType<FileSystemViewModel>().Any(f => f.Folder.FullName == dir.FullName))
 		                {
 			                FileSystem.Insert(directorisCount,new FileSystemViewModel(dir));
