@@ -207,14 +207,15 @@ namespace DiagramDesigner.ViewModels
 				string pathNew = Path.Combine(ThisPath.Directory.FullName, newName);
 				if (pathOld == pathNew) return newName;
 
-				// A rename that only changes letter case skips the move, and an existing target
-				// file is not overwritten; in both cases the item still takes the new path.
+				// A rename that only changes letter case skips the move and the item takes the new
+				// path; an existing target file is not overwritten and the old name is kept.
 				if (pathOld.ToLower() != pathNew.ToLower())
 				{
 					if (!File.Exists(pathNew))
 					{
 						File.Move(pathOld, pathNew);
 					}
+					else return lastName;
 				}
 
 				SetData(Folder, pathNew);
