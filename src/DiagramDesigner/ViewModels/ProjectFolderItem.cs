@@ -275,6 +275,7 @@ namespace DiagramDesigner.ViewModels
         {
             Folders.Clear();
             Files.Clear();
+            Links.Clear();
             if (fullName.IsNotEmpty()) { _thisPath = new DirectoryInfo(fullName); }
         }
 
@@ -508,7 +509,7 @@ namespace DiagramDesigner.ViewModels
                 var parentFolder = this;
                 for (int t = 0; t < relativeArray.Length - 1; t++)
                 {
-                    parentFolder = GetOrCreateFolder(Path.Combine(parentFolder.ThisPath.FullName, relativeArray[t]));
+                    parentFolder = parentFolder.GetOrCreateFolder(Path.Combine(parentFolder.ThisPath.FullName, relativeArray[t]));
                 }
                 return parentFolder;
             }
@@ -787,6 +788,10 @@ namespace DiagramDesigner.ViewModels
                 var newFullName = Path.Combine(toFolder.ThisPath.FullName, thisItem.ThisPath.Name);
                 if (lastFullName.ToLower() != newFullName.ToLower())
                 {
+                    if (File.Exists(newFullName) && File.Exists(lastFullName))
+                    {
+                        return;
+                    }
                     if (!File.Exists(newFullName) && File.Exists(lastFullName))
                     {
                         if (thisItem.IsNotInProject)
