@@ -1766,6 +1766,7 @@ namespace DiagramDesigner.ViewModels
             catch (Exception ex)
             {
                 App.cLog.Error(ex);
+                throw;
             }
         }
         /// <summary>
