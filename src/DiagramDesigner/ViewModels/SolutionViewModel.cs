@@ -1586,7 +1586,7 @@ namespace DiagramDesigner.ViewModels
 
             parameter = ResolveDeleteFallbackParameter(parameter);
             object target = ResolveTarget(parameter);
-            if (target is ProjectFolderItem || target is ProjectLinkItem || target is ReferencesItem)
+            if ((target is ProjectFolderItem folderTarget && folderTarget.Folder != null) || target is ProjectLinkItem || target is ReferencesItem)
             {
                 return true;
             }
