@@ -125,7 +125,7 @@ namespace DiagramDesigner.ViewModels
                 if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
                 System.IO.File.WriteAllText(dialog.FileName, Text, Encoding.UTF8);
             }
-            catch (Exception) { }
+            catch (Exception ex) { System.Windows.Forms.MessageBox.Show(ex.Message); }
         }
     }
 }
