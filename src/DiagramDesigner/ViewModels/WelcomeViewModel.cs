@@ -24,9 +24,11 @@ namespace DiagramDesigner.ViewModels
         {
             string languageCode = CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
 
-            // The template folder is chosen by the two-letter culture code, such as "en"; copying
-            // fails if no folder exists for it.
+            // The template folder is chosen by the two-letter culture code, such as "en"; the "en"
+            // folder is used if no folder exists for it.
             string pageStart = Path.Combine(MainHelpers.Paths.PathDesigner, @"WelcomePage", languageCode);
+            if (!Directory.Exists(pageStart))
+                pageStart = Path.Combine(MainHelpers.Paths.PathDesigner, @"WelcomePage", "en");
 
             string pageFolder = Path.Combine(MainHelpers.Paths.PathWelcomePage, "temp");
 
