@@ -130,7 +130,14 @@ namespace DiagramDesigner.Views
                 {
                     var fileName = odlg.FileName;
                     // Overwrites the chosen target file if it exists.
-                    System.IO.File.Copy(message.Files[0].FullName, fileName, true);
+                    try
+                    {
+                        System.IO.File.Copy(message.Files[0].FullName, fileName, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Windows.MessageBox.Show(App.ThisMainWindow, ex.Message);
+                    }
                 }
             }
             catch
