@@ -74,13 +74,14 @@ namespace DiagramDesigner.Views
             listLog.ReCalculateWidth = true;
             listLog.EmptyStatus = Languages.Properties.Resources.LogEmptyStatus;
             // Restores rows kept in StaticData.LogRows, from a previous instance of this view,
-            // then empties that store.
+            // then refills that store from the grid so later instances can restore them too.
             try {
                 if (StaticData.LogRows.Count > 0)
                 {
                     listLog.Rows.Clear();
                     listLog.Rows.AddRange(StaticData.LogRows);
                     StaticData.LogRows.Clear();
+                    for (var k = 0; k < listLog.Rows.Count; k++) StaticData.LogRows.Add(listLog.Rows[k]);
                  }
             } catch { }
             listLog.UpdateData();
@@ -183,6 +184,7 @@ namespace DiagramDesigner.Views
                 try
                 {
                     if (listLog.Rows.Count > 30000) listLog.Rows.RemoveRange(0, 1000);
+                    if (StaticData.LogRows.Count > 30000) StaticData.LogRows.RemoveRange(0, 1000);
                     // Repeated pause messages overwrite the last row when it has the same text,
                     // instead of piling up.
                     if ((item.MessageText == "Paused on Step Into") || (item.MessageText == "Paused on Step Over") || (item.MessageText == "Paused on breakpoint expression") || (item.MessageText == "Paused on breakpoint"))
@@ -257,6 +259,7 @@ namespace DiagramDesigner.Views
             try
             {
                 listLog.Rows.Clear();
+                StaticData.LogRows.Clear();
                 listLog.UpdateData();
             }
             catch { }
@@ -316,7 +319,11 @@ namespace DiagramDesigner.Views
                     previousLogDirectory = Path.GetDirectoryName(sf.FileName);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                App.cLog.Error(ex);
+                MessageBox.Show(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
         public LogItem GetSelectedItem()
         {
