@@ -132,7 +132,7 @@ namespace DiagramDesigner.Views
                     }
                     else
                     {
-                        ClearMultiSelection();
+                        SelectSingleItem(selectedItem);
                     }
 
                     // Runs for every branch so the clicked item also becomes the tree's single
