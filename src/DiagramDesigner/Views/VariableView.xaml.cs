@@ -62,6 +62,7 @@ namespace DiagramDesigner.Views
                     this.listVariable.RowsOriginal.Clear();
                     this.listVariable.RowsOriginal.AddRange(ControlDataGrid.StaticData.VariableRows);
                     ControlDataGrid.StaticData.VariableRows.Clear();
+                    for (var k = 0; k < this.listVariable.RowsOriginal.Count; k++) ControlDataGrid.StaticData.VariableRows.Add(this.listVariable.RowsOriginal[k]);
                 }               
             }
             catch
@@ -132,7 +133,8 @@ namespace DiagramDesigner.Views
                     this.listVariable.RowsOriginal[newIndex].ForeColor = App.cThemeManager.Apply(ClassSystem.ToColor(item.ForegroundColor));
                     try
                     {
-                        //Add the last one to Static.
+                        //Add the last one to Static, capped like the grid.
+                        if (ControlDataGrid.StaticData.VariableRows.Count > 30000) ControlDataGrid.StaticData.VariableRows.RemoveRange(0, 1000);
                         ControlDataGrid.StaticData.VariableRows.Add(this.listVariable.RowsOriginal[newIndex]);
                     }
                     catch
@@ -173,6 +175,7 @@ namespace DiagramDesigner.Views
             {
                 this.listVariable.RowsOriginal.Clear();
                 this.listVariable.Rows.Clear();
+                ControlDataGrid.StaticData.VariableRows.Clear();
                 this.listVariable.UpdateData();
             }
             catch
