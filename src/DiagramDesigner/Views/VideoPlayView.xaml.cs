@@ -17,6 +17,15 @@ namespace DiagramDesigner.Views
         public VideoPlayView()
         {
             InitializeComponent();
+            Unloaded += VideoPlayView_Unloaded;
+        }
+
+        private void VideoPlayView_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (timerVideoTime != null)
+            {
+                timerVideoTime.Stop();
+            }
         }
 
         //###################################################################
@@ -88,6 +97,8 @@ namespace DiagramDesigner.Views
             {
                 //Stop the media.
                 myMediaElement.Stop();
+                EnableButtons(false);
+                ShowPosition();
             }
             catch
             {
@@ -174,6 +185,10 @@ namespace DiagramDesigner.Views
                     myMediaElement.Source = model.VideoUrl;
                 }
 
+                if (timerVideoTime != null)
+                {
+                    timerVideoTime.Stop();
+                }
                 timerVideoTime = new System.Windows.Threading.DispatcherTimer();
                 timerVideoTime.Interval = TimeSpan.FromSeconds(0.1);
                 timerVideoTime.Tick += new EventHandler(timer_Tick);
