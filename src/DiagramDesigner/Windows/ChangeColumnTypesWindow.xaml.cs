@@ -90,9 +90,11 @@ namespace DiagramDesigner.Windows
 
         private void but_ok_Click(object sender, RoutedEventArgs e)
         {
+            string[] originalNames = null;
             try
             {
                 bool hasDifference = false;
+                originalNames = new string[Items.Count];
 
 
                 // Clone copies the schema only; rows are imported after the column types are
@@ -111,7 +113,8 @@ namespace DiagramDesigner.Windows
                         hasDifference = true;
                         // Renaming ThisDT too keeps both tables' column names aligned for
                         // ImportRow; a name already used by another column throws, and the catch
-                        // closes the window unchanged.
+                        // restores the original names and keeps the window open.
+                        originalNames[c] = oldName;
                         ThisDT.Columns[c].ColumnName = newName;
                         dtNew.Columns[c].ColumnName = newName;
                     }
@@ -153,11 +156,21 @@ namespace DiagramDesigner.Windows
                     WindowClosed?.Invoke(this, true);
                 }
             }
-            catch
-            { 
+            catch (Exception ex)
+            {
+                if (originalNames != null)
+                {
+                    for (int c = originalNames.Length - 1; c >= 0; c--)
+                    {
+                        if (originalNames[c] != null)
+                            ThisDT.Columns[c].ColumnName = originalNames[c];
+                    }
+                }
+                MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
 
-            // The window closes whether the change succeeded, failed or had nothing to do.
+            // The window closes when the change succeeded or had nothing to do.
             Close();
         }
 
