@@ -137,8 +137,16 @@ namespace DiagramDesigner.Windows
                         App.MainModel?.Solution?.SelectedTreeItems.Contains(rightClickedItem) == true)
                     {
                         // Preserve multi-select for right click.
-                        item.Focus();
-                        item.IsSelected = true;
+                        _isApplyingSelectionGesture = true;
+                        try
+                        {
+                            item.Focus();
+                            item.IsSelected = true;
+                        }
+                        finally
+                        {
+                            _isApplyingSelectionGesture = false;
+                        }
                         App.MainModel?.Solution?.UpdateSelection(rightClickedItem);
                         if (App.MainModel?.Solution != null)
                             App.MainModel.Solution.ContextMenuTarget = rightClickedItem;
