@@ -1248,14 +1248,14 @@ namespace DiagramDesigner.Windows
                 if (package.CurrentVersion == null)
                     return;
 
-                var version = package.CurrentVersion;
+                // The installed version is removed, which may be older than the current one.
+                var version = package.LocalVersion ?? package.CurrentVersion;
 
                 string fileName = Path.Combine(MainHelpers.Paths.PathPackages, version.GetNameForFile());
                 
                 string jsonFile = Path.ChangeExtension(fileName, ".json");
 
-                // The .json sidecar is removed together with the package file. Both are named
-                // after the current version, so files of another installed version are left alone.
+                // The .json sidecar is removed together with the package file.
                 File.Delete(jsonFile);
                 File.Delete(fileName);
 
