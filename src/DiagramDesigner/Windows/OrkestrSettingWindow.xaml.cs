@@ -46,7 +46,15 @@ namespace DiagramDesigner.Windows
 
         private void but_ok_Click(object sender, RoutedEventArgs e)
         {
-            SaveSetting();
+            try
+            {
+                SaveSetting();
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(this, ex.Message);
+                return;
+            }
             DialogResult = true;
         }
 
@@ -71,13 +79,13 @@ namespace DiagramDesigner.Windows
             
 
                 
-                // A failure while saving is swallowed, so OK still closes the dialog with a true
-                // result.
+                // A failure while saving is passed on to the caller, so OK does not close the
+                // dialog.
                 Variables.SaveOrkestrSetting();
             }
             catch
             {
-
+                throw;
             }
         }
     }
