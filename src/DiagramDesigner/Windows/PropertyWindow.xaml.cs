@@ -140,7 +140,7 @@ namespace DiagramDesigner.Windows
             catch { }
         }
         /// <summary>
-        /// Same type order as Load; any failure during saving is swallowed.
+        /// Same type order as Load; any failure during saving is shown to the user.
         /// </summary>
         private void butSave_Click(object sender, RoutedEventArgs e)
         {
@@ -184,7 +184,10 @@ namespace DiagramDesigner.Windows
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Saving failed: " + ex.Message, this.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
 
