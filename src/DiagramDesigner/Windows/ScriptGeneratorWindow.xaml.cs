@@ -291,6 +291,7 @@ namespace DiagramDesigner.Windows
 
         public bool IsClosed { get; set; } = false;
         bool IsLoadedWnd = false;
+        bool _historyLoadFailed = false;
 
         public ScriptGeneratorWindow()
         {
@@ -325,9 +326,9 @@ namespace DiagramDesigner.Windows
             {
                 SaveHistory();
                 RemoveEmptyChats();
-                // The id comes from the count, so after deletions it can match an existing chat's
-                // id; GetChat then returns the first chat in the list that has that id.
-                Chats.Insert(0, new ChatItem() { Id = Chats.Count + 1 });
+                // The id is one above the highest id in the list, so it does not match an existing
+                // chat's id after deletions.
+                Chats.Insert(0, new ChatItem() { Id = Chats.Count == 0 ? 1 : Chats.Max(c => c.Id) + 1 });
                 SelectedChat = Chats[0];
                 AddAssistantMessage(SelectedChat.Id, Languages.Properties.Resources.ScriptGeneratorStart);
                 AddAssistantMessage(SelectedChat.Id, Languages.Properties.Resources.ScriptGeneratorHelp1);
@@ -359,8 +360,9 @@ namespace DiagramDesigner.Windows
         }
 
         /// <summary>
-        /// Any read or parse failure, such as a missing file, is swallowed and leaves the list
-        /// empty, which then brings in the example chats.
+        /// A missing file leaves the list empty, which then brings in the example chats. If the
+        /// file exists but cannot be read or parsed, no examples are added and saving stays off so
+        /// the file is kept.
         /// </summary>
         private void LoadHistory()
         {
@@ -379,8 +381,12 @@ namespace DiagramDesigner.Windows
                     chat.ClearButton();
                 }
             }
-            catch { }
-            if (Chats.Count == 0)
+            catch
+            {
+                if (File.Exists(Paths.FileScriptGeneratorHistoryChats))
+                    _historyLoadFailed = true;
+            }
+            if (Chats.Count == 0 && !_historyLoadFailed)
                 AddExampleChats();
             // Chats saved without an id get 1, 2, 3 in list order. Chats that already have ids are
             // not checked against these numbers.
@@ -429,6 +435,7 @@ namespace DiagramDesigner.Windows
         {
             try
             {
+                if (_historyLoadFailed) return;
                 List<ChatItem> mychats = Chats.ToList();
                 RemoveEmptyChats(ref mychats);
                 string json = JsonConvert.SerializeObject(mychats);
