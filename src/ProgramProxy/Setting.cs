@@ -180,8 +180,8 @@ namespace ProgramProxy
 
         /// <summary>
         /// Returns null when no proxy applies, when the manual Type is not 0, or when building the
-        /// proxy fails; callers should treat null as a direct connection. NoProxy is not checked
-        /// here: with SystemProxy false a manual proxy is still returned for Type 0.
+        /// proxy fails; callers should treat null as a direct connection. With SystemProxy false
+        /// a manual proxy is returned for Type 0 unless NoProxy is set.
         /// </summary>
         public static IWebProxy GetWebProxy(Uri address)
         {
@@ -210,7 +210,7 @@ namespace ProgramProxy
                         proxy = proxy2;
                     }
                 }
-                else
+                else if (!NoProxy)
                 {
                     // Manual proxy settings
                     if (Type == 0)
