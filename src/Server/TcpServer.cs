@@ -343,6 +343,8 @@ namespace Server
 
                 string xmlText = null;
                 byte[] bytes = new byte[96000];
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytes.Length)];
                 StringBuilder sb = new StringBuilder();
                 NetworkStream stream = tcpClient.GetStream();
                 try
@@ -350,9 +352,10 @@ namespace Server
                     int i;
                     while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
                     {
-                        // A UTF-8 character split across two reads decodes wrongly here, because
-                        // each chunk is decoded on its own.
-                        xmlText = Encoding.UTF8.GetString(bytes, 0, i);
+                        // The decoder keeps the trailing bytes of a UTF-8 character split across
+                        // two reads until the rest of it arrives.
+                        int charCount = decoder.GetChars(bytes, 0, i, chars, 0);
+                        xmlText = new string(chars, 0, charCount);
                         sb.Append(xmlText);
                         // The buffer can hold several messages or a partial one; each pass takes
                         // one complete document from the front of sb, and any remainder waits for
