@@ -152,6 +152,8 @@ namespace Server
 
                 string data = null;
                 byte[] bytes = new Byte[96000];
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytes.Length)];
                 StringBuilder request = new StringBuilder();
 
                 var stream = tcpClient.GetStream();
@@ -161,7 +163,7 @@ namespace Server
                     int i;
                     while ((i = stream.Read(bytes, 0, bytes.Length)) != 0)
                     {
-                        data = Encoding.UTF8.GetString(bytes, 0, i);
+                        data = new string(chars, 0, decoder.GetChars(bytes, 0, i, chars, 0));
                         request.Append(data);
                         while (request.IsXML(out var xml))
                         {
@@ -177,7 +179,7 @@ namespace Server
                 catch (System.IO.IOException)
                 {
                     cancelTokenSource.Cancel();
-                    return;
+                    if (queue.IsAddingCompleted) return;
                 }
                 catch (Exception)
                 {
