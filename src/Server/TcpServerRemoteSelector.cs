@@ -202,6 +202,8 @@ namespace Server
 				worker = Task.Run((Func<Task>)(async () => await Consuming(token)));
 				string responder = null;
 				byte[] buffer = new byte[96000];
+				var decoder = Encoding.UTF8.GetDecoder();
+				var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 				var jsonStringBuilder = new StringBuilder();
 				var stream = tcpClient.GetStream();
 				try
@@ -209,7 +211,7 @@ namespace Server
 					int i;
 					while ((i = stream.Read(buffer, 0, buffer.Length)) != 0)
 					{
-						responder = Encoding.UTF8.GetString(buffer, 0, i);
+						responder = new string(chars, 0, decoder.GetChars(buffer, 0, i, chars, 0));
 						jsonStringBuilder.Append(responder);
 
 						while (jsonStringBuilder.IsXML(out var xml))
@@ -218,13 +220,15 @@ namespace Server
 				}
 				catch (ObjectDisposedException)
 				{
+					ActiveClient = false;
+					tcpClient.Close();
 					cancelTokenSource.Cancel();
 					return;
 				}
 				catch (System.IO.IOException)
 				{
 					cancelTokenSource.Cancel();
-					return;
+					if (queue.IsAddingCompleted) return;
 				}
 				catch (Exception)
 				{
@@ -285,7 +289,6 @@ namespace Server
 		{
 			try
 			{
-				Stop();
 				App.ToForeground();
 				var saxml = XElement.Parse(xml);
 				var processedObject = saxml.FromXElement();
