@@ -319,6 +319,8 @@ namespace Server
 				worker = Task.Run((Func<Task>)(async () => await Consuming(token)));
 				string responder = null;
 				byte[] buffer = new byte[96000];
+				var decoder = Encoding.UTF8.GetDecoder();
+				var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 				var jsonStringBuilder = new StringBuilder();
 				var stream = tcpClient.GetStream();
 				try
@@ -326,7 +328,8 @@ namespace Server
 					int i;
 					while ((i = stream.Read(buffer, 0, buffer.Length)) != 0)
 					{
-						responder = Encoding.UTF8.GetString(buffer, 0, i);
+						var charCount = decoder.GetChars(buffer, 0, i, chars, 0);
+						responder = new string(chars, 0, charCount);
 						jsonStringBuilder.Append(responder);
 
 						while (jsonStringBuilder.IsXML(out var xml))
