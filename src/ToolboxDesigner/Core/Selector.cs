@@ -85,7 +85,7 @@ namespace ToolboxDesigner.Core
 
             var colnames = Elements
                 .SelectMany(element => element.Attributes(), (element, attributes) => attributes.Name.LocalName)
-                .Distinct().ToList();
+                .Where(name => name != "Type").Distinct().ToList();
             var rows = new List<Dictionary<string, string>>();
             foreach (var xml in Elements)
             {
