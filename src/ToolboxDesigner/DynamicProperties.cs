@@ -60,7 +60,8 @@ namespace ToolboxDesigner
                                  IDictionary<TKey, PropertyAttributes> propertyAttributeDictionary = null)
         {
             this.propertyValueDictionary = propertyValueDictionary;
-            this.propertyAttributeDictionary = propertyAttributeDictionary;
+            this.propertyAttributeDictionary = propertyAttributeDictionary
+                                               ?? propertyValueDictionary?.Keys.ToDictionary(k => k, k => (PropertyAttributes)null);
         }
         //--------------------------------------------------------------------------------------        
         public DynamicProperties()
@@ -235,7 +236,12 @@ namespace ToolboxDesigner
         public TValue this[TKey key]
         {
             get { return this.propertyValueDictionary.ContainsKey(key) ? this.propertyValueDictionary[key] : default(TValue); }
-            set { this.propertyValueDictionary[key] = value; OnPropertyChanged(key as string); }
+            set
+            {
+                if (this.propertyAttributeDictionary?.ContainsKey(key) == false)
+                    this.propertyAttributeDictionary[key] = null;
+                this.propertyValueDictionary[key] = value; OnPropertyChanged(key as string);
+            }
         }
         //--------------------------------------------------------------------------------------        
     }
