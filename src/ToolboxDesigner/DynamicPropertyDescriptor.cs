@@ -58,10 +58,10 @@ namespace ToolboxDesigner
         public override bool IsReadOnly => attributeDictionary?[key]?.IsReadOnly ?? false;
                
         /// <summary>
-        /// This uses the runtime type of the current value, so a null value throws, and the editor
+        /// This uses the runtime type of the current value, or TValue when the value is null, and the editor
         /// type follows whatever value is currently stored.
         /// </summary>
-        public override Type PropertyType => this.valueDictionary[key].GetType();
+        public override Type PropertyType => ((object)this.valueDictionary[key])?.GetType() ?? typeof(TValue);
 
         //--------------------------------------------------------------------------------------
         public string ValueType => attributeDictionary?[key]?.ValueType ?? "";
