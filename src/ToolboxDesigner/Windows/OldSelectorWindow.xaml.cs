@@ -92,6 +92,12 @@ namespace ToolboxDesigner.Windows
         {
             Application.Current.MainWindow.Activate();
 
+            if (InstancePipeClient != null)
+            {
+                InstancePipeClient.ServerMessage -= InstancePipeClient_ServerMessage;
+                InstancePipeClient.Stop();
+            }
+
             base.OnClosed(e);
 
             IsClosed = true;
@@ -368,6 +374,9 @@ namespace ToolboxDesigner.Windows
 
                 if (Settings.Instance.ModeDebugRemote)
                 {
+                    Settings.Instance.LastCaptureMode = Languages.Properties.Resources.CaptureDefault;
+                    Settings.Instance.Save();
+                    CaptureLastName.Text = Settings.Instance.LastCaptureMode;
                     OnCaptureRemoteDebug(sender, e);
                     return;
                 }
@@ -790,7 +799,7 @@ namespace ToolboxDesigner.Windows
                     else
                         Table.Rows.Add(row);
                 }
-                else if (internalName.EndsWith("CV"))
+                else if (internalName != null && internalName.EndsWith("CV"))
                 {
                     AddDefaultRow();
                 }
