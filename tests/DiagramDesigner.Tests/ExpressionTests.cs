@@ -43,6 +43,12 @@ namespace DiagramDesigner.Tests
             var list = new List<string>();
             while (parser.Next(out string token)) list.Add(token);
             Assert.Equal(new[] { "Hello", "$name" }, list);
+
+            // a closing quote ends a token but not the string state, so the next string is found too
+            parser.Reset("\"$a\" + $b + \"$c\"");
+            list.Clear();
+            while (parser.Next(out string token)) list.Add(token);
+            Assert.Equal(new[] { "$a", "$c" }, list);
         }
 
         [Fact]
@@ -68,6 +74,9 @@ namespace DiagramDesigner.Tests
             var refactoring = new ClassRefactoringExpression100();
             Assert.Equal("$a  -ge  1  -and  \"x AND y\" -eq 'a OR b'  -or  [Math]::Max($c, 2)",
                 refactoring.Processed("$a >= 1 and \"x AND y\" -eq 'a OR b' OR Max($c, 2)"));
+            // a quote of the other kind inside a literal neither opens nor closes one
+            Assert.Equal("\"it's\"  -and  'say \"hi'  -or  $b  -gt  2",
+                refactoring.Processed("\"it's\" and 'say \"hi' or $b > 2"));
         }
 
         [Fact]
