@@ -1,317 +1,348 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
+using System.Windows;
 using System.Xml.Serialization;
 using DiagramDesigner;
-using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
+using DiagramDesigner.AutoDesigner;
+using DiagramDesigner.Infrastructure;
+using DiagramDesigner.Models;
+using MVVM_Framework;
+using Newtonsoft.Json;
+using Xceed.Wpf.Toolkit.PropertyGrid;
+using DiagramDesigner.Windows;
+using static DiagramDesigner.Models.Globals;
+using System.Globalization;
+using System.Windows.Media.Animation;
+using Languages.Properties;
+using ToolboxDesigner.Core;
+using DiagramDesigner.Services;
+using System.Windows.Controls;
 
 namespace ToolboxDesigner.Core
 {
     /// <summary>
-    /// SelectedValue also raises a change for propertyName, so a grid bound to the owning property
-    /// refreshes too.
-    /// </summary>
-    public class EnumMultiType : MVVM_Framework.BindableBase
-    {
-        private string _selectedValue;
-        public string propertyName;
-
-        public string SelectedValue
-        {
-            get => _selectedValue;
-            set
-            {
-                SetProperty(ref _selectedValue, value);
-                OnPropertyChanged(nameof(SelectedValue));
-                OnPropertyChanged(propertyName);
-            }
-        }
-
-        public System.Collections.ObjectModel.ObservableCollection<string> EnumList { get; } =
-            new System.Collections.ObjectModel.ObservableCollection<string>();
-
-        public EnumMultiType(IEnumerable<string> enums, string propertyName)
-        {
-            this.propertyName = propertyName;
-            EnumList = new System.Collections.ObjectModel.ObservableCollection<string>(enums);
-        }
-
-        /// <summary>
-        /// Splits on ';', so "A;B;" also yields an empty last entry.
-        /// </summary>
-        public EnumMultiType(string enums, string propertyName)
-            : this(enums.Split(';'), propertyName)
-        {
-        }
-
-        /// <summary>
-        /// Returns null until a value is selected.
-        /// </summary>
-        public override string ToString()
-        {
-            return SelectedValue;
-        }
-    }
-
-    public class EnumType : MVVM_Framework.BindableBase
-    {
-        private string _selectedValue;
-        public string propertyName;
-        public string SelectedValue
-        {
-            get => _selectedValue;
-            set
-            {
-                SetProperty(ref _selectedValue, value);
-                OnPropertyChanged(nameof(SelectedValue));
-                OnPropertyChanged(propertyName);
-            }
-        }
-
-        public System.Collections.ObjectModel.ObservableCollection<string> EnumList { get; } =
-            new System.Collections.ObjectModel.ObservableCollection<string>();
-
-        public EnumType(IEnumerable<string> enums, string propertyName)
-        {
-            this.propertyName = propertyName;
-            EnumList = new System.Collections.ObjectModel.ObservableCollection<string>(enums);
-        }
-
-        /// <summary>
-        /// Splits on ';', so "A;B;" also yields an empty last entry.
-        /// </summary>
-        public EnumType(string enums, string propertyName)
-            : this(enums.Split(';'), propertyName)
-        {
-        }
-
-        public override string ToString()
-        {
-            return SelectedValue;
-        }
-    }
-
-    [TypeConverter(typeof(DiagramDesigner.Infrastructure.ExpressionTypeConverter))]
-    public class Expression : MVVM_Framework.BindableBase
-    {
-        private string _value;
-
-        public Expression(string value)
-        {
-            Value = value;
-        }
-
-        public string Value
-        {
-            get => _value;
-            set => SetProperty(ref _value, value);
-        }
-
-        public override string ToString()
-        {
-            return Value;
-        }
-    }
-
-    [TypeConverter(typeof(DiagramDesigner.Infrastructure.ImageTypeConverter))]
-    public class ImageType : MVVM_Framework.BindableBase
-    {
-        private Guid _id;
-
-        public Guid Id
-        {
-            get => _id;
-            set
-            {
-                SetProperty(ref _id, value);
-            }
-        }
-
-        public ImageType()
-        {
-        }
-
-        /// <summary>
-        /// A null, empty or unparsable string leaves Id at Guid.Empty.
-        /// </summary>
-        public ImageType(string value)
-        {
-            try
-            {
-                if (!string.IsNullOrEmpty(value)) Id = Guid.Parse(value);
-            }
-            catch { }
-        }
-
-        public ImageType(Guid id)
-        {
-            try
-            {
-                Id = id;
-            }
-            catch { }
-        }
-
-        public override string ToString()
-        {
-            return Id.ToString();
-        }
-    }
-
-    /// <summary>
-    /// Under DataContract only members marked DataMember are serialized; Type, Value, ReadOnly and
-    /// the others below are not.
+    /// Block settings. Each Property is exposed as a typed entry in DynamicProperties, and that set
+    /// is rebuilt whenever a Properties change is raised.
     /// </summary>
     [DataContract]
-    public class Property
+    public class ToolboxItemSettings:BindableBase
     {
-        [DataMember(IsRequired = false)]
-        public string Name { get; set; }
+        private string _displayName;
+        private PropertiesCollection _properties = new PropertiesCollection();
+
+        /// <summary>
+        /// Keeps the selector text as it was before ConvertSelector changed it. It is written only
+        /// when a conversion actually happened.
+        /// </summary>
+        public string OldSelector =  "";
+        [DataMember]
+        [XmlAttribute("InternalName")]
+        public string InternalName { get; set; }
 
         [DataMember]
-        public string Caption { get; set; }
+        [XmlAttribute("DisplayName")]
+        public string DisplayName
+        {
+            get => _displayName;
+            set => SetProperty(ref _displayName, value);
+        }
 
-        public string Type { get; set; }
+        [DataMember]
+        [XmlAttribute("FriendlyName")]
+        public string FriendlyName { get; set; }
 
-        [DataMember(IsRequired = false)]
-        public string Tooltip { get; set; }
+        [DataMember]
+        public string UrlVideo { get; set; }
 
-        [DataMember(IsRequired = false)]
-        public string CatalogName { get; set; }
+        public Style PathStyle { get; set; }
+        public Style PathStyle_DragThumb { get; set; }
+        public bool NoDelete { get; set; }
+        public bool NoResize { get; set; }
+        public bool Invisible { get; set; }
+        public bool Proportional { get; set; }
+        public bool Container { get; set; }
+        public string Code { get; set; }
+        public int Version { get; set; }
 
-        public string Value { get; set; }
+        public string PathToToolboxImage { get; set; }
+        public string PathToImage { get; set; }
 
-        public bool ReadOnly { get; set; }
+        public ImageBlockType ImageType { get; set; }
 
-        public string EnumVariants { get; set; }
+        [DataMember]
+        public ConnectorsSettingsCollection ConnectorsSettings { get; set; }
+        [DataMember]
+        public PropertiesCollection Properties
+        {
+            get => _properties;
+            set => SetProperty(ref _properties, value);
+        }
 
-        public string DefaultValue { get; set; }
+        public string TextColor { get; set; } = "#FF000000";
 
-        public string ValueType { get; set; }
+        public int Height { get; set; } = 92;
+        public int Width { get; set; } = 92;
 
-        public bool Visible { get; set; } = true;
+        public string MouseOverColor { get; set; } = "Gray";
+        public string MouseOverFill { get; set; } = "Transparent";
 
-        public bool IsRequired { get; set; } = false;
+        public bool IsExpressionOnPause { get; set; } = false;
+        public string ExpressionOnPause { get; set; } = "";
 
-        public bool IsPSVerified { get; set; } = true;
+        public bool IsCollapsedBlock { get; set; } = false;
+
+        public bool Breakpoint { get; set; } = false;
+
+        public string DirivedFrom { get; set; } = "";
+
+        public string DerivedFrom { get; set; } = "";
 
         public string ProtoName { get; set; } = "";
+        public string Language { get; set; } = "";
+        public bool LinuxAvailable { get; set; } = true;
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public DynamicProperties<string, object> DynamicProperties { get; set; } = new DynamicProperties<string, object>();
 
         /// <summary>
-        /// Builds the property-grid metadata; an index below 0 adds no order attribute, so the grid
-        /// uses its default order.
+        /// Listens to its own PropertyChanged so that raising it for Properties rebuilds
+        /// DynamicProperties. The mouse-over colors from Settings replace the initializer defaults.
         /// </summary>
-        public PropertyAttributes ToPropertyAttributes(int index = -1)
+        public ToolboxItemSettings()
         {
-            string n = string.IsNullOrEmpty(Caption) ? Name : Caption;
-            string c = CatalogName;
+            PropertyChanged += OnPropertiesCollectionChanged;
+            DynamicProperties.PropertyChanged += OnDynamicPropertyChanged;
+            MouseOverColor = Settings.Instance.MouseOverColor;
+            MouseOverFill = Settings.Instance.MouseOverFill;
 
-            // The "Required" catalog sets IsRequired on this instance and moves the property into
-            // "Main properties" with a "*" added to its name, so "Timeout" shows as "Timeout*".
-            if (CatalogName == "Required")
+        }
+        /// <summary>
+        /// The Property is found case-insensitively, but DynamicProperties is looked up by the
+        /// exact event name. A case mismatch leaves the Property unchanged.
+        /// </summary>
+        private void OnDynamicPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            var property = Properties.FirstOrDefault(x => x.Name.ToLower().Equals(e.PropertyName.ToLower()));
+            if (property != null)
             {
-                IsRequired = true;
-                c = "Main properties";
-                n = n + "*";
+                if (DynamicProperties.ContainsKey(e.PropertyName))
+                {
+                    property.Value = DynamicProperties[e.PropertyName].ToString();
+                    OnPropertyChanged(e.PropertyName);
+                }
             }
-            
-            PropertyAttributes p = new PropertyAttributes
+        }
+        private void OnPropertiesCollectionChanged(object sender, PropertyChangedEventArgs e)
+        {
+            // Only a Properties change triggers the rebuild. DisplayName changes also raise
+            // PropertyChanged and are ignored here.
+            if (e.PropertyName == nameof(Properties))
             {
-                Category = c,
-                Description = Tooltip,
-                IsReadOnly = ReadOnly,
-                DisplayName = n,
-                ValueType = ValueType
-            };
-
-            // Runs after the Required remap, so required properties also get the translated main
-            // category name.
-            TranslateCategory(ref p);
-
-            if (!string.IsNullOrEmpty(DefaultValue))
-            {
-                p.Attributes.Add(new DiagramDesigner.Infrastructure.WatermarkAttribute(DefaultValue));
+                InitValues();
+                string dispName = DisplayName;
+                // The palette's display name takes priority over this instance's when a block with
+                // the same InternalName is found.
+                if (App.MainModel != null)
+                {
+                    var block = App.MainModel.Toolbox.paletteService.GetItemByInternalName(InternalName);
+                    if (block != null)
+                    {
+                        dispName = block.DisplayName;
+                    }
+                }
+                DynamicProperties.Caption = dispName;
+                // A fresh ID is issued on every rebuild.
+                DynamicProperties.ID = Guid.NewGuid().ToString();
+                DynamicProperties.Name = FriendlyName;
+                DynamicProperties.UrlVideo = UrlVideo;
             }
+        }
 
-            p.Attributes.Add(new RequiredAttribute(IsRequired));
-            p.Attributes.Add(new PSVerifiedAttribute(IsPSVerified));
-
-            if (index >= 0) p.Attributes.Add(new PropertyOrderAttribute(index, UsageContextEnum.Categorized));
-
-            // These properties stay in the attribute set but are hidden from the grid.
-            if (Name == "ThumbImage") p.Attributes.Add(new BrowsableAttribute(false));
-            if (Caption == "RobotBlockProcessArguments") p.Attributes.Add(new BrowsableAttribute(false));
-            if (Caption == "RobotBlockRobotData") p.Attributes.Add(new BrowsableAttribute(false));
-
-            // Matching ignores case, so "Int32" and "int32" pick the same editor; a type with no
-            // case gets no editor attribute.
-            switch (Type.ToLower())
+        /// <summary>
+        /// Properties with a null Value are skipped, and i counts only the added ones, so their
+        /// order numbers stay contiguous.
+        /// </summary>
+        public void InitValues()
+        {
+            int i = 0;
+            foreach (var propertyItem in Properties)
+            {
+                if (propertyItem.Value != null)
+                {
+                    dynamic val = SetPropertyValue(propertyItem, propertyItem.Value);
+                    DynamicProperties.AddProperty(propertyItem.Name, val, propertyItem.ToPropertyAttributes(i++));
+                }
+            }
+        }
+        /// <summary>
+        /// Forces a full rebuild of DynamicProperties through the Properties change handler.
+        /// </summary>
+        public void Update()
+        {
+            OnPropertyChanged(nameof(Properties));
+        }
+        /// <summary>
+        /// The type name is matched case-insensitively, and unknown types pass the raw string
+        /// through. Numbers, bools and dates that fail to parse become zero, false or the default
+        /// DateTime.
+        /// </summary>
+        public object SetPropertyValue(Property property, string value)
+        {
+            switch (property.Type.ToLower())
             {
                 case "string":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.StringEditor), typeof(DiagramDesigner.Editors.StringEditor)));
-                    break;
+                    return value;
+                case "variable":
+                    return value;
                 case "int32":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.IntegerEditor), typeof(DiagramDesigner.Editors.IntegerEditor)));
-                    break;
+                    return Convert(value, 0);
                 case "int64":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.LongEditor), typeof(DiagramDesigner.Editors.LongEditor)));
-                    break;
+                    return Convert(value, 0L);
+                case "bool":
+                    return Convert(value, false);
                 case "float":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.FloatEditor), typeof(DiagramDesigner.Editors.FloatEditor)));
-                    break;
+                    {
+                        float result;
+                        // A comma is treated as the decimal separator, so "1,5" and "1.5" both
+                        // give 1.5.
+                        return float.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : 0f;
+                    }
                 case "double":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.DoubleEditor), typeof(DiagramDesigner.Editors.DoubleEditor)));
-                    break;
+                    {
+                        double result;
+                        return double.TryParse(value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : 0d;
+                    }
                 case "date":
                 case "datetime":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.DateTimeEditor), typeof(DiagramDesigner.Editors.DateTimeEditor)));
-                    break;
+                    {
+                        DateTime result;
+                        // Dates are parsed with the ru-RU culture, where the day precedes the
+                        // month.
+                        return DateTime.TryParse(value, new CultureInfo("ru-RU"), DateTimeStyles.None, out result) ? result : default;
+                    }
+                case "enum":
+                    {
+                        // Edits to the enum are routed back through OnDynamicPropertyChanged, so
+                        // the Property keeps the selected value as a string.
+                        property.DefaultValue = "";
+                        var enumVal = new EnumType(property.EnumVariants, property.Name);
+                        enumVal.SelectedValue = value;
+                        enumVal.PropertyChanged += OnDynamicPropertyChanged;
+                        return enumVal;
+                    }
+                case "enummulti":
+                    {
+                        property.DefaultValue = "";
+                        var enumMultiVal = new EnumMultiType(property.EnumVariants, property.Name);
+                        enumMultiVal.SelectedValue = value;
+                        enumMultiVal.PropertyChanged += OnDynamicPropertyChanged;
+                        return enumMultiVal;
+                    }
                 case "expression":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.ExpressionEditor), typeof(DiagramDesigner.Editors.ExpressionEditor)));
-                    break;
-                // A settings flag decides whether variables use the expression editor or the
-                // variable editor.
-                case "variable":
-                    if (DiagramDesigner.Infrastructure.Settings.Instance.ForVariableEditUseExpression)
-                    {
-                        p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.ExpressionEditor), typeof(DiagramDesigner.Editors.ExpressionEditor)));
-                    }
-                    else
-                    {
-                        p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.VariableEditor), typeof(DiagramDesigner.Editors.VariableEditor)));
-                    }
-                    break;
+                    return new Expression(value);
+
+
                 case "selector":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.SelectorEditor), typeof(DiagramDesigner.Editors.SelectorEditor)));
-                    break;
-                // Containers are edited as plain strings.
-                case "container":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.StringEditor), typeof(DiagramDesigner.Editors.StringEditor)));
-                    break;
+                    {
+                        // If the selector was converted, the stored Property.Value is replaced
+                        // with the converted text and the original is kept in OldSelector.
+                        string res = AutoDesignerHelpers.ConvertSelector(value, out bool isChanged);
+                        if (isChanged)
+                        {
+                            OldSelector = value;
+                            property.Value = res;
+                        }
+                            
+                        return new Selector(res);
+                    }
                 case "image":
-                    p.Attributes.Add(new System.ComponentModel.EditorAttribute(typeof(DiagramDesigner.Editors.ImageEditor), typeof(DiagramDesigner.Editors.ImageEditor)));
-                    break;
+                    {
+                        var image = new ImageType(value);
+                        // After writing the new value back, this raises a Properties change, which
+                        // rebuilds every entry in DynamicProperties.
+                        image.PropertyChanged += delegate (object s, PropertyChangedEventArgs e)
+                        {
+                            var prop = Properties.FirstOrDefault(x => x.Name.ToLower().Equals(property.Name.ToLower()));
+                            prop.Value = DynamicProperties[property.Name].ToString();
+                            this.DynamicProperties[property.Name] = prop.Value;
+                            OnPropertyChanged(nameof(Properties));
+                        };
+                        return image;
+                    }
+                default:
+                    return value;
             }
-
-            return p;
         }
 
+
+
         /// <summary>
-        /// Only these four English category names are replaced with localized text; any other
-        /// category is shown as written.
+        /// Returns "" when there is no DiagramName, when it is empty and the dialog is not allowed
+        /// or is cancelled, or on any exception. A name containing "$" yields the
+        /// "{{{IsExpression}}}" marker instead of a file name.
         /// </summary>
-        private void TranslateCategory(ref PropertyAttributes propertyAttributes)
+        public string GetNestedDiagramName(bool isShowDialog = false)
         {
-            if (propertyAttributes.Category == "Main properties") propertyAttributes.Category = Languages.Properties.Resources.CategoryMainProperties;
-            if (propertyAttributes.Category == "Custom properties") propertyAttributes.Category = Languages.Properties.Resources.CategoryCustomProperties;
-            if (propertyAttributes.Category == "Output") propertyAttributes.Category = Languages.Properties.Resources.CategoryOutput;
-            if (propertyAttributes.Category == "Error processing") propertyAttributes.Category = Languages.Properties.Resources.CategoryErrorProcessing;
+            string retVal = "";
+            try
+            {
+                if (DynamicProperties.ContainsKey("DiagramName"))
+                {
+                    string str = $"{DynamicProperties["DiagramName"]}";
+                    if (string.IsNullOrEmpty(str))
+                    {
+                        if (!isShowDialog)
+                            return "";
+                        string nameNewDiagram = App.MainModel.Project.GenerateNameDiagram();
+                        var inputBox = new InputBoxWindow();
+                        inputBox.FormCaption = Languages.Properties.Resources.FormNewNameDiagram_text;
+                        inputBox.LabelCaption = Languages.Properties.Resources.FormNewNameDiagram_label;
+                        inputBox.DefaultValue = nameNewDiagram;
+                        inputBox.Owner = Application.Current.MainWindow;
+                        bool? result = inputBox.ShowDialog();
+                        if (result != true)
+                            return "";
+                        nameNewDiagram = inputBox.InputValue;
+                        // Stored wrapped in double quotes. The quotes are trimmed again below
+                        // before the file name is built.
+                        DynamicProperties["DiagramName"] = "\"" + nameNewDiagram + "\"";
+                        DisplayName = nameNewDiagram;
+                    }
+                    str = $"{DynamicProperties["DiagramName"]}";
+                    if (str.Contains("$"))
+                        return "{{{IsExpression}}}";
+                    str = str.Trim('\"');
+                    retVal = ClassSystem.GetNameWithoutExtension(str) + "." + Variables.DiagramExtension;
+                }
+            }
+            catch { }
+            return retVal;
         }
-
+        private T DefaultValue<T>(T type) where T : struct
+        {
+            return default(T);
+        }
         /// <summary>
-        /// Falls back to Name when Caption is empty.
+        /// Any parse failure returns defaultVal. With the standard bool converter, for example, "1"
+        /// throws and gives false.
         /// </summary>
-        public string CaptionName => Caption.IsEmpty() ? Name : Caption;
+        public T Convert<T>(string input, T defaultVal = default(T))
+        {
+            var converter = TypeDescriptor.GetConverter(typeof(T));
+            if (converter != null)
+            {
+                try
+                {
+                    return (T)converter.ConvertFromString(input);
+                }
+                catch
+                {
+                    return defaultVal;
+                }
+            }
+            return defaultVal;
+        }
     }
 }
