@@ -135,9 +135,7 @@ namespace DiagramDesigner
                             expression = expression.Insert(1, $"($script:cls{variables.CurrentClassName}.");
                             // The closing parenthesis goes after the "$", the prefix and the name.
                             // Example: class "A", "$x" becomes "$($script:clsA.x)", with ")"
-                            // inserted at 1 + 17 + 1 = 19 counting the prefix "($script:clsA." as
-                            // 15 characters... the offset is prefix length plus name length plus 1
-                            // for the "$".
+                            // inserted at 1 + 14 + 1 = 16, the 14 being the prefix "($script:clsA.".
                             expression = expression.Insert($"($script:cls{variables.CurrentClassName}.".Length + variable.Length+1, ")");
 
                         }

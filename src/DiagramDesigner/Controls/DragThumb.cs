@@ -206,23 +206,23 @@ namespace DiagramDesigner.Controls
                         // Attached blocks follow unless Alt alone is held. InvertAltKeyOnDrag
                         // reverses this, so they follow only while Alt alone is held. Alt plus
                         // another modifier counts as no Alt.
-                        bool IncludeBlockWhichUsesIncognit = false;
+                        bool includeAttached = false;
                         if (Settings.Instance.InvertAltKeyOnDrag)
                         {
                             if (Keyboard.Modifiers == ModifierKeys.Alt)
                             {
-                                IncludeBlockWhichUsesIncognit = true;
+                                includeAttached = true;
                             }
                         }
                         else
                         {
                             if (Keyboard.Modifiers != ModifierKeys.Alt)
                             {
-                                IncludeBlockWhichUsesIncognit = true;
+                                includeAttached = true;
                             }
                         }
 
-                        if (IncludeBlockWhichUsesIncognit)
+                        if (includeAttached)
                         {
                             if (designerItem.IsCollapsedEnabled)
                             {
