@@ -24,9 +24,8 @@ namespace DiagramDesigner
                 // Operator conversion runs first, on the whole text, before lines are split; it is
                 // not affected by the #stoprefactoring markers.
                 value = RefactoringExpression(value);
-                // Splitting on both '\r' and '\n' with RemoveEmptyEntries drops blank lines, so
-                // the joined result can have fewer lines than the input.
-                string[] arraySt = value.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                // Blank lines are kept, as they may belong to a string that spans lines.
+                string[] arraySt = value.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
 
                 for (int j = 0; j < arraySt.Length; j++)
                 {

@@ -79,12 +79,13 @@ namespace DiagramDesigner
 		private void MainWindow_Activated(object sender, EventArgs e)
 		{
 			// The loader splash is stopped before the password dialog, so the dialog is not hidden
-			// behind it.
+			// behind it. The flag is cleared first, as the window is activated again while the
+			// dialog is open.
 			if (IsFirstActivated)
 			{
+				IsFirstActivated = false;
 				App.StopSherpaLoader();
 				CheckPassword();
-				IsFirstActivated = false;
 			}
 		}
 

@@ -153,7 +153,8 @@ namespace DiagramDesigner.ViewModels
 
                 if (newItem == null)
                 {
-                    var files = Folder.GetFiles();
+                    // Only diagram files are listed in the tree, so only they are compared.
+                    var files = Folder.GetFiles().Where(f => f.Extension.Equals("." + Models.Globals.Variables.DiagramExtension, StringComparison.OrdinalIgnoreCase));
                     foreach (var file in files)
                     {
                         ind++;

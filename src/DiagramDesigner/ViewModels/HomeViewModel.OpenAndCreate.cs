@@ -335,8 +335,9 @@ namespace DiagramDesigner.ViewModels
                     System.Diagnostics.Process.Start(Paths.FileBluePrismCnv);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(ex.Message, Languages.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

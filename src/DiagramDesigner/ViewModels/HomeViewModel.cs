@@ -944,8 +944,8 @@ namespace DiagramDesigner.ViewModels
         }
         /// <summary>
         /// Runs through Task.Run as an async void method, so the caller's await ends at the first
-        /// await in here. Callers wait on IsArgUpdateRemotePackages instead, which every normal
-        /// exit clears.
+        /// await in here. Callers wait on IsArgUpdateRemotePackages instead, which every exit
+        /// clears, a failed one too.
         /// </summary>
         private async void ArgUpdateRemotePackages()
         {
@@ -1006,7 +1006,7 @@ namespace DiagramDesigner.ViewModels
                 else IsArgUpdateRemotePackages = false;
 
             }
-            catch { }
+            catch { IsArgUpdateRemotePackages = false; }
         }
         #endregion
     }

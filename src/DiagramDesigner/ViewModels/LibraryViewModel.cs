@@ -141,10 +141,10 @@ namespace DiagramDesigner.ViewModels
             if (directoryInRoot)
             {
                 // Files are inserted after the folders, so the insert index starts at the folder
-                // count. It grows by one per root file already listed, until the first unlisted
+                // count. It grows by one per root diagram file already listed, until the first unlisted
                 // file is found.
                 var directorisCount = FileSystem.OfType<FileSystemViewModel>().Count();
-                var files = libraryDirectory.GetFiles();
+                var files = libraryDirectory.GetFiles().Where(f => f.Extension.Equals("." + Variables.DiagramExtension, StringComparison.OrdinalIgnoreCase)).ToArray();
                 for (int i = 0; i < files.Length; i++)
                 {
 	                var file = files[i];
