@@ -154,7 +154,7 @@ namespace DiagramDesigner.ViewModels
                 if (newItem == null)
                 {
                     // Only diagram files are listed in the tree, so only they are compared.
-                    var files = Folder.GetFiles().Where(f => f.Extension.Equals("." + Models.Globals.Variables.DiagramExtension, StringComparison.OrdinalIgnoreCase));
+                    var files = Folder.EnumerateDiagramFiles().Select(f => f.File);
                     foreach (var file in files)
                     {
                         ind++;

@@ -144,7 +144,7 @@ namespace DiagramDesigner.ViewModels
                 // count. It grows by one per root diagram file already listed, until the first unlisted
                 // file is found.
                 var directorisCount = FileSystem.OfType<FileSystemViewModel>().Count();
-                var files = libraryDirectory.GetFiles().Where(f => f.Extension.Equals("." + Variables.DiagramExtension, StringComparison.OrdinalIgnoreCase)).ToArray();
+                var files = libraryDirectory.EnumerateDiagramFiles().Select(f => f.File).ToArray();
                 for (int i = 0; i < files.Length; i++)
                 {
 	                var file = files[i];
